@@ -1050,6 +1050,82 @@ public partial class BuildMenu : Control
         }
     }
 
+    void UpdateAffordability()
+    {
+        // Scrap changes arrive only through CurrencyChanged, so the header is refreshed here too.
+        UpdateResourceDisplay();
+        foreach (string modType in _moduleButtons.Keys)
+        {
+            Button btn = (Button)_moduleButtons[modType];
+            // The cost label is the one CreateModuleButton tagged, inside the button's content box.
+            foreach (Node content in btn.GetChildren())
+                foreach (Node child in content.GetChildren())
+                    if (child is Label label && (bool)child.GetMeta("is_cost_label", false))
+                        UpdateButtonCost(btn, modType, label);
+        }
+    }
+
+    void UpdateButtonCost(Button btn, string modType, Label label)
+    {
+        GameState gs = GetNode<GameState>("/root/GameState");
+        int cost;
+        if (IsMultiModule(modType))
+        {
+            // Same lookup as the tooltip: a missing entry or "cost" reads 999.
+            Dictionary mmDef = (Dictionary)GameState.MultiModules.GetValueOrDefault(modType, new Dictionary());
+            cost = (int)mmDef.GetValueOrDefault("cost", 999);
+        }
+        else
+        {
+            cost = gs.GetModuleCost(modType);
+        }
+        bool affordable = gs.Scrap >= cost;
+        label.Text = cost.ToString();
+        label.AddThemeColorOverride("font_color", affordable ? ColorYellow : ColorRed);
+        // Unaffordable buttons are dimmed but stay selectable.
+        btn.Modulate = affordable ? Colors.White : new Color(1, 1, 1, 0.5f);
+    }
+
+    void UpdateUpgradeRow(string key)
+    {
+        if (!_upgradeRows.ContainsKey(key)) return;
+        GameState gs = GetNode<GameState>("/root/GameState");
+        Dictionary row = (Dictionary)_upgradeRows[key];
+        Dictionary upData = (Dictionary)gs.Upgrades[key];
+        int level = (int)upData["level"];
+        int maxLevel = (int)upData["max_level"];
+        Color col = (Color)((Dictionary)row["def"])["color"];
+
+        // One pip per level: lit in the upgrade's color up to the current level, dim above it.
+        HBoxContainer pipContainer = (HBoxContainer)row["pip_container"];
+        foreach (Node child in pipContainer.GetChildren())
+        {
+            child.QueueFree();
+        }
+        for (int i = 0; i < maxLevel; i++)
+        {
+            ColorRect pip = new ColorRect();
+            pip.CustomMinimumSize = new Vector2(3, 8);
+            pip.Color = i < level ? col : ColorBorder;
+            pip.MouseFilter = MouseFilterEnum.Ignore;
+            pipContainer.AddChild(pip);
+        }
+
+        Label costLabel = (Label)row["cost_label"];
+        if (level >= maxLevel)
+        {
+            costLabel.Text = "MAX";
+            costLabel.AddThemeColorOverride("font_color", ColorGreen);
+        }
+        else
+        {
+            // RP cost, rounded like the RP readout in the header.
+            float cost = gs.GetUpgradeCost(key);
+            costLabel.Text = $"{cost:F0}";
+            costLabel.AddThemeColorOverride("font_color", gs.ResearchPoints >= cost ? ColorCyan : ColorRed);
+        }
+    }
+
     void UpdateAllUpgradeRows()
     {
         foreach (string key in _upgradeRows.Keys)

@@ -300,7 +300,7 @@ public partial class CombatManager : Node2D
         foreach (var enemy in Enemies)
         {
             if (!GodotObject.IsInstanceValid(enemy) || enemy == null) continue;
-            if (enemy.Behavior != Enemy.BehaviorType.Fighter) continue;
+            if (enemy.Behavior != (int)Enemy.BehaviorEnum.Fighter) continue;
 
             float bestDist = DroneInterceptSpeed;
             Vector2 bestPos = enemy.TargetPos;

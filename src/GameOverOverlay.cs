@@ -165,6 +165,129 @@ public partial class GameOverOverlay : Control
         BuildUnlockDefs();
     }
 
+    /// <summary>
+    /// Builds every phase's nodes once, back to front: explosion backdrop and canvas, stats, shop,
+    /// freeze veil, and the tooltip on top. Visibility starts as in the Shop phase, because
+    /// ShowPrestigeShop opens the shop without calling ShowPhase.
+    /// </summary>
+    private void BuildUi()
+    {
+        // ── Explosion ──
+        _explosionBg = new ColorRect { Color = ColorBg, MouseFilter = MouseFilterEnum.Ignore, Visible = false };
+        _explosionBg.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
+        AddChild(_explosionBg);
+
+        _explosionCanvas = new Control { MouseFilter = MouseFilterEnum.Ignore, Visible = false };
+        _explosionCanvas.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
+        _explosionCanvas.Draw += DrawExplosionParticles;
+        AddChild(_explosionCanvas);
+
+        // Lives on the canvas so it can fade in during the explosion (from alpha 0) and stay up
+        // through the stats.
+        _statsDestroyedLabel = MakeCenteredLabel("SHIP DESTROYED", 40, ColorRed);
+        _statsDestroyedLabel.Modulate = new Color(1, 1, 1, 0);
+        _statsDestroyedLabel.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
+        _statsDestroyedLabel.OffsetTop = 200;
+        _explosionCanvas.AddChild(_statsDestroyedLabel);
+
+        // ── Stats ──
+        var stats = new VBoxContainer { Alignment = BoxContainer.AlignmentMode.Center, MouseFilter = MouseFilterEnum.Ignore, Visible = false };
+        stats.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
+        stats.AddThemeConstantOverride("separation", 12);
+        AddChild(stats);
+        _statsContainer = stats;
+        _statsDistanceLabel = MakeCenteredLabel("", 20, ColorText);
+        stats.AddChild(_statsDistanceLabel);
+        _statsThreatLabel = MakeCenteredLabel("", 20, ColorText);
+        stats.AddChild(_statsThreatLabel);
+        _statsPpLabel = MakeCenteredLabel("", 24, ColorPrestige);
+        stats.AddChild(_statsPpLabel);
+        _okBtn = MakeStyledButton("OK", ColorPrestige);
+        _okBtn.CustomMinimumSize = new Vector2(200, 44);
+        _okBtn.SizeFlagsHorizontal = SizeFlags.ShrinkCenter;
+        _okBtn.Pressed += OnOkPressed;
+        stats.AddChild(_okBtn);
+
+        // ── Shop ──
+        _shopContainer = new Control { MouseFilter = MouseFilterEnum.Ignore };
+        _shopContainer.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
+        AddChild(_shopContainer);
+
+        _shopBg = new ColorRect { Color = ColorShopBg, MouseFilter = MouseFilterEnum.Ignore };
+        _shopBg.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
+        _shopContainer.AddChild(_shopBg);
+
+        // Header lines span the full width so they centre; each starts at its own offset from the
+        // top, and the separator closes the header just above ContentY.
+        _shopTitle = MakeCenteredLabel("PRESTIGE SHOP", 30, ColorPrestige);
+        _shopTitle.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
+        _shopTitle.OffsetTop = 22;
+        _shopContainer.AddChild(_shopTitle);
+        _shopPpLabel = MakeCenteredLabel("", 22, ColorPrestige);
+        _shopPpLabel.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
+        _shopPpLabel.OffsetTop = 62;
+        _shopContainer.AddChild(_shopPpLabel);
+        _shopSubtitle = MakeCenteredLabel("Permanent upgrades for every run. Click a tile to buy.", 12, ColorTextDim);
+        _shopSubtitle.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
+        _shopSubtitle.OffsetTop = 96;
+        _shopContainer.AddChild(_shopSubtitle);
+        _shopHeaderSep = new ColorRect { Color = ColorBorder, Position = new Vector2(GridPadX, ContentY - 6), Size = new Vector2(GridWidth, 1), MouseFilter = MouseFilterEnum.Ignore };
+        _shopContainer.AddChild(_shopHeaderSep);
+
+        // The scroll area runs from ContentY down to 70 px above the bottom, where the continue
+        // button sits; RebuildShopLayout fills _shopContent.
+        _shopScroll = new ScrollContainer { HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled };
+        _shopScroll.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
+        _shopScroll.OffsetTop = ContentY;
+        _shopScroll.OffsetBottom = -70;
+        _shopContainer.AddChild(_shopScroll);
+        _shopContent = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
+        _shopContent.AddThemeConstantOverride("separation", 4);
+        _shopScroll.AddChild(_shopContent);
+
+        // Bottom centre, 240 x 44.
+        _continueBtn = MakeStyledButton("CONTINUE  [ESC]", ColorCyan);
+        _continueBtn.AnchorLeft = 0.5f; _continueBtn.AnchorRight = 0.5f;
+        _continueBtn.AnchorTop = 1f; _continueBtn.AnchorBottom = 1f;
+        _continueBtn.OffsetLeft = -120; _continueBtn.OffsetRight = 120;
+        _continueBtn.OffsetTop = -57; _continueBtn.OffsetBottom = -13;
+        _continueBtn.Pressed += DoContinue;
+        _shopContainer.AddChild(_continueBtn);
+
+        // ── Freeze ── a black veil whose alpha _Process raises, with the label centred on it.
+        _freezeOverlay = new ColorRect { Color = new Color(0, 0, 0, 0), MouseFilter = MouseFilterEnum.Ignore, Visible = false };
+        _freezeOverlay.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
+        AddChild(_freezeOverlay);
+        var freezeBox = new VBoxContainer { Alignment = BoxContainer.AlignmentMode.Center, MouseFilter = MouseFilterEnum.Ignore };
+        freezeBox.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
+        _freezeOverlay.AddChild(freezeBox);
+        _freezeLabel = MakeCenteredLabel("HULL BREACH", 36, ColorRed);
+        freezeBox.AddChild(_freezeLabel);
+
+        // ── Tooltip ── added last so it draws over the tiles; Ignore keeps it from taking the
+        // hover away from the tile beside it. ShowTooltip recolours a copy of its "panel" style.
+        _tooltipPanel = new PanelContainer { MouseFilter = MouseFilterEnum.Ignore, Visible = false };
+        var tooltipStyle = new StyleBoxFlat
+        {
+            BgColor = ColorCardBg,
+            BorderWidthLeft = 1, BorderWidthRight = 1, BorderWidthTop = 1, BorderWidthBottom = 1,
+            BorderColor = ColorBorder,
+            ContentMarginLeft = 8, ContentMarginRight = 8, ContentMarginTop = 6, ContentMarginBottom = 6,
+        };
+        _tooltipPanel.AddThemeStyleboxOverride("panel", tooltipStyle);
+        AddChild(_tooltipPanel);
+        var tooltipBox = new VBoxContainer { MouseFilter = MouseFilterEnum.Ignore };
+        tooltipBox.AddThemeConstantOverride("separation", 2);
+        _tooltipPanel.AddChild(tooltipBox);
+        _tooltipName = new Label { MouseFilter = MouseFilterEnum.Ignore };
+        _tooltipName.AddThemeFontSizeOverride("font_size", 12);
+        tooltipBox.AddChild(_tooltipName);
+        _tooltipSep = new HSeparator { MouseFilter = MouseFilterEnum.Ignore };
+        tooltipBox.AddChild(_tooltipSep);
+        _tooltipLines = new VBoxContainer { MouseFilter = MouseFilterEnum.Ignore };
+        tooltipBox.AddChild(_tooltipLines);
+    }
+
     // ── Helpers ──────────────────────────────────────────────────
 
     private static Label MakeCenteredLabel(string text, int fontSize, Color color)

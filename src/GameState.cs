@@ -1,83 +1,54 @@
 using Godot;
 using GC = Godot.Collections;
+using Godot.Collections;
 
+/// <summary>
+/// Global game state singleton (autoload name: "GameState").
+/// Tracks player HP, shield, scrap, distance, upgrades, prestige and
+/// owns the save/load logic.
+/// </summary>
 public partial class GameState : Node
 {
-	public static readonly GC.Dictionary DamageTypes = new GC.Dictionary {
-		{
-			"laser",
-			new GC.Dictionary {
-				{
-					"shield_mult",
-					1.0f
-				},
-				{
-					"hull_mult",
-					1.0f
-				}
-			}
-		},
-		{
-			"explosive",
-			new GC.Dictionary {
-				{
-					"shield_mult",
-					1.5f
-				},
-				{
-					"hull_mult",
-					1.0f
-				}
-			}
-		},
-		{
-			"piercing",
-			new GC.Dictionary {
-				{
-					"shield_mult",
-					1.0f
-				},
-				{
-					"hull_mult",
-					0.3f
-				}
-			}
-		},
-		{
-			"beam",
-			new GC.Dictionary {
-				{
-					"shield_mult",
-					2.0f
-				},
-				{
-					"hull_mult",
-					1.5f
-				}
-			}
-		},
-		{
-			"ion",
-			new GC.Dictionary {
-				{
-					"shield_mult",
-					3.0f
-				},
-				{
-					"hull_mult",
-					0.1f
-				}
-			}
-		}
+	/// <summary>
+	/// Godot's source generator needs the EventHandler suffix and drops it from the signal name, so
+	/// this signal is emitted and connected as StatsChanged.
+	/// </summary>
+	[Signal] public delegate void StatsChangedEventHandler();
+	[Signal] public delegate void CurrencyChangedEventHandler(int amount);
+	[Signal] public delegate void HpChangedEventHandler(int current, int maxHp);
+	/// <summary>
+	/// Shield amounts are float, while HpChanged carries int hull values.
+	/// </summary>
+	[Signal] public delegate void ShieldChangedEventHandler(float current, float maxShield);
+	[Signal] public delegate void ShieldHitEventHandler(float amount);
+	[Signal] public delegate void ShieldBrokenEventHandler();
+	[Signal] public delegate void DistanceChangedEventHandler(float distance);
+	[Signal] public delegate void GameOverEventHandler();
+	[Signal] public delegate void PrestigeChangedEventHandler();
+	[Signal] public delegate void PpAwardedEventHandler(int amount);
+	[Signal] public delegate void UpgradePurchasedEventHandler();
+	[Signal] public delegate void ShieldActivatedEventHandler();
+	[Signal] public delegate void TileDamagedEventHandler(Vector2I gridPos, int hp, int maxHp);
+	[Signal] public delegate void TileDestroyedEventHandler(Vector2I gridPos);
+	[Signal] public delegate void TileRepairedEventHandler(Vector2I gridPos);
+
+	public static readonly Dictionary DamageTypes = new()
+	{
+		{ "laser", new Dictionary { { "shield_mult", 2.0f }, { "hull_mult", 0.05f } } },
+		{ "kinetic", new Dictionary { { "shield_mult", 0.5f }, { "hull_mult", 1.0f } } },
+		{ "explosive", new Dictionary { { "shield_mult", 0.1f }, { "hull_mult", 1.2f } } },
+		{ "ion", new Dictionary { { "shield_mult", 2.5f }, { "hull_mult", 0.0f } } },
+		{ "energy", new Dictionary { { "shield_mult", 0.0f }, { "hull_mult", 2.0f } } },
+		{ "electric", new Dictionary { { "shield_mult", 0.7f }, { "hull_mult", 0.7f } } },
+		{ "toxic", new Dictionary { { "shield_mult", 0.3f }, { "hull_mult", 1.2f } } },
 	};
 
-	// Distance to instantly resume at each prestige level (load screen skip)
-	// Cumulative: sum of all prior levels
 	private const float PrestigeCostEscalation = 0.15f; // 15% cost increase per prestige
 	/// <summary>
-	/// Indexed by distance_skip level; each entry is the distance a run starts at for that level.
+	/// Distances rise from 0, and from 1000 on each step doubles, so a lookup can scan from the end
+	/// for the last checkpoint at or below the current distance.
 	/// </summary>
-	public static readonly int[] DistanceCheckpoints = new int[] { 0, 500, 1100, 1800, 2700, 3800, 5500, 7900, 11800 };
+	public static readonly int[] DistanceCheckpoints = { 0, 1000, 2000, 4000, 8000, 16000 };
 
 	private int _scrap = 0;
 
@@ -200,6 +171,13 @@ public partial class GameState : Node
 	public float PrestigeCostMultiplier { get; set; } = 1f;
 	public GC.Dictionary PrestigeUpgrades { get; set; }
 
+	public int PrestigeTier(string id)
+	{
+		var t = PrestigeUpgrades;
+		// An id with no entry reads as tier 0, so an upgrade never bought needs no key.
+		return t.ContainsKey(id) ? (int)t[id] : 0;
+	}
+
 	public float GetStartingDistance()
 	{
 		int level = GetPrestigeLevel("distance_skip");
@@ -227,7 +205,8 @@ public partial class GameState : Node
 		}
 	}
 
-	public int MaxHp { get; set; } = StartingHp;
+	// Max HP
+	public int MaxHp { get; set; } = 100;
 
 	private int _currentHp;
 	public int CurrentHp
@@ -267,7 +246,18 @@ public partial class GameState : Node
 	public bool ShieldDown { get; set; } = false;
 	public float ShieldDownTimer { get; set; } = 0f;
 	public float Energy { get; set; } = 0f;
-	public float MaxEnergy { get; set; } = 0f;
+	public float MaxEnergy = 10.0f;
+
+	public void AddEnergy(float amount)
+	{
+		// Zero or negative amounts are ignored. While MaxEnergy is 0, no amount changes Energy.
+		if (amount <= 0f || MaxEnergy <= 0f) return;
+		// Clamped to the cap: with MaxEnergy 50 and Energy 45, adding 10 gives 50. If Energy is
+		// already above MaxEnergy, any positive amount pulls it down to the cap, so 60 plus 5
+		// becomes 50. Energy raises no signal.
+		Energy = Mathf.Min(MaxEnergy, Energy + amount);
+	}
+
 	public int EnergyUsed { get; set; } = 0;
 
 	public int ShieldCount { get; set; } = 0;
@@ -295,7 +285,7 @@ public partial class GameState : Node
 	}
 
 	public float MaxSpeed { get; set; } = 60f;
-	public float TargetSpeed { get; set; } = 0f;
+	public float TargetSpeed = 60;
 	public float CurrentSpeed { get; set; } = 0f;
 	public const float Acceleration = 15f;
 	public const float Deceleration = 25f;
@@ -317,7 +307,7 @@ public partial class GameState : Node
 	public float SectorDistance { get; set; } = 0f;
 	public const float SectorLength = 10000f;
 	public const int MaxSectors = 10;
-	public Godot.Collections.Array<string> SectorPath { get; set; }
+	public Godot.Collections.Array<string> SectorPath { get; set; } = new();
 	public bool BossActive { get; set; } = false;
 	public bool BossDefeated { get; set; } = false;
 
@@ -336,10 +326,23 @@ public partial class GameState : Node
 		BossDefeated = false;
 	}
 
-	public static readonly int[] TierScrapMults = { 1, 5, 15, 50, 200 };
+	/// <summary>
+	/// Index 0 gives a multiplier of 0, so scrap at that tier multiplies to nothing. Tiers beyond
+	/// index 4 fall outside the array.
+	/// </summary>
+	public static readonly int[] TierScrapMults = { 0, 2, 3, 4, 5 };
 	public const int MaxTier = 5;
 
-	public static readonly GC.Dictionary ModuleUnlockCosts = new GC.Dictionary();
+	/// <summary>
+	/// These amounts are separate from the prestige costs below; the same module name can appear in
+	/// both tables with different numbers.
+	/// </summary>
+	public static readonly Dictionary ModuleUnlockCosts = new()
+	{
+		{ "ion_cannon", 10 }, { "beam", 15 }, { "chain_lightning", 20 },
+		{ "poison_cloud", 12 }, { "slow_field", 8 }, { "stasis_field", 25 },
+		{ "drone_bay", 22 }, { "boarding_pod", 30 },
+	};
 
 	public GC.Dictionary ModuleBaseCosts { get; set; } = new GC.Dictionary {
 		{
@@ -1187,311 +1190,132 @@ public partial class GameState : Node
 		}
 	};
 
-	public static readonly GC.Dictionary PrestigeUnlocks = new GC.Dictionary {
-		{
-			"ion_cannon",
-			new GC.Dictionary {
-				{
-					"cost",
-					3
-				}
-			}
-		},
-		{
-			"beam",
-			new GC.Dictionary {
-				{
-					"cost",
-					5
-				}
-			}
-		},
-		{
-			"chain_lightning",
-			new GC.Dictionary {
-				{
-					"cost",
-					8
-				}
-			}
-		},
-		{
-			"poison_cloud",
-			new GC.Dictionary {
-				{
-					"cost",
-					5
-				}
-			}
-		},
-		{
-			"slow_field",
-			new GC.Dictionary {
-				{
-					"cost",
-					3
-				}
-			}
-		},
-		{
-			"stasis_field",
-			new GC.Dictionary {
-				{
-					"cost",
-					12
-				}
-			}
-		},
-		{
-			"drone_bay",
-			new GC.Dictionary {
-				{
-					"cost",
-					15
-				}
-			}
-		},
-		{
-			"boarding_pod",
-			new GC.Dictionary {
-				{
-					"cost",
-					10
-				}
-			}
-		},
-		{
-			"flak_cannon",
-			new GC.Dictionary {
-				{
-					"cost",
-					6
-				}
-			}
-		},
-		{
-			"repair_beam",
-			new GC.Dictionary {
-				{
-					"cost",
-					20
-				}
-			}
-		},
-		{
-			"auto_rebuild",
-			new GC.Dictionary {
-				{
-					"cost",
-					15
-				}
-			}
-		}
+	/// <summary>
+	/// Each entry holds a prestige point "cost" and the "tree" it is listed under. Names here must
+	/// match the keys used in ModuleHp, ModuleEnergyCosts or MultiModules to line up with their
+	/// stats.
+	/// </summary>
+	public static readonly Dictionary PrestigeUnlocks = new()
+	{
+		{ "flak_cannon", new Dictionary { { "cost", 1 }, { "tree", "Weapons" } } },
+		{ "ion_cannon", new Dictionary { { "cost", 2 }, { "tree", "Weapons" } } },
+		{ "beam", new Dictionary { { "cost", 2 }, { "tree", "Weapons" } } },
+		{ "chain_lightning", new Dictionary { { "cost", 2 }, { "tree", "Weapons" } } },
+		{ "boarding_pod", new Dictionary { { "cost", 3 }, { "tree", "Weapons" } } },
+		{ "broadside_battery", new Dictionary { { "cost", 3 }, { "tree", "Weapons" } } },
+		{ "giant_ion_beam", new Dictionary { { "cost", 5 }, { "tree", "Weapons" } } },
+		{ "hull_plating", new Dictionary { { "cost", 1 }, { "tree", "Defense" } } },
+		{ "slow_field", new Dictionary { { "cost", 1 }, { "tree", "Defense" } } },
+		{ "heavy_shield_gen", new Dictionary { { "cost", 4 }, { "tree", "Defense" } } },
+		{ "fortress_hull", new Dictionary { { "cost", 2 }, { "tree", "Defense" } } },
+		{ "poison_cloud", new Dictionary { { "cost", 2 }, { "tree", "Utility" } } },
+		{ "stasis_field", new Dictionary { { "cost", 3 }, { "tree", "Utility" } } },
+		{ "drone_bay", new Dictionary { { "cost", 2 }, { "tree", "Utility" } } },
+		{ "mega_reactor", new Dictionary { { "cost", 3 }, { "tree", "Utility" } } },
+		{ "mega_shield", new Dictionary { { "cost", 4 }, { "tree", "Defense" } } },
+		{ "mega_engine", new Dictionary { { "cost", 3 }, { "tree", "Utility" } } },
+		{ "advanced_engine", new Dictionary { { "cost", 1 }, { "tree", "Utility" } } },
+		{ "repair_beam", new Dictionary { { "cost", 2 }, { "tree", "Defense" } } },
+		{ "auto_rebuild", new Dictionary { { "cost", 3 }, { "tree", "Defense" } } },
 	};
 
-	public static readonly GC.Dictionary UpgradeUnlocks = new GC.Dictionary {
-		// Tier 2 upgrades: available from the start (tutorial)
-		// Tier 3 upgrades: PP required
-		{
-			"fire_rate",
-			200
-		},
-		{
-			"damage",
-			750
-		},
-		{
-			"weapon_range",
-			600
-		},
-		{
-			"scrap_bonus",
-			500
-		},
-		// Tier 4 upgrades: more PP required
-		{
-			"projectile_speed",
-			1000
-		},
-		{
-			"energy_bonus",
-			2000
-		},
-		{
-			"research_bonus",
-			2500
-		},
-		// Tier 5 upgrades: expensive/viability
-		{
-			"shield_piercing",
-			5000
-		},
-		{
-			"ion_overcharge",
-			1500
-		},
-		{
-			"boarding_protocols",
-			4000
-		},
-		{
-			"chain_amplifier",
-			3500
-		}
+	/// <summary>
+	/// The numbers are point costs on the same small scale as the prestige costs, from 1 to 3.
+	/// </summary>
+	public static readonly Dictionary UpgradeUnlocks = new()
+	{
+		{ "shield_regen", 1 }, { "scrap_bonus", 1 }, { "research_bonus", 1 },
+		{ "weapon_range", 2 }, { "projectile_speed", 2 }, { "energy_bonus", 2 },
+		{ "shield_piercing", 3 }, { "ion_overcharge", 3 },
+		{ "boarding_protocols", 3 }, { "chain_amplifier", 3 },
 	};
 
-	public static readonly string[] MegaModules = { "machinegun", "weapon", "rocket" };
+	/// <summary>
+	/// Only three of the MultiModules keys are listed here; heavy_shield_gen, giant_ion_beam,
+	/// broadside_battery and fortress_hull also have shapes but are not in this array.
+	/// </summary>
+	public static readonly string[] MegaModules = { "mega_reactor", "mega_shield", "mega_engine" };
 	public const float MegaEfficiencyMult = 2.0f;
 
-	public static readonly GC.Dictionary MultiModules = new GC.Dictionary {
-		{
-			"machinegun",
-			10
-		},
-		{
-			"weapon",
-			3
-		},
-		{
-			"rocket",
-			2
-		}
+	/// <summary>
+	/// Shape offsets are cells relative to the anchor at (0, 0). The 2x2 entries cover four cells
+	/// and giant_ion_beam covers a 1x4 row. "base" names the ordinary module kind the big module
+	/// stands in for.
+	/// </summary>
+	public static readonly Dictionary MultiModules = new()
+	{
+		{ "mega_reactor", new Dictionary {
+			{ "shape", new Godot.Collections.Array<Vector2I> { new(0, 0), new(1, 0), new(0, 1), new(1, 1) } },
+			{ "base", "reactor" }, { "energy_output", 30.0f }, { "cost", 200 },
+		}},
+		{ "mega_shield", new Dictionary {
+			{ "shape", new Godot.Collections.Array<Vector2I> { new(0, 0), new(1, 0), new(0, 1), new(1, 1) } },
+			{ "base", "shield" }, { "shield_amount", 80.0f }, { "cost", 250 },
+		}},
+		{ "mega_engine", new Dictionary {
+			{ "shape", new Godot.Collections.Array<Vector2I> { new(0, 0), new(1, 0), new(0, 1), new(1, 1) } },
+			{ "base", "engine" }, { "speed_bonus", 120.0f }, { "cost", 300 },
+		}},
+		{ "heavy_shield_gen", new Dictionary {
+			{ "shape", new Godot.Collections.Array<Vector2I> { new(0, 0), new(1, 0), new(0, 1), new(1, 1) } },
+			{ "base", "shield" }, { "shield_amount", 80.0f }, { "cost", 250 },
+		}},
+		{ "giant_ion_beam", new Dictionary {
+			{ "shape", new Godot.Collections.Array<Vector2I> { new(0, 0), new(1, 0), new(2, 0), new(3, 0) } },
+			{ "base", "ion_cannon" }, { "dps", 50.0f }, { "cost", 300 },
+		}},
+		{ "broadside_battery", new Dictionary {
+			{ "shape", new Godot.Collections.Array<Vector2I> { new(0, 0), new(1, 0), new(2, 0) } },
+			{ "base", "weapon" }, { "dps", 30.0f }, { "cost", 180 },
+		}},
+		{ "fortress_hull", new Dictionary {
+			{ "shape", new Godot.Collections.Array<Vector2I> { new(0, 0), new(1, 0), new(0, 1), new(1, 1) } },
+			{ "base", "hull" }, { "hp_bonus", 100 }, { "cost", 150 },
+		}},
 	};
 
-	public static readonly GC.Dictionary ModuleEnergyCosts = new GC.Dictionary {
-		{
-			"reactor",
-			0
-		},
-		{
-			"engine",
-			0
-		},
-		{
-			"shield",
-			0
-		},
-		{
-			"tractor",
-			0
-		},
-		{
-			"machinegun",
-			1
-		},
-		{
-			"weapon",
-			3
-		},
-		{
-			"rocket",
-			4
-		},
-		{
-			"ion_cannon",
-			6
-		},
-		{
-			"beam",
-			5
-		},
-		{
-			"chain_lightning",
-			8
-		},
-		{
-			"poison_cloud",
-			4
-		},
-		{
-			"slow_field",
-			3
-		},
-		{
-			"stasis_field",
-			10
-		},
-		{
-			"drone_bay",
-			7
-		},
-		{
-			"boarding_pod",
-			6
-		},
-		{
-			"flak_cannon",
-			3
-		},
-		{
-			"repair_beam",
-			6
-		},
-		{
-			"auto_rebuild",
-			4
-		}
+	/// <summary>
+	/// A reactor costs 0 energy so it never drains the supply it feeds. Every other module draws
+	/// between 1 and 6.
+	/// </summary>
+	public static readonly Dictionary ModuleEnergyCosts = new()
+	{
+		{ "machinegun", 1 }, { "weapon", 2 }, { "rocket", 3 },
+		{ "shield", 2 }, { "tractor", 1 }, { "research", 2 },
+		{ "reactor", 0 }, { "engine", 1 },
+		{ "ion_cannon", 3 }, { "beam", 4 }, { "chain_lightning", 5 },
+		{ "poison_cloud", 3 }, { "slow_field", 2 }, { "stasis_field", 6 },
+		{ "drone_bay", 4 }, { "boarding_pod", 5 },
+		{ "flak_cannon", 1 }, { "repair_beam", 3 }, { "auto_rebuild", 4 },
 	};
 
-	public static readonly float[] EngineSpeedBonusValues = { 15f, 25f, 40f, 60f, 100f };
+	/// <summary>
+	/// Index 0 reuses Acceleration, so changing Acceleration also changes the base engine bonus;
+	/// the four later values are fixed and must stay above it to keep the curve rising.
+	/// </summary>
+	public static readonly float[] EngineSpeedBonusValues = { Acceleration, 22.0f, 30.0f, 40.0f, 50.0f };
 
-	public static readonly GC.Dictionary ModuleRanges = new GC.Dictionary {
-		{
-			"machinegun",
-			new Godot.Collections.Array<float> { 100f, 120f, 140f, 170f, 200f }
-		},
-		{
-			"weapon",
-			new Godot.Collections.Array<float> { 150f, 180f, 210f, 240f, 280f }
-		},
-		{
-			"rocket",
-			new Godot.Collections.Array<float> { 200f, 230f, 260f, 300f, 350f }
-		},
-		{
-			"ion_cannon",
-			new Godot.Collections.Array<float> { 180f, 210f, 240f, 270f, 320f }
-		},
-		{
-			"beam",
-			new Godot.Collections.Array<float> { 220f, 250f, 280f, 320f, 380f }
-		},
-		{
-			"chain_lightning",
-			new Godot.Collections.Array<float> { 160f, 180f, 210f, 240f, 280f }
-		},
-		{
-			"poison_cloud",
-			new Godot.Collections.Array<float> { 150f, 170f, 200f, 230f, 270f }
-		},
-		{
-			"slow_field",
-			new Godot.Collections.Array<float> { 130f, 150f, 170f, 200f, 230f }
-		},
-		{
-			"stasis_field",
-			new Godot.Collections.Array<float> { 140f, 160f, 180f, 210f, 250f }
-		},
-		{
-			"drone_bay",
-			new Godot.Collections.Array<float> { 180f, 200f, 220f, 250f, 280f }
-		},
-		{
-			"boarding_pod",
-			new Godot.Collections.Array<float> { 130f, 150f, 170f, 200f, 230f }
-		},
-		{
-			"flak_cannon",
-			new Godot.Collections.Array<float> { 100f, 120f, 140f, 170f, 200f }
-		},
-		{
-			"repair_beam",
-			new Godot.Collections.Array<float> { 150f, 170f, 190f, 220f, 250f }
-		},
-		{
-			"auto_rebuild",
-			new Godot.Collections.Array<float> { 0f, 0f, 0f, 0f, 0f }
-		}
+	/// <summary>
+	/// Each list holds five ranges, one per level, with level 0 at index 0. For example, a level-2
+	/// weapon reaches 560. Shield, reactor, engine, research, hull and the three later support
+	/// modules have no entry.
+	/// </summary>
+	public static readonly Dictionary ModuleRanges = new()
+	{
+		{ "weapon", new Godot.Collections.Array<float> { 400.0f, 480.0f, 560.0f, 640.0f, 720.0f } },
+		{ "machinegun", new Godot.Collections.Array<float> { 250.0f, 275.0f, 300.0f, 325.0f, 350.0f } },
+		{ "rocket", new Godot.Collections.Array<float> { 1200.0f, 1400.0f, 1600.0f, 1800.0f, 2000.0f } },
+		{ "tractor", new Godot.Collections.Array<float> { 200.0f, 280.0f, 360.0f, 440.0f, 520.0f } },
+		{ "ion_cannon", new Godot.Collections.Array<float> { 600.0f, 720.0f, 840.0f, 960.0f, 1100.0f } },
+		{ "beam", new Godot.Collections.Array<float> { 500.0f, 625.0f, 750.0f, 875.0f, 1000.0f } },
+		{ "chain_lightning", new Godot.Collections.Array<float> { 500.0f, 600.0f, 700.0f, 800.0f, 900.0f } },
+		{ "poison_cloud", new Godot.Collections.Array<float> { 350.0f, 420.0f, 490.0f, 560.0f, 630.0f } },
+		{ "slow_field", new Godot.Collections.Array<float> { 300.0f, 360.0f, 420.0f, 480.0f, 540.0f } },
+		{ "stasis_field", new Godot.Collections.Array<float> { 600.0f, 720.0f, 840.0f, 960.0f, 1080.0f } },
+		{ "drone_bay", new Godot.Collections.Array<float> { 400.0f, 480.0f, 560.0f, 640.0f, 720.0f } },
+		{ "boarding_pod", new Godot.Collections.Array<float> { 800.0f, 960.0f, 1120.0f, 1280.0f, 1440.0f } },
+		{ "flak_cannon", new Godot.Collections.Array<float> { 300.0f, 350.0f, 400.0f, 450.0f, 500.0f } },
+		{ "repair_beam", new Godot.Collections.Array<float> { 200.0f, 280.0f, 360.0f, 440.0f, 520.0f } },
 	};
 
 	const string SavePath = "user://save.json";

@@ -288,6 +288,22 @@ public partial class StatsPanel : PanelContainer
         _hpBar.Value = (float)gameState.CurrentHp / Mathf.Max(gameState.MaxHp, 1) * 100f;
     }
 
+    private void UpdateShields()
+    {
+        var gameState = GetNode<GameState>("/root/GameState");
+        // While shields are down the value shows the recharge countdown and the bar is empty.
+        if (gameState.ShieldDown)
+        {
+            _shieldValue.Text = $"DOWN {gameState.ShieldDownTimer:F1}s";
+            _shieldValue.AddThemeColorOverride("font_color", ColorRed);
+            _shieldBar.Value = 0f;
+            return;
+        }
+        _shieldValue.Text = $"{gameState.CurrentShield:F0} / {gameState.MaxShield:F0}";
+        _shieldValue.AddThemeColorOverride("font_color", ColorTeal);
+        _shieldBar.Value = gameState.CurrentShield / Mathf.Max(gameState.MaxShield, 1f) * 100f;
+    }
+
     private void UpdateEnergy()
     {
         var gameState = GetNode<GameState>("/root/GameState");
@@ -422,6 +438,35 @@ public partial class StatsPanel : PanelContainer
         UpdateAutoTargetBtn();
         UpdateAutoUpgradeBtn();
         UpdateAutoRepairBtn();
+    }
+
+    // Each toggle stays hidden until its prestige unlock is bought; when on it is drawn green.
+    private void UpdateAutoTargetBtn()
+    {
+        var gameState = GetNode<GameState>("/root/GameState");
+        _autoTargetBtn.Visible = gameState.IsAutoTargetUnlocked();
+        // Modes as FindAutoFocusTarget reads them: 0 off, 1 closest, anything else largest.
+        int mode = gameState.AutoTargetMode;
+        _autoTargetBtn.Text = mode == 0 ? "TARGET: OFF" : mode == 1 ? "TARGET: CLOSEST" : "TARGET: LARGEST";
+        StyleToggleButton(_autoTargetBtn, mode > 0 ? ColorGreen.Darkened(0.7f) : ColorButtonBg, mode > 0 ? ColorGreen : ColorBorder);
+    }
+
+    private void UpdateAutoUpgradeBtn()
+    {
+        var gameState = GetNode<GameState>("/root/GameState");
+        _autoUpgradeBtn.Visible = gameState.IsAutoUpgradeUnlocked();
+        bool on = AutoUpgradeEnabled;
+        _autoUpgradeBtn.Text = on ? "AUTO-UPGRADE: ON" : "AUTO-UPGRADE: OFF";
+        StyleToggleButton(_autoUpgradeBtn, on ? ColorGreen.Darkened(0.7f) : ColorButtonBg, on ? ColorGreen : ColorBorder);
+    }
+
+    private void UpdateAutoRepairBtn()
+    {
+        var gameState = GetNode<GameState>("/root/GameState");
+        _autoRepairBtn.Visible = gameState.IsAutoRepairUnlocked();
+        bool on = AutoRepairEnabled;
+        _autoRepairBtn.Text = on ? "AUTO-REPAIR: ON" : "AUTO-REPAIR: OFF";
+        StyleToggleButton(_autoRepairBtn, on ? ColorGreen.Darkened(0.7f) : ColorButtonBg, on ? ColorGreen : ColorBorder);
     }
 
     // ── Prestige bonuses display ───────────────────────────────────────────────

@@ -109,6 +109,9 @@ public partial class TestCore : SceneTree
 		return grid;
 	}
 
+	// Up, down, left, right: the same four neighbours ShipGrid checks.
+	private static readonly Vector2I[] GridDirections = { new Vector2I(0, -1), new Vector2I(0, 1), new Vector2I(-1, 0), new Vector2I(1, 0) };
+
 	/// <summary>
 	/// A tile counts as exterior when any of its four neighbours is absent or locked; a tile fully
 	/// surrounded by unlocked or occupied tiles is interior.

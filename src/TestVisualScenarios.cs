@@ -259,7 +259,7 @@ public partial class TestVisualScenarios : SceneTree
                 {
                     settings.Visible = true;
                     // Always keeps the overlay processing even while the tree is paused.
-                    settings.ProcessMode = ProcessModeEnum.Always;
+                    settings.ProcessMode = Node.ProcessModeEnum.Always;
                 }
                 break;
 

@@ -1,0 +1,42 @@
+// Stand-in for the Godot engine's C# API (GodotSharp): GD (printing, errors, random numbers, Load).
+using System;
+using System.Linq;
+
+namespace Godot
+{
+    public static partial class GD
+    {
+        private static Random _rng = new Random();
+
+        public static void Print(string what) => Console.Out.WriteLine(what);
+        public static void Print(params object[] what) => Console.Out.WriteLine(Join(what));
+        public static void PrintRich(params object[] what) => Console.Out.WriteLine(Join(what));
+        public static void PrintS(params object[] what) => Console.Out.WriteLine(string.Join(" ", (what ?? System.Array.Empty<object>()).Select(Str)));
+        public static void PrintErr(params object[] what) => Console.Error.WriteLine(Join(what));
+        public static void PushError(string message) => Console.Error.WriteLine("ERROR: " + message);
+        public static void PushError(params object[] what) => PushError(Join(what));
+        public static void PushWarning(string message) => Console.Error.WriteLine("WARNING: " + message);
+        public static void PushWarning(params object[] what) => PushWarning(Join(what));
+        private static string Join(object[] what) => string.Concat((what ?? System.Array.Empty<object>()).Select(Str));
+        private static string Str(object o) => o?.ToString() ?? "null";
+
+        /// <summary>Runs an engine-to-script callback; an exception is printed (as Godot does) and does not reach the caller.</summary>
+        internal static void Guard(Action action)
+        {
+            try { action(); }
+            catch (Exception e) { PushError(e.ToString()); }
+        }
+
+        public static void Randomize() => _rng = new Random();
+        public static void Seed(ulong seed) => _rng = new Random(unchecked((int)seed ^ (int)(seed >> 32)));
+        public static float Randf() => (float)_rng.NextDouble();
+        public static uint Randi() => (uint)_rng.NextInt64(0, 1L << 32);
+        public static double RandRange(double from, double to) => from + _rng.NextDouble() * (to - from);
+        public static int RandRange(int from, int to) => from <= to ? _rng.Next(from, to + 1) : _rng.Next(to, from + 1);
+        public static double Randfn(double mean = 0, double deviation = 1)
+            => mean + deviation * Math.Sqrt(-2 * Math.Log(1 - _rng.NextDouble())) * Math.Cos(2 * Math.PI * _rng.NextDouble());
+
+        public static Resource Load(string path) => ResourceLoader.Load(path);
+        public static T Load<T>(string path) where T : class => ResourceLoader.Load<T>(path);
+    }
+}
