@@ -771,6 +771,14 @@ public partial class BuildMenu : Control
     // =========================================================================
     void BuildUpgradeSection()
     {
+        // Above the rows, which PopulateUpgradeRows clears and rebuilds.
+        _autoAllBtn = new Button();
+        _autoAllBtn.Text = "AUTO ALL";
+        _autoAllBtn.ToggleMode = true;
+        _autoAllBtn.AddThemeFontSizeOverride("font_size", 8);
+        _autoAllBtn.Toggled += OnAutoAllToggled;
+        _content.AddChild(_autoAllBtn);
+
         _upgradeContainer = new VBoxContainer();
         _upgradeContainer.AddThemeConstantOverride("separation", 0);
         _content.AddChild(_upgradeContainer);

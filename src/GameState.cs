@@ -56,8 +56,8 @@ public partial class GameState : Node
 
 	public float GetMaxZoomOut() { return 0.25f; }
 
-	public float MasterVolume { get; set; } = 0.7f;
-	public float SfxVolume { get; set; } = 0.8f;
+	public float MasterVolume { get; set; } = 0.5f;
+	public float SfxVolume { get; set; } = 0.5f;
 	public float MusicVolume { get; set; } = 0.5f;
 	public int AutoTargetMode { get; set; } = 0; // 0 = off
 	public bool AutoFocusEnabled
@@ -169,7 +169,31 @@ public partial class GameState : Node
 	public float MaxDistanceEver { get; set; } = 0f;
 	public float PrestigeDistanceClaimed { get; set; } = 0f;
 	public float PrestigeCostMultiplier { get; set; } = 1f;
-	public GC.Dictionary PrestigeUpgrades { get; set; }
+	/// <summary>
+	/// Levels start at 0 and are zeroed in place by FullReset; "costs" holds one price per level.
+	/// distance_skip stops at 5, the last index of DistanceCheckpoints.
+	/// </summary>
+	public GC.Dictionary PrestigeUpgrades { get; set; } = new GC.Dictionary
+	{
+		{ "enemy_scrap_bonus", new GC.Dictionary { { "level", 0 }, { "max_level", 5 }, { "costs", new GC.Array<int> { 5, 10, 20, 35, 50 } } } },
+		{ "asteroid_scrap_bonus", new GC.Dictionary { { "level", 0 }, { "max_level", 5 }, { "costs", new GC.Array<int> { 5, 10, 20, 35, 50 } } } },
+		{ "tractor_speed", new GC.Dictionary { { "level", 0 }, { "max_level", 5 }, { "costs", new GC.Array<int> { 5, 10, 20, 35, 50 } } } },
+		{ "damage_bonus", new GC.Dictionary { { "level", 0 }, { "max_level", 5 }, { "costs", new GC.Array<int> { 5, 10, 20, 35, 50 } } } },
+		{ "shield_bonus", new GC.Dictionary { { "level", 0 }, { "max_level", 5 }, { "costs", new GC.Array<int> { 5, 10, 20, 35, 50 } } } },
+		{ "hull_bonus", new GC.Dictionary { { "level", 0 }, { "max_level", 5 }, { "costs", new GC.Array<int> { 5, 10, 20, 35, 50 } } } },
+		{ "ion_mastery", new GC.Dictionary { { "level", 0 }, { "max_level", 5 }, { "costs", new GC.Array<int> { 5, 10, 20, 35, 50 } } } },
+		{ "drone_durability", new GC.Dictionary { { "level", 0 }, { "max_level", 5 }, { "costs", new GC.Array<int> { 5, 10, 20, 35, 50 } } } },
+		{ "boarding_veterans", new GC.Dictionary { { "level", 0 }, { "max_level", 5 }, { "costs", new GC.Array<int> { 5, 10, 20, 35, 50 } } } },
+		{ "shield_breaker", new GC.Dictionary { { "level", 0 }, { "max_level", 5 }, { "costs", new GC.Array<int> { 5, 10, 20, 35, 50 } } } },
+		{ "starting_scrap", new GC.Dictionary { { "level", 0 }, { "max_level", 5 }, { "costs", new GC.Array<int> { 5, 10, 20, 35, 50 } } } },
+		{ "energy_bonus", new GC.Dictionary { { "level", 0 }, { "max_level", 5 }, { "costs", new GC.Array<int> { 5, 10, 20, 35, 50 } } } },
+		{ "early_unlock", new GC.Dictionary { { "level", 0 }, { "max_level", 5 }, { "costs", new GC.Array<int> { 5, 10, 20, 35, 50 } } } },
+		{ "auto_target", new GC.Dictionary { { "level", 0 }, { "max_level", 1 }, { "costs", new GC.Array<int> { 10 } } } },
+		{ "auto_upgrade", new GC.Dictionary { { "level", 0 }, { "max_level", 1 }, { "costs", new GC.Array<int> { 10 } } } },
+		{ "auto_repair", new GC.Dictionary { { "level", 0 }, { "max_level", 1 }, { "costs", new GC.Array<int> { 10 } } } },
+		{ "travel_speed", new GC.Dictionary { { "level", 0 }, { "max_level", 5 }, { "costs", new GC.Array<int> { 5, 10, 20, 35, 50 } } } },
+		{ "distance_skip", new GC.Dictionary { { "level", 0 }, { "max_level", 5 }, { "costs", new GC.Array<int> { 10, 20, 40, 80, 160 } } } },
+	};
 
 	public int PrestigeTier(string id)
 	{
@@ -208,7 +232,7 @@ public partial class GameState : Node
 	// Max HP
 	public int MaxHp { get; set; } = 100;
 
-	private int _currentHp;
+	private int _currentHp = 100;
 	public int CurrentHp
 	{
 		get { return _currentHp; }
@@ -600,10 +624,29 @@ public partial class GameState : Node
 	// Tiles
 	public int TilesUnlocked { get; set; }
 	public int ActiveTileCount { get; set; }
-	public int BaseTileCost { get; set; }
+	public int BaseTileCost { get; set; } = 15;
 
 	// Research upgrades
-	public GC.Dictionary Upgrades { get; set; }
+	/// <summary>
+	/// Levels start at 0 and are zeroed in place by Reset.
+	/// </summary>
+	public GC.Dictionary Upgrades { get; set; } = new GC.Dictionary
+	{
+		{ "fire_rate", new GC.Dictionary { { "level", 0 }, { "max_level", 20 }, { "base_rp_cost", 10f }, { "cost_mult", 1.5f } } },
+		{ "damage", new GC.Dictionary { { "level", 0 }, { "max_level", 10 }, { "base_rp_cost", 10f }, { "cost_mult", 1.5f } } },
+		{ "shield_str", new GC.Dictionary { { "level", 0 }, { "max_level", 10 }, { "base_rp_cost", 10f }, { "cost_mult", 1.5f } } },
+		{ "shield_regen", new GC.Dictionary { { "level", 0 }, { "max_level", 10 }, { "base_rp_cost", 10f }, { "cost_mult", 1.5f } } },
+		{ "hull_repair", new GC.Dictionary { { "level", 0 }, { "max_level", 10 }, { "base_rp_cost", 10f }, { "cost_mult", 1.5f } } },
+		{ "scrap_bonus", new GC.Dictionary { { "level", 0 }, { "max_level", 10 }, { "base_rp_cost", 10f }, { "cost_mult", 1.5f } } },
+		{ "research_bonus", new GC.Dictionary { { "level", 0 }, { "max_level", 10 }, { "base_rp_cost", 10f }, { "cost_mult", 1.5f } } },
+		{ "weapon_range", new GC.Dictionary { { "level", 0 }, { "max_level", 10 }, { "base_rp_cost", 10f }, { "cost_mult", 1.5f } } },
+		{ "projectile_speed", new GC.Dictionary { { "level", 0 }, { "max_level", 10 }, { "base_rp_cost", 10f }, { "cost_mult", 1.5f } } },
+		{ "energy_bonus", new GC.Dictionary { { "level", 0 }, { "max_level", 10 }, { "base_rp_cost", 10f }, { "cost_mult", 1.5f } } },
+		{ "shield_piercing", new GC.Dictionary { { "level", 0 }, { "max_level", 5 }, { "base_rp_cost", 10f }, { "cost_mult", 1.5f } } },
+		{ "ion_overcharge", new GC.Dictionary { { "level", 0 }, { "max_level", 5 }, { "base_rp_cost", 10f }, { "cost_mult", 1.5f } } },
+		{ "boarding_protocols", new GC.Dictionary { { "level", 0 }, { "max_level", 5 }, { "base_rp_cost", 10f }, { "cost_mult", 1.5f } } },
+		{ "chain_amplifier", new GC.Dictionary { { "level", 0 }, { "max_level", 5 }, { "base_rp_cost", 10f }, { "cost_mult", 1.5f } } },
+	};
 
 	public float GetUpgradeCost(string upgradeName)
 	{

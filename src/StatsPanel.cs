@@ -187,6 +187,158 @@ public partial class StatsPanel : PanelContainer
         }
     }
 
+    public override void _Ready()
+    {
+        BuildUi();
+
+        // Each readout refreshes on the GameState signal that carries its change.
+        var gameState = GetNode<GameState>("/root/GameState");
+        gameState.StatsChanged += UpdateAll;
+        gameState.PrestigeChanged += UpdateAll;
+        gameState.HpChanged += (int _current, int _max) => UpdateHp();
+        gameState.ShieldChanged += (float _current, float _max) => UpdateShields();
+        gameState.DistanceChanged += (float _distance) => UpdateDistanceAndBoss();
+
+        UpdateAll();
+    }
+
+    /// Builds the panel top to bottom: ship status, fighters, boss/sector choice, thrust,
+    /// assist toggles, prestige bonuses and button, and the settings button at the bottom.
+    private void BuildUi()
+    {
+        var panelStyle = new StyleBoxFlat();
+        panelStyle.BgColor = ColorPanelBg;
+        panelStyle.BorderColor = ColorBorder;
+        panelStyle.BorderWidthLeft = 1;
+        // 12 px each side leaves the 216 px that the bars and buttons take.
+        panelStyle.ContentMarginLeft = 12;
+        panelStyle.ContentMarginRight = 12;
+        panelStyle.ContentMarginTop = 10;
+        panelStyle.ContentMarginBottom = 10;
+        AddThemeStyleboxOverride("panel", panelStyle);
+
+        var content = new VBoxContainer();
+        content.AddThemeConstantOverride("separation", 6);
+        AddChild(content);
+
+        Label AddStatRow(VBoxContainer box, string text)
+        {
+            var row = MakeStatRow(text);
+            box.AddChild(row);
+            return row.GetChild<Label>(1);
+        }
+
+        Button AddButton(System.Action onPressed)
+        {
+            var btn = new Button();
+            btn.CustomMinimumSize = new Vector2(216, 24);
+            btn.AddThemeFontSizeOverride("font_size", 9);
+            btn.Pressed += onPressed;
+            content.AddChild(btn);
+            return btn;
+        }
+
+        // ── Ship status (the tutorial's "stats_upper" highlight) ──
+        _topSection = new VBoxContainer();
+        _topSection.AddThemeConstantOverride("separation", 3);
+        content.AddChild(_topSection);
+        _topSection.AddChild(MakeLabel("SHIP STATUS", 10, ColorCyan));
+        _hpValue = AddStatRow(_topSection, "HULL");
+        _hpBar = MakeProgressBar(ColorGreen);
+        _topSection.AddChild(_hpBar);
+        _shieldValue = AddStatRow(_topSection, "SHIELD");
+        _shieldBar = MakeProgressBar(ColorTeal);
+        _topSection.AddChild(_shieldBar);
+        _energyValue = AddStatRow(_topSection, "ENERGY");
+        _researchRow = MakeStatRow("RESEARCH");
+        _researchValue = _researchRow.GetChild<Label>(1);
+        _researchRate = MakeLabel("", 8, ColorTextDim);
+        _researchRow.AddChild(_researchRate);
+        _topSection.AddChild(_researchRow);
+        _dpsValue = AddStatRow(_topSection, "DPS");
+        _sectorValue = AddStatRow(_topSection, "SECTOR");
+        _distValue = AddStatRow(_topSection, "DISTANCE");
+        _threatValue = AddStatRow(_topSection, "THREAT");
+        content.AddChild(MakeSeparator());
+
+        // ── Fighters ──
+        _fighterSection = new VBoxContainer();
+        content.AddChild(_fighterSection);
+        _fighterValue = AddStatRow(_fighterSection, "FIGHTERS");
+        _buildLabel = MakeLabel("BUILDING", 8, ColorTextDim);
+        _fighterSection.AddChild(_buildLabel);
+        _buildBar = MakeProgressBar(ColorTeal);
+        _fighterSection.AddChild(_buildBar);
+
+        // ── Boss fight, then the choice of the next sector ──
+        _bossSection = new VBoxContainer();
+        content.AddChild(_bossSection);
+        _bossLabel = MakeLabel("", 11, ColorRed);
+        _bossSection.AddChild(_bossLabel);
+        _sectorChoices = new HBoxContainer();
+        _bossSection.AddChild(_sectorChoices);
+        _sectorABtn = new Button();
+        _sectorBBtn = new Button();
+        // Branch A goes into the sector path as "left", B as "right".
+        foreach (var (btn, choice) in new[] { (_sectorABtn, "left"), (_sectorBBtn, "right") })
+        {
+            btn.SizeFlagsHorizontal = SizeFlags.ExpandFill;
+            btn.AddThemeFontSizeOverride("font_size", 9);
+            StyleOutlinedButton(btn, ColorGreen);
+            btn.Pressed += () => { GetNode<GameState>("/root/GameState").AdvanceSector(choice); UpdateDistanceAndBoss(); };
+            _sectorChoices.AddChild(btn);
+        }
+        content.AddChild(MakeSeparator());
+
+        // ── Thrust and assist toggles (Update*Btn sets their text, style and visibility) ──
+        _thrustWidget = new ThrustWidget();
+        _thrustWidget.StatsPanel = this;
+        _thrustWidget.CustomMinimumSize = new Vector2(216, 44);
+        content.AddChild(_thrustWidget);
+        _autoTargetBtn = AddButton(OnAutoTargetPressed);
+        _autoUpgradeBtn = AddButton(OnAutoUpgradePressed);
+        _autoRepairBtn = AddButton(OnAutoRepairPressed);
+
+        // ── Prestige bonuses ──
+        _prestigeSection = new VBoxContainer();
+        content.AddChild(_prestigeSection);
+        var prestigeHeader = new HBoxContainer();
+        _prestigeSection.AddChild(prestigeHeader);
+        var prestigeTitle = MakeLabel("PRESTIGE BONUSES", 9, ColorPrestige);
+        prestigeTitle.SizeFlagsHorizontal = SizeFlags.ExpandFill;
+        prestigeHeader.AddChild(prestigeTitle);
+        _prestigePpLabel = MakeLabel("", 9, ColorPrestige);
+        prestigeHeader.AddChild(_prestigePpLabel);
+        _prestigeBonusesBox = new VBoxContainer();
+        _prestigeSection.AddChild(_prestigeBonusesBox);
+
+        // The prestige button keeps its StyleBoxes so UpdatePrestigePulse can animate them;
+        // the first (normal) one also gets the pulsing tint.
+        _prestigeBtn = AddButton(TriggerVoluntaryPrestige);
+        _prestigeBtn.CustomMinimumSize = new Vector2(216, 30);
+        foreach (string state in new[] { "normal", "hover", "pressed" })
+        {
+            var style = new StyleBoxFlat();
+            style.BgColor = state == "hover" ? ColorButtonHover : ColorButtonBg;
+            style.BorderColor = ColorPrestige;
+            style.BorderWidthBottom = 2;
+            style.BorderWidthTop = 2;
+            style.BorderWidthLeft = 2;
+            style.BorderWidthRight = 2;
+            _prestigeBtn.AddThemeStyleboxOverride(state, style);
+            _prestigeCachedSbs.Add(style);
+        }
+
+        // ── Settings, at the bottom ──
+        var spacer = new Control();
+        spacer.SizeFlagsVertical = SizeFlags.ExpandFill;
+        spacer.MouseFilter = MouseFilterEnum.Ignore;
+        content.AddChild(spacer);
+        var settingsBtn = AddButton(ToggleSettings);
+        settingsBtn.Text = "SETTINGS  [ESC]";
+        StyleOutlinedButton(settingsBtn, ColorBorder);
+    }
+
     public override void _Process(double delta)
     {
         float dt = (float)delta;

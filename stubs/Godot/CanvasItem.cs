@@ -103,20 +103,21 @@ namespace Godot
         internal static void RedrawTree(Node root)
         {
             DrawCallsInFrame = 0;
-            RedrawWalk(root, true);
+            RedrawWalk(root, true, true);
         }
-        private static void RedrawWalk(Node n, bool vis)
+        /// <summary>vis: what n's CanvasItem children inherit; layerVis: the visibility of the canvas layer (items under plain nodes start from it).</summary>
+        private static void RedrawWalk(Node n, bool vis, bool layerVis)
         {
             var kids = n.ChildList;
             for (int i = 0; i < kids.Count; i++)
             {
                 var c = kids[i];
-                bool v = vis;
-                if (c is Viewport) v = true;
-                else if (c is CanvasLayer l) v = l.Visible;
+                bool v = layerVis, layer = layerVis;
+                if (c is Viewport) v = layer = true;
+                else if (c is CanvasLayer l) v = layer = l.Visible;
                 else if (c is CanvasItem ci)
                 {
-                    v = vis && ci._visible;
+                    v = (n is CanvasItem ? vis : layerVis) && ci._visible;
                     if (v && ci._redraw && IsInstanceValid(ci) && ci.IsInsideTree())
                     {
                         ci._redraw = false;
@@ -126,7 +127,7 @@ namespace Godot
                     }
                     if (v) DrawCallsInFrame += ci._commands + ci.BuiltinDraws;
                 }
-                if (i < kids.Count && kids[i] == c) RedrawWalk(c, v);
+                if (i < kids.Count && kids[i] == c) RedrawWalk(c, v, layer);
             }
         }
         internal virtual int BuiltinDraws => 0;

@@ -284,9 +284,9 @@ namespace Godot
             foreach (var c in LayoutChildren())
             {
                 var m = c.GetCombinedMinimumSize();
-                float w = HorizontalScrollMode == ScrollMode.Disabled || (c.SizeFlagsHorizontal & SizeFlags.Expand) != 0 ? Math.Max(s.X, m.X) : m.X;
-                float h = VerticalScrollMode == ScrollMode.Disabled || (c.SizeFlagsVertical & SizeFlags.Expand) != 0 ? Math.Max(s.Y, m.Y) : m.Y;
-                if (HorizontalScrollMode == ScrollMode.Disabled) w = s.X;
+                // A disabled axis holds the child to the container; otherwise it takes its minimum, or more when it expands.
+                float w = HorizontalScrollMode == ScrollMode.Disabled ? s.X : (c.SizeFlagsHorizontal & SizeFlags.Expand) != 0 ? Math.Max(s.X, m.X) : m.X;
+                float h = VerticalScrollMode == ScrollMode.Disabled ? s.Y : (c.SizeFlagsVertical & SizeFlags.Expand) != 0 ? Math.Max(s.Y, m.Y) : m.Y;
                 ScrollHorizontal = (int)Math.Clamp(ScrollHorizontal, 0, Math.Max(0, w - s.X));
                 ScrollVertical = (int)Math.Clamp(ScrollVertical, 0, Math.Max(0, h - s.Y));
                 FitChildInRect(c, new Rect2(-ScrollHorizontal, -ScrollVertical, w, h));

@@ -49,7 +49,7 @@ namespace Godot
         internal static bool InLayout;
         internal static void MinSizeChanged() => _minVersion++;
 
-        private Vector2 _customMin;
+        private Vector2 _customMin, _lastSize;
         public Vector2 CustomMinimumSize { get => _customMin; set { _customMin = value; MinSizeChanged(); } }
         /// <summary>The control's own minimum size (Godot's get_minimum_size).</summary>
         internal virtual Vector2 MinSize() => Vector2.Zero;
@@ -259,7 +259,7 @@ namespace Godot
         public void GrabFocus() { var vp = GetViewport(); if (vp != null && FocusMode != FocusModeEnum.None) vp._focus = this; }
         public void ReleaseFocus() { var vp = GetViewport(); if (vp?._focus == this) vp._focus = null; }
 
-        /// <summary>Lays out the GUI under a node: containers place their children (parents first) and get NotificationSortChildren when their children or size changed.</summary>
+        /// <summary>Lays out the GUI under a node: containers place their children (parents first) and get NotificationSortChildren when their children or size changed; resized controls are redrawn.</summary>
         internal static void LayoutTree(Node root)
         {
             InLayout = true;
@@ -269,6 +269,12 @@ namespace Godot
         private static void LayoutWalk(Node n)
         {
             if (n is Container c && c.IsInsideTree()) c.Sort();
+            if (n is Control ctl && ctl.Size is var size && size != ctl._lastSize)
+            {
+                ctl._lastSize = size;
+                ctl._redraw = true;
+                ctl.EmitSignal(SignalName.Resized);
+            }
             var kids = n.ChildList;
             for (int i = 0; i < kids.Count; i++) LayoutWalk(kids[i]);
         }
