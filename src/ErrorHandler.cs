@@ -22,8 +22,8 @@ public partial class ErrorHandler : Node
     {
         // Hook into unhandled exceptions
         AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
-        // Unobserved task exceptions are raised on the finalizer thread, so this handler runs off
-        // the main thread.
+        // Unobserved task exceptions are raised on the finalizer thread, so this handler passes the
+        // error to the main thread with CallDeferred.
         TaskScheduler.UnobservedTaskException += OnUnobservedTaskException;
         
         // Get version
@@ -74,7 +74,7 @@ public partial class ErrorHandler : Node
         var error = $"UNOBSERVED_TASK: {e.Exception.Flatten().InnerException?.Message}\n{e.Exception.Flatten().InnerException?.StackTrace}";
         // Marking the exception observed stops it from being escalated as unhandled.
         e.SetObserved();
-        CaptureError(error, "unobserved_task");
+        CallDeferred(MethodName.CaptureError, error, "unobserved_task");
     }
     
     public void CaptureError(string message, string source = "runtime")

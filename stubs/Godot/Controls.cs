@@ -279,7 +279,6 @@ namespace Godot
         public new class MethodName : Range.MethodName { }
         public new class PropertyName : Range.PropertyName { }
         public new class SignalName : Range.SignalName { }
-        public ProgressBar() { Step = 0; }
         public bool ShowPercentage { get; set; } = true;
         internal override Vector2 MinSize() => ShowPercentage ? new Vector2(0, Font.LineHeight(GetThemeFontSize())) : Vector2.Zero;
     }

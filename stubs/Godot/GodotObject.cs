@@ -189,7 +189,8 @@ namespace Godot
             {
                 var ms = GetType().GetMethods(bf).Where(m => m.Name == n && !m.IsGenericMethodDefinition).ToList();
                 var m = ms.FirstOrDefault(m => m.GetParameters().Length == argc)
-                     ?? ms.FirstOrDefault(m => m.GetParameters().Length > argc && m.GetParameters().Skip(argc).All(p => p.IsOptional || p.IsDefined(typeof(ParamArrayAttribute))));
+                     ?? ms.FirstOrDefault(m => m.GetParameters().Length > argc && m.GetParameters().Skip(argc).All(p => p.IsOptional || p.IsDefined(typeof(ParamArrayAttribute))))
+                     ?? ms.FirstOrDefault(m => m.GetParameters() is var ps && ps.Length > 0 && ps.Length - 1 <= argc && ps[^1].IsDefined(typeof(ParamArrayAttribute)));
                 if (m != null) return m;
             }
             return null;
@@ -218,10 +219,18 @@ namespace Godot
             var ps = m.GetParameters();
             var conv = new object[ps.Length];
             for (int i = 0; i < ps.Length; i++)
-                conv[i] = i < args.Length ? Variant.ConvertTo(args[i], ps[i].ParameterType)
+                conv[i] = ps[i].IsDefined(typeof(ParamArrayAttribute)) ? ParamArray(ps[i].ParameterType.GetElementType(), args.Skip(i).ToArray())
+                    : i < args.Length ? Variant.ConvertTo(args[i], ps[i].ParameterType)
                     : ps[i].HasDefaultValue ? ps[i].DefaultValue : ps[i].ParameterType.IsValueType ? Activator.CreateInstance(ps[i].ParameterType) : null;
             try { return m.Invoke(target, conv); }
             catch (TargetInvocationException e) when (e.InnerException != null) { ExceptionDispatchInfoThrow(e.InnerException); return null; }
+        }
+        /// <summary>The trailing arguments of a reflective call, gathered into a params array (e.g. call("emit_signal", name, a, b)).</summary>
+        private static System.Array ParamArray(System.Type t, Variant[] rest)
+        {
+            var a = System.Array.CreateInstance(t, rest.Length);
+            for (int i = 0; i < rest.Length; i++) a.SetValue(Variant.ConvertTo(rest[i], t), i);
+            return a;
         }
         private static void ExceptionDispatchInfoThrow(Exception e) => System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e).Throw();
     }

@@ -48,7 +48,7 @@ namespace Godot
         private bool _reloadPending;
         private readonly List<SceneTreeTimer> _timers = new();
         private readonly LoopContext _context = new();
-        private static readonly Queue<(GodotObject target, Action action)> _deferred = new();
+        private static readonly ConcurrentQueue<(GodotObject target, Action action)> _deferred = new(); // call_deferred is thread-safe in Godot
         private static readonly List<Node> _deleteQueue = new();
         private static readonly ConcurrentQueue<Action> _posted = new();
 
@@ -63,8 +63,7 @@ namespace Godot
             _posted.Clear();
             DisplayServer.ResetClipboard();
             ResetState();
-            Root = new Window { Name = "root" };
-            Root.EnterAsRoot(this);
+            Root = new Window { Name = "root" }; // enters the tree in Activate, after _Initialize, as in Godot
         }
 
         /// <summary>Resets the input helper's static per-run state (pending events, key state).</summary>
@@ -146,6 +145,9 @@ namespace Godot
             if (_initialized) return;
             _initialized = true;
             GD.Guard(_Initialize);
+            // Godot's SceneTree.initialize: the script's _initialize runs first, then the root (autoloads,
+            // main scene, nodes the script added) enters the tree and gets _Ready.
+            Root.EnterAsRoot(this);
         }
 
         /// <summary>Runs one frame (1/60 s of game time); the loop's SynchronizationContext is current only meanwhile.</summary>
@@ -195,7 +197,8 @@ namespace Godot
             int guard = 0;
             while (_deferred.Count > 0 && guard++ < 100000)
             {
-                var (target, action) = _deferred.Dequeue();
+                _deferred.TryDequeue(out var call);
+                var (target, action) = call;
                 if (target is null || IsInstanceValid(target)) GD.Guard(action);
                 if (_deferred.Count == 0) while (_posted.TryDequeue(out var a)) GD.Guard(a);
             }
