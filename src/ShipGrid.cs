@@ -154,8 +154,10 @@ public partial class ShipGrid : Node2D
         _turretLayer.ZIndex = 8;
         AddChild(_turretLayer);
         InitDefaultShip();
-        // Stats are recomputed from the grid whenever GameState reports an upgrade purchase.
+        // Stats are recomputed from the grid whenever GameState reports an upgrade purchase or a
+        // lost module or tile.
         GetNode<GameState>("/root/GameState").UpgradePurchased += NotifyStats;
+        GetNode<GameState>("/root/GameState").TileDestroyed += _ => NotifyStats();
         _repairTexture = TexRepair;
     }
 
@@ -1352,7 +1354,9 @@ public partial class ShipGrid : Node2D
             {
                 tileData["tier"] = currentTier + 1;
                 Grid[pos] = tileData;
+                _moduleCacheDirty = true;
                 NotifyStats();
+                EmitSignal(SignalName.TileUpgraded, pos, (string)tileData["module"], currentTier + 1);
                 sm.PlayUpgrade();
             }
             return;

@@ -1,0 +1,337 @@
+using System.Linq;
+using Godot;
+using Xunit;
+using GDict = Godot.Collections.Dictionary;
+
+/// <summary>Building the ship, the build menu's upgrades, thrust, settings, tutorial tips and the camera, played with the mouse and keys.</summary>
+public class BuildingTests : NoErrorsLogged
+{
+    private const string View = "HBoxContainer/GameView", Sub = View + "/SubViewport/";
+
+    private static Host Play() => PartsTests.Play();
+    private static System.Collections.Generic.IEnumerable<Node> All(Node n) => new[] { n }.Concat(n.GetChildren().SelectMany(All));
+    private static T Find<T>(Node root, System.Func<T, bool> match) where T : Node => All(root).OfType<T>().FirstOrDefault(match);
+
+    private static ShipGrid Grid(Host h) => h.Main.GetNode<ShipGrid>(Sub + "ShipGrid");
+    private static GameCamera Camera(Host h) => h.Main.GetNode<GameCamera>(Sub + "GameCamera");
+    private static Node Menu(Host h) => h.Main.GetNode("HBoxContainer/BuildMenu");
+    private static string Tile(Host h, int x, int y) => (string)((GDict)Grid(h).Grid[new Vector2I(x, y)])["state"] + " " + (string)((GDict)Grid(h).Grid[new Vector2I(x, y)])["module"];
+    private static int Tier(Host h, int x, int y) => (int)((GDict)Grid(h).Grid[new Vector2I(x, y)])["tier"];
+
+    /// <summary>Where a tile's centre is on the screen: grid -> world -> sub-viewport (camera) -> window (the GameView's rect).</summary>
+    private static Vector2 At(Host h, int x, int y)
+    {
+        var grid = Grid(h);
+        Vector2 world = grid.ToGlobal(new Vector2(x, y) * ShipGrid.CellSize + new Vector2(ShipGrid.TileSize, ShipGrid.TileSize) / 2);
+        return h.Main.GetNode<Control>(View).GetGlobalRect().Position + grid.GetViewport().GetCanvasTransform() * world;
+    }
+
+    private static void Move(Vector2 p, Vector2 rel = default, int mask = 0) =>
+        Input.ParseInputEvent(new InputEventMouseMotion { Position = p, GlobalPosition = p, Relative = rel, ButtonMask = mask });
+    private static void Button(Vector2 p, MouseButton b, bool down) =>
+        Input.ParseInputEvent(new InputEventMouseButton { Position = p, GlobalPosition = p, ButtonIndex = b, Pressed = down });
+
+    /// <summary>The pointer moves to p, then clicks there; delivered in the next frame.</summary>
+    private static void ClickAt(Host h, Vector2 p, MouseButton b = MouseButton.Left)
+    {
+        Move(p);
+        Button(p, b, true);
+        Button(p, b, false);
+        h.Step();
+    }
+
+    /// <summary>Presses at the first tile, drags over the others and lets go at the last.</summary>
+    private static void Drag(Host h, MouseButton b, params (int x, int y)[] tiles)
+    {
+        Move(At(h, tiles[0].x, tiles[0].y));
+        Button(At(h, tiles[0].x, tiles[0].y), b, true);
+        foreach (var (x, y) in tiles.Skip(1)) Move(At(h, x, y), mask: 1 << ((int)b - 1));
+        Button(At(h, tiles[^1].x, tiles[^1].y), b, false);
+        h.Step();
+    }
+
+    private static void Click(Host h, Control c) => ClickAt(h, c.GetGlobalRect().GetCenter());
+
+    private static void Pick(Host h, string module) => Click(h, Find<Button>(Menu(h), b => (string)b.GetMeta("module_type", "") == module));
+
+    private static void Key(Host h, Key key)
+    {
+        Input.ParseInputEvent(new InputEventKey { Keycode = key, Pressed = true });
+        Input.ParseInputEvent(new InputEventKey { Keycode = key, Pressed = false });
+        h.Step();
+    }
+
+    /// <summary>The game started again from Program on the same user:// folder, as a restart does.</summary>
+    private static SceneTree Restart()
+    {
+        var tree = Program.CreateGameTree();
+        tree.Step();
+        return tree;
+    }
+
+    [Fact]
+    public void Build_UnlockATile_PickAModule_PlaceIt_SellIt()
+    {
+        using var h = Play();
+        var gs = h.State;
+        int placed = 0;
+        Grid(h).ModulePlaced += (pos, type) => placed++;
+        int scrap = gs.Scrap - gs.GetTileCost();
+        ClickAt(h, At(h, 1, -1));
+        Assert.Equal(("unlocked ", scrap, 1), (Tile(h, 1, -1), gs.Scrap, gs.TilesUnlocked));
+
+        int cost = gs.GetModuleCost("machinegun"), energy = gs.EnergyUsed;
+        Pick(h, "machinegun");
+        Assert.Equal("machinegun", Grid(h).SelectedModule);
+        ClickAt(h, At(h, 1, -1));
+        Assert.Equal(("occupied machinegun", scrap - cost, energy + 1, 1), (Tile(h, 1, -1), gs.Scrap, gs.EnergyUsed, placed));
+
+        int refund = gs.GetModuleCost("machinegun") / 2;
+        ClickAt(h, At(h, 1, -1), MouseButton.Right);
+        Assert.Equal(("unlocked ", scrap - cost + refund, energy), (Tile(h, 1, -1), gs.Scrap, gs.EnergyUsed));
+    }
+
+    [Fact]
+    public void Build_DragUnlocksEachLockedTilePassed_ThenDragBuildsAndRightDragSells()
+    {
+        using var h = Play();
+        var gs = h.State;
+        gs.Scrap = 200;
+        Drag(h, MouseButton.Left, (1, 1), (2, 1), (3, 1));
+        Assert.Equal(200 - 15 - 25 - 35, gs.Scrap); // each tile bought costs 10 more than the last
+        Assert.All(new[] { 1, 2, 3 }, x => Assert.Equal("unlocked ", Tile(h, x, 1)));
+        Assert.Equal("locked ", Tile(h, 4, 1));
+
+        Pick(h, "shield");
+        Drag(h, MouseButton.Left, (1, 1), (2, 1), (3, 1));
+        Assert.All(new[] { 1, 2, 3 }, x => Assert.Equal("occupied shield", Tile(h, x, 1)));
+        Assert.Equal(3, gs.ShieldCount);
+
+        Drag(h, MouseButton.Right, (1, 1), (2, 1));
+        Assert.Equal(("unlocked ", "unlocked ", "occupied shield"), (Tile(h, 1, 1), Tile(h, 2, 1), Tile(h, 3, 1)));
+    }
+
+    [Fact]
+    public void Build_ClickingAPlacedModuleRaisesItsTier_WhichTheWeaponsUse_AndEndsTheUpgradeTip()
+    {
+        using var h = Play();
+        var gs = h.State;
+        gs.TutorialsSeen.Remove("upgrading");
+        gs.Scrap = 100;
+        gs.Distance = 100;
+        h.Step();
+        Assert.True(h.Tree.Paused);
+
+        int cost = gs.GetTierUpgradeCost("machinegun", 1);
+        ClickAt(h, At(h, 2, 0));
+        Assert.Equal((2, 100 - cost), (Tier(h, 2, 0), gs.Scrap));
+        Assert.Equal(2, (int)Grid(h).GetModulesOfType("machinegun").Single()["tier"]);
+        Assert.False(h.Tree.Paused);
+        Assert.Contains("upgrading", gs.TutorialsSeen);
+    }
+
+    [Fact]
+    public void Build_AClickHealsAHurtModuleBeforeItUpgradesIt_UpToTier5()
+    {
+        using var h = Play();
+        var gs = h.State;
+        gs.Scrap = 1000;
+        Grid(h).DamageTile(new Vector2I(2, 0), 5, "kinetic");
+        ClickAt(h, At(h, 2, 0));
+        var tile = (GDict)Grid(h).Grid[new Vector2I(2, 0)];
+        Assert.Equal(((int)tile["max_hp"], 1), ((int)tile["hp"], Tier(h, 2, 0)));
+        Assert.True(gs.Scrap < 1000);
+
+        for (int i = 0; i < 5; i++) ClickAt(h, At(h, 2, 0));
+        Assert.Equal(5, Tier(h, 2, 0));
+        int scrap = gs.Scrap;
+        ClickAt(h, At(h, 2, 0));
+        Assert.Equal((5, scrap), (Tier(h, 2, 0), gs.Scrap));
+    }
+
+    [Fact]
+    public void Build_PlacementIsRefusedOverTheEnergyBudget_WithoutScrap_OrOffTheHullEdge()
+    {
+        using var h = Play();
+        var gs = h.State;
+        gs.Scrap = 1000;
+        Pick(h, "rocket"); // 3 energy, hull edge only
+        ClickAt(h, At(h, -1, 0));
+        Assert.Equal(("unlocked ", 1000), (Tile(h, -1, 0), gs.Scrap));
+
+        foreach (var (x, y) in new[] { (1, 0), (0, -1), (0, 1), (-1, -1) }) ClickAt(h, At(h, x, y));
+        Assert.Equal((14, 15f), (gs.EnergyUsed, gs.MaxEnergy));
+        int scrap = gs.Scrap;
+        ClickAt(h, At(h, -1, 1));
+        Assert.Equal(("unlocked ", scrap), (Tile(h, -1, 1), gs.Scrap));
+
+        Pick(h, "reactor");
+        ClickAt(h, At(h, -1, 0));
+        Assert.Equal(20f, gs.MaxEnergy);
+        Pick(h, "rocket");
+        gs.Scrap = gs.GetModuleCost("rocket") - 1;
+        ClickAt(h, At(h, -1, 1));
+        Assert.Equal("unlocked ", Tile(h, -1, 1));
+        gs.Scrap++;
+        ClickAt(h, At(h, -1, 1));
+        Assert.Equal(("occupied rocket", 0), (Tile(h, -1, 1), gs.Scrap));
+
+        gs.Scrap = gs.GetTileCost() - 1;
+        Pick(h, "rocket"); // pressing the picked module again clears the pick
+        Assert.Equal("", Grid(h).SelectedModule);
+        ClickAt(h, At(h, 1, -1));
+        Assert.Equal("locked ", Tile(h, 1, -1));
+    }
+
+    [Fact]
+    public void BuildMenu_AutoAllBuysEveryUnlockedUpgradeWhileResearchLasts_UntilSwitchedOff()
+    {
+        using var h = Play();
+        var gs = h.State;
+        var auto = Find<Button>(Menu(h), b => b.Text == "AUTO ALL");
+        Click(h, auto);
+        Assert.Equal("AUTO OFF", auto.Text);
+        var unlocked = gs.Upgrades.Keys.Select(k => (string)k).Where(gs.IsUpgradeUnlocked).ToArray();
+        gs.ResearchPoints = 10 * unlocked.Length; // one first level each
+        h.Step(30);
+        Assert.All(unlocked, k => Assert.Equal(1, gs.GetUpgradeLevel(k)));
+        Assert.Equal(0f, gs.ResearchPoints);
+
+        Click(h, auto);
+        gs.ResearchPoints = 40;
+        h.Step(30);
+        Assert.Equal(40f, gs.ResearchPoints);
+    }
+
+    [Fact]
+    public void StatsPanel_DraggingTheThrustHandleSetsTheTargetSpeed_AndTheShipFollows()
+    {
+        using var h = Play();
+        var gs = h.State;
+        var bar = Find<StatsPanel.ThrustWidget>(h.Main, _ => true).GetGlobalRect();
+        Vector2 P(float f) => bar.Position + new Vector2(bar.Size.X * f, bar.Size.Y / 2);
+        Move(P(0.25f));
+        Button(P(0.25f), MouseButton.Left, true);
+        h.Step();
+        Assert.Equal(0.25f, gs.ThrustPct, 3);
+        Move(P(0.5f), mask: 1);
+        Button(P(0.5f), MouseButton.Left, false);
+        Move(P(0.9f));
+        h.Step();
+        Assert.Equal(0.5f, gs.ThrustPct, 3);
+        Assert.Equal(gs.MaxSpeed / 2, gs.TargetSpeed, 3);
+        h.Step(300);
+        Assert.Equal(gs.TargetSpeed, gs.CurrentSpeed);
+    }
+
+    [Fact]
+    public void Settings_EscapePausesAndShowsThem_SlidersSetTheVolumes_CloseResumesAndTheyAreKept()
+    {
+        using var h = Play();
+        var gs = h.State;
+        var settings = h.Main.GetNode<SettingsOverlay>("OverlayLayer/SettingsOverlay");
+        Key(h, Godot.Key.Escape);
+        Assert.True(settings.Visible && h.Tree.Paused);
+        float distance = gs.Distance;
+        var sliders = All(settings).OfType<HSlider>().ToArray();
+        Vector2 P(int i, float f) => sliders[i].GetGlobalRect().Position + new Vector2(sliders[i].Size.X * f, sliders[i].Size.Y / 2);
+        ClickAt(h, P(0, 0.2f));
+        ClickAt(h, P(1, 0.4f));
+        ClickAt(h, P(2, 0.6f));
+        Assert.Equal(distance, gs.Distance);
+        Assert.Equal(-20f, AudioServer.GetBusVolumeDb(AudioServer.GetBusIndex("Master")), 2);
+        Assert.Equal(Mathf.LinearToDb(0.2f), Find<AudioStreamPlayer>(h.Get<Node>("/root/SoundManager"), _ => true).VolumeDb, 2);
+        Assert.Equal(0.3f, gs.MusicVolume, 3);
+
+        Click(h, Find<Button>(settings, b => b.Text == "CLOSE"));
+        Assert.False(settings.Visible || h.Tree.Paused);
+        Key(h, Godot.Key.Escape);
+        Assert.True(settings.Visible);
+        Key(h, Godot.Key.Escape);
+        Assert.False(settings.Visible || h.Tree.Paused);
+
+        var again = Restart();
+        var gs2 = again.Root.GetNode<GameState>("GameState");
+        Assert.Equal(0.1f, gs2.MasterVolume, 3);
+        Assert.Equal(0.2f, gs2.SfxVolume, 3);
+        Assert.Equal(0.3f, gs2.MusicVolume, 3);
+        for (int i = 0; i < 12; i++) again.Step();
+        Assert.Equal(-20f, AudioServer.GetBusVolumeDb(AudioServer.GetBusIndex("Master")), 2);
+    }
+
+    [Fact]
+    public void Settings_EscapeIsIgnoredOnceTheShipIsDead()
+    {
+        using var h = Play();
+        h.State.TakeDamage(1000, "kinetic");
+        h.Step();
+        Key(h, Godot.Key.Escape);
+        Assert.False(h.Main.GetNode<SettingsOverlay>("OverlayLayer/SettingsOverlay").Visible);
+    }
+
+    [Fact]
+    public void Tutorial_FirstRunTipsPauseUntilDoneOrBuilt_AndAreNotShownAfterARestart()
+    {
+        using var h = new Host();
+        var gs = h.State;
+        var tip = h.Main.GetNode<TutorialOverlay>("OverlayLayer/TutorialOverlay");
+        Label Title() => All(tip).OfType<Label>().First();
+        Assert.Equal(("Your Ship", true), (Title().Text, h.Tree.Paused));
+        Click(h, Find<Button>(tip, b => b.Text == "Got it"));
+        Assert.Equal("Build Menu", Title().Text);
+        Click(h, Find<Button>(tip, b => b.Text == "Got it"));
+
+        Assert.Equal("Tractor Beam", Title().Text);
+        Pick(h, "shield");
+        ClickAt(h, At(h, 1, 0));
+        Assert.Equal(("occupied shield", "Tractor Beam"), (Tile(h, 1, 0), Title().Text)); // only the tractor the tip asks for ends it
+        Pick(h, "tractor");
+        ClickAt(h, At(h, 0, -1));
+        Assert.Equal(("occupied tractor", "Shield Generator"), (Tile(h, 0, -1), Title().Text));
+        Pick(h, "shield");
+        ClickAt(h, At(h, 0, 1));
+        Assert.False(tip.Visible || h.Tree.Paused);
+        Assert.Equal(new[] { "your_ship", "build_menu", "tractor_beam", "shield_gen" }, gs.TutorialsSeen.ToArray());
+
+        var again = Restart();
+        Assert.False(again.Paused || again.Root.GetNode<Control>("Main/OverlayLayer/TutorialOverlay").Visible);
+    }
+
+    [Fact]
+    public void Camera_WheelZoomsAtThePointer_RightDragPans_TheWheelOverTheMenuDoesNot()
+    {
+        using var h = Play();
+        var cam = Camera(h);
+        var view = h.Main.GetNode<Control>(View).GetGlobalRect();
+        Vector2 p = view.Position + new Vector2(300, 200);
+        Vector2 World() => cam.GetCanvasTransform().AffineInverse() * (p - view.Position);
+        Vector2 under = World();
+        Move(p);
+        Button(p, MouseButton.WheelUp, true);
+        h.Step();
+        Assert.Equal(1.1f, cam.Zoom.X, 3);
+        Assert.True(World().DistanceTo(under) < 0.01f);
+
+        for (int i = 0; i < 10; i++) Button(p, MouseButton.WheelUp, true);
+        h.Step();
+        Assert.Equal(1.5f, cam.Zoom.X, 3);
+        for (int i = 0; i < 30; i++) Button(p, MouseButton.WheelDown, true);
+        h.Step();
+        Assert.Equal(0.25f, cam.Zoom.X, 3);
+
+        Vector2 pos = cam.Position;
+        Move(p);
+        Button(p, MouseButton.Right, true);
+        Move(p + new Vector2(20, -10), new Vector2(20, -10), 2);
+        Button(p + new Vector2(20, -10), MouseButton.Right, false);
+        Move(p + new Vector2(60, 0), new Vector2(40, 10));
+        h.Step();
+        Assert.Equal(pos - new Vector2(20, -10) / 0.25f, cam.Position);
+
+        Vector2 menu = ((Control)Menu(h)).GetGlobalRect().GetCenter();
+        Move(menu);
+        Button(menu, MouseButton.WheelUp, true);
+        h.Step();
+        Assert.Equal(0.25f, cam.Zoom.X, 3);
+    }
+}

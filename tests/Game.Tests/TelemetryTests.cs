@@ -1,0 +1,233 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using Godot;
+using Xunit;
+
+/// <summary>
+/// Issue 5: Profiler and ErrorHandler post to the telemetry stand-in (started here on 127.0.0.1),
+/// the crash log, the error overlay, Profiler's panel and PerfOverlay.
+/// </summary>
+public sealed class TelemetryTests : IDisposable
+{
+    private readonly string _origin = Environment.GetEnvironmentVariable("GODOT_HTTP_ORIGIN");
+    private readonly string _dir = Directory.CreateTempSubdirectory("telemetry-test-").FullName;
+    private readonly List<Host> _hosts = new();
+    private TelemetryServer _server;
+
+    public void Dispose()
+    {
+        // Leaving the tree runs ErrorHandler._ExitTree, which unhooks its static exception events.
+        foreach (var h in _hosts) { h.Tree.Quit(); h.Tree.Run(); h.Dispose(); }
+        _server?.Stop();
+        Environment.SetEnvironmentVariable("GODOT_HTTP_ORIGIN", _origin);
+        Directory.Delete(_dir, true);
+    }
+
+    /// <summary>Points telemetry at a started server, or (up = false) at a port nothing listens on.</summary>
+    private Host Start(bool up = true, bool game = true)
+    {
+        var server = new TelemetryServer(0, Path.Combine(_dir, "telemetry.jsonl"));
+        if (up) { _server = server; server.Start(); }
+        Environment.SetEnvironmentVariable("GODOT_HTTP_ORIGIN", server.Url);
+        var host = new Host(game);
+        _hosts.Add(host);
+        return host;
+    }
+
+    /// <summary>The posts that this host's session made (other tests' hosts may still post).</summary>
+    private List<JsonElement> Posts(Host host, string trigger)
+    {
+        string path = Path.Combine(_dir, "telemetry.jsonl"), session = host.Get<Profiler>("/root/Profiler").SessionId;
+        if (!File.Exists(path)) return new();
+        var posts = new List<JsonElement>();
+        foreach (var line in File.ReadAllLines(path))
+        {
+            try { posts.Add(JsonDocument.Parse(line).RootElement); } catch (JsonException) { } // a line still being written
+        }
+        return posts.Where(p => p.GetProperty("session_id").GetString() == session && p.GetProperty("trigger").GetString() == trigger).ToList();
+    }
+
+    private static bool StepUntil(Host host, Func<bool> done, int frames = 400)
+    {
+        for (int i = 0; i < frames; i++)
+        {
+            if (done()) return true;
+            host.Step();
+            Thread.Sleep(2);
+        }
+        return done();
+    }
+
+    /// <summary>Dismisses the distance-0 tutorial tips, which pause the tree (and so the autoloads).</summary>
+    private static void SkipTutorials(Host host)
+    {
+        var tutorial = host.Main.GetNode("OverlayLayer/TutorialOverlay");
+        for (int i = 0; i < 10 && host.Tree.Paused; i++) { tutorial.Call("Dismiss"); host.Step(); }
+        Assert.False(host.Tree.Paused);
+    }
+
+    /// <summary>Faulted tasks that nobody observes: the runtime raises UnobservedTaskException for each on the finalizer thread.</summary>
+    private static void ThrowInTasks(params string[] messages)
+    {
+        Fault(messages);
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static void Fault(string[] messages)
+    {
+        foreach (var m in messages)
+        {
+            var task = Task.Run(() => throw new InvalidOperationException(m));
+            while (!task.IsCompleted) Thread.Sleep(1);
+        }
+    }
+
+    /// <summary>This host's session's crash log lines that hold the message (other tests' ErrorHandlers may still be hooked).</summary>
+    private static string[] CrashLog(Host host, string message)
+    {
+        string path = Path.Combine(host.UserDir, "crash_log.jsonl"), session = host.Get<Profiler>("/root/Profiler").SessionId;
+        return File.ReadAllLines(path).Where(l => l.Contains(message) && l.Contains($"\"session_id\":\"{session}\"")).ToArray();
+    }
+
+    private static bool OverlayShown(Host host) => host.Get<ErrorOverlay>("/root/ErrorOverlay").GetChild<Control>(0).Visible;
+
+    private static void Press(Key key) => Input.ParseInputEvent(new InputEventKey { Keycode = key, Pressed = true });
+
+    [Fact]
+    public void GameRunPostsSessionStartAndPeriodicSnapshots()
+    {
+        var host = Start();
+        SkipTutorials(host);
+        Assert.True(StepUntil(host, () => Posts(host, "periodic").Count >= 2, 700));
+
+        Assert.Single(Posts(host, "session_start"));
+        var snapshot = Posts(host, "periodic")[^1];
+        var categories = snapshot.GetProperty("timing").EnumerateArray().Select(t => t.GetProperty("category").GetString()).ToHashSet();
+        Assert.Superset(new HashSet<string> { Profiler.CatProcess, Profiler.CatDraw }, categories);
+        Assert.Equal(120, snapshot.GetProperty("frame_stats").GetProperty("samples").GetInt32());
+    }
+
+    [Fact]
+    public void ExceptionLeavesCrashLogOverlayAndErrorPost()
+    {
+        var host = Start();
+        ThrowInTasks("telemetry test boom");
+        host.Step();
+
+        var entry = JsonDocument.Parse(Assert.Single(CrashLog(host, "telemetry test boom"))).RootElement;
+        Assert.Equal("unobserved_task", entry.GetProperty("source").GetString());
+        Assert.False(entry.GetProperty("sent").GetBoolean());
+        Assert.True(OverlayShown(host));
+        Assert.True(StepUntil(host, () => Posts(host, "error").Any(p => p.TryGetProperty("error_source", out var s) && s.GetString() == "unobserved_task")));
+        Assert.Contains("telemetry test boom", Posts(host, "error")[0].GetProperty("error").GetString());
+    }
+
+    [Fact]
+    public void F3ShowsPerfOverlayAndCopyFillsClipboard()
+    {
+        var host = Start();
+        var perf = host.Main.GetNode<PerfOverlay>("OverlayLayer/PerfOverlay");
+        Press(Key.F3);
+        host.Step(30);
+
+        Assert.True(perf.Visible);
+        var labels = perf.FindChildren("*", "", true, false).OfType<Label>().ToList();
+        Assert.Contains(labels, l => l.Text.StartsWith("FPS: 60"));
+        var sparkline = Assert.Single(perf.FindChildren("*", "", true, false).OfType<PerfOverlaySparkline>());
+        Assert.True(sparkline.IsVisibleInTree() && sparkline.Size.X > 0);
+
+        var copy = perf.FindChildren("*", "", true, false).OfType<Button>().Single(b => b.Text == "[COPY REPORT]");
+        Vector2 at = copy.GetGlobalRect().GetCenter();
+        Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, Position = at, GlobalPosition = at });
+        Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false, Position = at, GlobalPosition = at });
+        host.Step(2);
+        Assert.Contains("--- FPS History (last ", DisplayServer.ClipboardGet());
+        Assert.EndsWith("=== END REPORT ===\n", DisplayServer.ClipboardGet());
+        Assert.Equal("COPIED!", copy.Text);
+
+        Press(Key.F3);
+        host.Step();
+        Assert.False(perf.Visible);
+    }
+
+    [Fact]
+    public void F3TogglesProfilerPanelWhereNoPerfOverlayTakesIt()
+    {
+        // In the main scene PerfOverlay gets F3 first (input runs in reverse tree order) and marks
+        // it handled; the autoloads alone, as a SceneTree script has them, leave it to Profiler.
+        var host = Start(game: false);
+        var profiler = host.Get<Profiler>("/root/Profiler");
+        var panel = profiler.GetChild<Control>(0);
+        profiler.Begin("test_draw", "Test draw", Profiler.CatDraw);
+        profiler.End("test_draw");
+        Press(Key.F3);
+        host.Step(3);
+        Assert.True(panel.Visible);
+
+        Press(Key.F3);
+        host.Step();
+        Assert.False(panel.Visible);
+        Assert.True(StepUntil(host, () => Posts(host, "periodic").Count > 0, 320));
+        var timing = Posts(host, "periodic")[0].GetProperty("timing").EnumerateArray().Single(t => t.GetProperty("key").GetString() == "test_draw");
+        Assert.Equal(Profiler.CatDraw, timing.GetProperty("category").GetString());
+    }
+
+    [Fact]
+    public void ServerDownKeepsCrashLogForTheNextStart()
+    {
+        var host = Start(up: false);
+        var errors = new StringWriter();
+        var stderr = Console.Error;
+        Console.SetError(errors);
+        try
+        {
+            ThrowInTasks("telemetry test offline");
+            host.Step();
+            Assert.True(OverlayShown(host));
+            var request = host.Get<ErrorHandler>("/root/ErrorHandler").GetChild<HttpRequest>(0);
+            Assert.True(StepUntil(host, () => request.GetHttpClientStatus() == HttpClient.Status.Disconnected));
+            Assert.Contains("\"sent\":false", Assert.Single(CrashLog(host, "telemetry test offline")));
+            Assert.True(!errors.ToString().Contains("ERROR"), errors.ToString());
+
+            // The next start (its deferred init, run again once the old log is in its user dir),
+            // with the server up, sends the unsent line and empties the log.
+            var next = Start();
+            File.Copy(Path.Combine(host.UserDir, "crash_log.jsonl"), Path.Combine(next.UserDir, "crash_log.jsonl"));
+            next.Get<ErrorHandler>("/root/ErrorHandler").Call("DeferredInit");
+            SkipTutorials(next);
+            Assert.True(StepUntil(next, () => Posts(next, "crash_log_retry").Any(p => p.GetProperty("original_entry").GetString().Contains("telemetry test offline"))));
+            Assert.DoesNotContain("telemetry test offline", File.ReadAllText(Path.Combine(next.UserDir, "crash_log.jsonl")));
+        }
+        finally { Console.SetError(stderr); }
+    }
+
+    [Fact]
+    public void ErrorWhileAPostIsInFlightIsLoggedAndRidesTheNextSnapshot()
+    {
+        var host = Start();
+        SkipTutorials(host);
+        ThrowInTasks("telemetry test first", "telemetry test second");
+        host.Step();
+
+        // Both errors reach the crash log in one frame; whichever comes second finds both request
+        // nodes (ErrorHandler's and Profiler's) busy, so only Profiler's log carries it, in the
+        // next snapshot.
+        Assert.Single(CrashLog(host, "telemetry test first"));
+        Assert.Single(CrashLog(host, "telemetry test second"));
+        Assert.True(StepUntil(host, () => Posts(host, "periodic").Any(p => p.TryGetProperty("errors", out _)), 400));
+        var posted = Posts(host, "error").Select(p => p.GetProperty("error").GetString()).ToList();
+        Assert.Equal(2, posted.Count);
+        Assert.Single(posted.Distinct());
+        var logged = Posts(host, "periodic").Single(p => p.TryGetProperty("errors", out _)).GetProperty("errors").EnumerateArray().Select(e => e.GetString()).ToList();
+        Assert.Contains(logged, e => e.Contains("telemetry test first"));
+        Assert.Contains(logged, e => e.Contains("telemetry test second"));
+    }
+}
