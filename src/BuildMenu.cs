@@ -649,18 +649,7 @@ public partial class BuildMenu : Control
         _tooltipNameLabel.AddThemeColorOverride("font_color", (Color)modDef["color"]);
         _tooltipDescLabel.Text = (string)modDef["desc"];
 
-        int cost;
-        if (IsMultiModule(modType))
-        {
-            // A multi-module missing from GameState.MultiModules, or one with no "cost", is shown
-            // at 999 scrap.
-            Dictionary mmDef = (Dictionary)GameState.MultiModules.GetValueOrDefault(modType, new Dictionary());
-            cost = (int)mmDef.GetValueOrDefault("cost", 999);
-        }
-        else
-        {
-            cost = gs.GetModuleCost(modType);
-        }
+        int cost = ModuleCost(gs, modType);
         _tooltipCostLabel.Text = $"{cost} scrap";
 
         int energy = (int)modDef["energy"];
@@ -1073,13 +1062,13 @@ public partial class BuildMenu : Control
         }
     }
 
-    void UpdateButtonCost(Button btn, string modType, Label label)
+    int ModuleCost(GameState gs, string modType)
     {
-        GameState gs = GetNode<GameState>("/root/GameState");
         int cost;
         if (IsMultiModule(modType))
         {
-            // Same lookup as the tooltip: a missing entry or "cost" reads 999.
+            // A multi-module missing from GameState.MultiModules, or one with no "cost", is shown
+            // at 999 scrap.
             Dictionary mmDef = (Dictionary)GameState.MultiModules.GetValueOrDefault(modType, new Dictionary());
             cost = (int)mmDef.GetValueOrDefault("cost", 999);
         }
@@ -1087,6 +1076,13 @@ public partial class BuildMenu : Control
         {
             cost = gs.GetModuleCost(modType);
         }
+        return cost;
+    }
+
+    void UpdateButtonCost(Button btn, string modType, Label label)
+    {
+        GameState gs = GetNode<GameState>("/root/GameState");
+        int cost = ModuleCost(gs, modType);
         bool affordable = gs.Scrap >= cost;
         label.Text = cost.ToString();
         label.AddThemeColorOverride("font_color", affordable ? ColorYellow : ColorRed);

@@ -597,6 +597,23 @@ public partial class ShipGrid : Node2D
         }
     }
 
+    public override void _Draw()
+    {
+        float bobOffset = Mathf.Round(Mathf.Sin(BobTime * Mathf.Tau / BobPeriod) * BobAmplitude);
+        DrawEngineExhaust(bobOffset);
+        foreach (var pos in Grid.Keys)
+        {
+            Vector2I key = (Vector2I)pos;
+            Dictionary tile = (Dictionary)Grid[pos];
+            Vector2 rectPos = new Vector2(key.X * CellSize, key.Y * CellSize + bobOffset);
+            if ((string)tile["state"] == "locked") DrawDashedRect(new Rect2(rectPos, new Vector2(TileSize, TileSize)), new Color(1, 1, 1, 0.15f));
+            else DrawFloorTile(rectPos, tile, key);
+        }
+        DrawInteriorWalls(bobOffset);
+        DrawHullPlating(bobOffset);
+        DrawRangeCircles(bobOffset);
+    }
+
     /// <summary>
     /// Draws one tile's floor by state, in priority order: destroyed, damaged, mega anchor, mega
     /// part, multi part, single module, then empty floor. Each branch returns, so only one style

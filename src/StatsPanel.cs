@@ -605,20 +605,19 @@ public partial class StatsPanel : PanelContainer
 
     private void UpdateAutoUpgradeBtn()
     {
-        var gameState = GetNode<GameState>("/root/GameState");
-        _autoUpgradeBtn.Visible = gameState.IsAutoUpgradeUnlocked();
-        bool on = AutoUpgradeEnabled;
-        _autoUpgradeBtn.Text = on ? "AUTO-UPGRADE: ON" : "AUTO-UPGRADE: OFF";
-        StyleToggleButton(_autoUpgradeBtn, on ? ColorGreen.Darkened(0.7f) : ColorButtonBg, on ? ColorGreen : ColorBorder);
+        UpdateOnOffBtn(_autoUpgradeBtn, GetNode<GameState>("/root/GameState").IsAutoUpgradeUnlocked(), AutoUpgradeEnabled, "AUTO-UPGRADE");
     }
 
     private void UpdateAutoRepairBtn()
     {
-        var gameState = GetNode<GameState>("/root/GameState");
-        _autoRepairBtn.Visible = gameState.IsAutoRepairUnlocked();
-        bool on = AutoRepairEnabled;
-        _autoRepairBtn.Text = on ? "AUTO-REPAIR: ON" : "AUTO-REPAIR: OFF";
-        StyleToggleButton(_autoRepairBtn, on ? ColorGreen.Darkened(0.7f) : ColorButtonBg, on ? ColorGreen : ColorBorder);
+        UpdateOnOffBtn(_autoRepairBtn, GetNode<GameState>("/root/GameState").IsAutoRepairUnlocked(), AutoRepairEnabled, "AUTO-REPAIR");
+    }
+
+    private void UpdateOnOffBtn(Button btn, bool unlocked, bool on, string label)
+    {
+        btn.Visible = unlocked;
+        btn.Text = label + (on ? ": ON" : ": OFF");
+        StyleToggleButton(btn, on ? ColorGreen.Darkened(0.7f) : ColorButtonBg, on ? ColorGreen : ColorBorder);
     }
 
     // ── Prestige bonuses display ───────────────────────────────────────────────

@@ -105,7 +105,7 @@ namespace Godot
                 case ".png": case ".jpg": case ".jpeg": case ".webp": case ".svg":
                     var (w, h) = Image.ReadPngSize(file);
                     return new CompressedTexture2D { Width = w, Height = h };
-                case ".ogg": return new AudioStreamOggVorbis();
+                case ".ogg": return new AudioStreamOggVorbis { Length = AudioStreamOggVorbis.ReadLength(file) };
                 case ".wav": return new AudioStreamWav();
                 case ".mp3": return new AudioStreamMP3();
                 default: return new Resource();
@@ -254,7 +254,22 @@ namespace Godot
     {
         public virtual double GetLength() => 0;
     }
-    public partial class AudioStreamOggVorbis : AudioStream { public bool Loop { get; set; } public double LoopOffset { get; set; } }
+    public partial class AudioStreamOggVorbis : AudioStream
+    {
+        public bool Loop { get; set; }
+        public double LoopOffset { get; set; }
+        internal double Length;
+        public override double GetLength() => Length;
+        /// <summary>Seconds in an Ogg Vorbis file: the last page's granule position over the identification header's sample rate; 0 if unreadable.</summary>
+        internal static double ReadLength(string file)
+        {
+            byte[] b = File.ReadAllBytes(file);
+            int id = b.AsSpan().IndexOf("\u0001vorbis"u8), last = b.AsSpan().LastIndexOf("OggS"u8);
+            if (id < 0 || last < 0 || id + 16 > b.Length || last + 14 > b.Length) return 0;
+            uint rate = BitConverter.ToUInt32(b, id + 12);
+            return rate == 0 ? 0 : BitConverter.ToInt64(b, last + 6) / (double)rate;
+        }
+    }
     public partial class AudioStreamWav : AudioStream { }
     public partial class AudioStreamMP3 : AudioStream { public bool Loop { get; set; } }
 }

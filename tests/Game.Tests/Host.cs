@@ -12,10 +12,12 @@ using Xunit;
 public sealed class Host : IDisposable
 {
     public SceneTree Tree { get; }
-    public string UserDir { get; } = Directory.CreateTempSubdirectory("game-test-").FullName;
+    public string UserDir { get; }
 
-    public Host(bool game = true, SceneTree tree = null)
+    /// <summary>userDir: an existing user:// folder to start in (as a restart does), else a fresh one.</summary>
+    public Host(bool game = true, SceneTree tree = null, string userDir = null)
     {
+        UserDir = userDir ?? Directory.CreateTempSubdirectory("game-test-").FullName;
         Environment.SetEnvironmentVariable("GODOT_USER_DIR", UserDir);
         if (Environment.GetEnvironmentVariable("GODOT_HTTP_ORIGIN") == null)
             Environment.SetEnvironmentVariable("GODOT_HTTP_ORIGIN", "http://127.0.0.1:9");
@@ -38,10 +40,12 @@ public sealed class Host : IDisposable
         try { Directory.Delete(UserDir, true); } catch (IOException) { }
     }
 
-    private static string FindRoot()
+    /// <summary>The folder holding Game.csproj above the test binaries, else above this source file (builds with --artifacts-path).</summary>
+    private static string FindRoot([System.Runtime.CompilerServices.CallerFilePath] string source = "")
     {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (dir != null && !File.Exists(Path.Combine(dir.FullName, "Game.csproj"))) dir = dir.Parent;
-        return dir?.FullName ?? Directory.GetCurrentDirectory();
+        foreach (string start in new[] { AppContext.BaseDirectory, Path.GetDirectoryName(source) })
+            for (var dir = new DirectoryInfo(start); dir != null; dir = dir.Parent)
+                if (File.Exists(Path.Combine(dir.FullName, "Game.csproj"))) return dir.FullName;
+        return Directory.GetCurrentDirectory();
     }
 }
