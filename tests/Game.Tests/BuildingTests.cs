@@ -1,6 +1,7 @@
 using System.Linq;
 using Godot;
 using Xunit;
+using static Host;
 using GDict = Godot.Collections.Dictionary;
 
 /// <summary>Building the ship, the build menu's upgrades, thrust, settings, tutorial tips and the camera, played with the mouse and keys.</summary>
@@ -8,66 +9,23 @@ public class BuildingTests : NoErrorsLogged
 {
     private const string View = "HBoxContainer/GameView", Sub = View + "/SubViewport/";
 
-    private static Host Play() => PartsTests.Play();
-    private static System.Collections.Generic.IEnumerable<Node> All(Node n) => new[] { n }.Concat(n.GetChildren().SelectMany(All));
-    private static T Find<T>(Node root, System.Func<T, bool> match) where T : Node => All(root).OfType<T>().FirstOrDefault(match);
-
     private static ShipGrid Grid(Host h) => h.Main.GetNode<ShipGrid>(Sub + "ShipGrid");
     private static GameCamera Camera(Host h) => h.Main.GetNode<GameCamera>(Sub + "GameCamera");
     private static Node Menu(Host h) => h.Main.GetNode("HBoxContainer/BuildMenu");
     private static string Tile(Host h, int x, int y) => (string)((GDict)Grid(h).Grid[new Vector2I(x, y)])["state"] + " " + (string)((GDict)Grid(h).Grid[new Vector2I(x, y)])["module"];
     private static int Tier(Host h, int x, int y) => (int)((GDict)Grid(h).Grid[new Vector2I(x, y)])["tier"];
 
-    /// <summary>Where a tile's centre is on the screen: grid -> world -> sub-viewport (camera) -> window (the GameView's rect).</summary>
-    private static Vector2 At(Host h, int x, int y)
-    {
-        var grid = Grid(h);
-        Vector2 world = grid.ToGlobal(new Vector2(x, y) * ShipGrid.CellSize + new Vector2(ShipGrid.TileSize, ShipGrid.TileSize) / 2);
-        return h.Main.GetNode<Control>(View).GetGlobalRect().Position + grid.GetViewport().GetCanvasTransform() * world;
-    }
-
-    private static void Move(Vector2 p, Vector2 rel = default, int mask = 0) =>
-        Input.ParseInputEvent(new InputEventMouseMotion { Position = p, GlobalPosition = p, Relative = rel, ButtonMask = mask });
-    private static void Button(Vector2 p, MouseButton b, bool down) =>
-        Input.ParseInputEvent(new InputEventMouseButton { Position = p, GlobalPosition = p, ButtonIndex = b, Pressed = down });
-
-    /// <summary>The pointer moves to p, then clicks there; delivered in the next frame.</summary>
-    private static void ClickAt(Host h, Vector2 p, MouseButton b = MouseButton.Left)
-    {
-        Move(p);
-        Button(p, b, true);
-        Button(p, b, false);
-        h.Step();
-    }
-
     /// <summary>Presses at the first tile, drags over the others and lets go at the last.</summary>
     private static void Drag(Host h, MouseButton b, params (int x, int y)[] tiles)
     {
-        Move(At(h, tiles[0].x, tiles[0].y));
-        Button(At(h, tiles[0].x, tiles[0].y), b, true);
-        foreach (var (x, y) in tiles.Skip(1)) Move(At(h, x, y), mask: 1 << ((int)b - 1));
-        Button(At(h, tiles[^1].x, tiles[^1].y), b, false);
+        Move(h.TileAt(tiles[0].x, tiles[0].y));
+        Button(h.TileAt(tiles[0].x, tiles[0].y), b, true);
+        foreach (var (x, y) in tiles.Skip(1)) Move(h.TileAt(x, y), mask: 1 << ((int)b - 1));
+        Button(h.TileAt(tiles[^1].x, tiles[^1].y), b, false);
         h.Step();
     }
 
-    private static void Click(Host h, Control c) => ClickAt(h, c.GetGlobalRect().GetCenter());
-
-    private static void Pick(Host h, string module) => Click(h, Find<Button>(Menu(h), b => (string)b.GetMeta("module_type", "") == module));
-
-    private static void Key(Host h, Key key)
-    {
-        Input.ParseInputEvent(new InputEventKey { Keycode = key, Pressed = true });
-        Input.ParseInputEvent(new InputEventKey { Keycode = key, Pressed = false });
-        h.Step();
-    }
-
-    /// <summary>The game started again from Program on the same user:// folder, as a restart does.</summary>
-    private static SceneTree Restart()
-    {
-        var tree = Program.CreateGameTree();
-        tree.Step();
-        return tree;
-    }
+    private static void Pick(Host h, string module) => h.Click(Find<Button>(Menu(h), b => (string)b.GetMeta("module_type", "") == module));
 
     [Fact]
     public void Build_UnlockATile_PickAModule_PlaceIt_SellIt()
@@ -77,17 +35,17 @@ public class BuildingTests : NoErrorsLogged
         int placed = 0;
         Grid(h).ModulePlaced += (pos, type) => placed++;
         int scrap = gs.Scrap - gs.GetTileCost();
-        ClickAt(h, At(h, 1, -1));
+        h.ClickAt(h.TileAt(1, -1));
         Assert.Equal(("unlocked ", scrap, 1), (Tile(h, 1, -1), gs.Scrap, gs.TilesUnlocked));
 
         int cost = gs.GetModuleCost("machinegun"), energy = gs.EnergyUsed;
         Pick(h, "machinegun");
         Assert.Equal("machinegun", Grid(h).SelectedModule);
-        ClickAt(h, At(h, 1, -1));
+        h.ClickAt(h.TileAt(1, -1));
         Assert.Equal(("occupied machinegun", scrap - cost, energy + 1, 1), (Tile(h, 1, -1), gs.Scrap, gs.EnergyUsed, placed));
 
         int refund = gs.GetModuleCost("machinegun") / 2;
-        ClickAt(h, At(h, 1, -1), MouseButton.Right);
+        h.ClickAt(h.TileAt(1, -1), MouseButton.Right);
         Assert.Equal(("unlocked ", scrap - cost + refund, energy), (Tile(h, 1, -1), gs.Scrap, gs.EnergyUsed));
     }
 
@@ -123,7 +81,7 @@ public class BuildingTests : NoErrorsLogged
         Assert.True(h.Tree.Paused);
 
         int cost = gs.GetTierUpgradeCost("machinegun", 1);
-        ClickAt(h, At(h, 2, 0));
+        h.ClickAt(h.TileAt(2, 0));
         Assert.Equal((2, 100 - cost), (Tier(h, 2, 0), gs.Scrap));
         Assert.Equal(2, (int)Grid(h).GetModulesOfType("machinegun").Single()["tier"]);
         Assert.False(h.Tree.Paused);
@@ -137,15 +95,15 @@ public class BuildingTests : NoErrorsLogged
         var gs = h.State;
         gs.Scrap = 1000;
         Grid(h).DamageTile(new Vector2I(2, 0), 5, "kinetic");
-        ClickAt(h, At(h, 2, 0));
+        h.ClickAt(h.TileAt(2, 0));
         var tile = (GDict)Grid(h).Grid[new Vector2I(2, 0)];
         Assert.Equal(((int)tile["max_hp"], 1), ((int)tile["hp"], Tier(h, 2, 0)));
         Assert.True(gs.Scrap < 1000);
 
-        for (int i = 0; i < 5; i++) ClickAt(h, At(h, 2, 0));
+        for (int i = 0; i < 5; i++) h.ClickAt(h.TileAt(2, 0));
         Assert.Equal(5, Tier(h, 2, 0));
         int scrap = gs.Scrap;
-        ClickAt(h, At(h, 2, 0));
+        h.ClickAt(h.TileAt(2, 0));
         Assert.Equal((5, scrap), (Tier(h, 2, 0), gs.Scrap));
     }
 
@@ -156,30 +114,30 @@ public class BuildingTests : NoErrorsLogged
         var gs = h.State;
         gs.Scrap = 1000;
         Pick(h, "rocket"); // 3 energy, hull edge only
-        ClickAt(h, At(h, -1, 0));
+        h.ClickAt(h.TileAt(-1, 0));
         Assert.Equal(("unlocked ", 1000), (Tile(h, -1, 0), gs.Scrap));
 
-        foreach (var (x, y) in new[] { (1, 0), (0, -1), (0, 1), (-1, -1) }) ClickAt(h, At(h, x, y));
+        foreach (var (x, y) in new[] { (1, 0), (0, -1), (0, 1), (-1, -1) }) h.ClickAt(h.TileAt(x, y));
         Assert.Equal((14, 15f), (gs.EnergyUsed, gs.MaxEnergy));
         int scrap = gs.Scrap;
-        ClickAt(h, At(h, -1, 1));
+        h.ClickAt(h.TileAt(-1, 1));
         Assert.Equal(("unlocked ", scrap), (Tile(h, -1, 1), gs.Scrap));
 
         Pick(h, "reactor");
-        ClickAt(h, At(h, -1, 0));
+        h.ClickAt(h.TileAt(-1, 0));
         Assert.Equal(20f, gs.MaxEnergy);
         Pick(h, "rocket");
         gs.Scrap = gs.GetModuleCost("rocket") - 1;
-        ClickAt(h, At(h, -1, 1));
+        h.ClickAt(h.TileAt(-1, 1));
         Assert.Equal("unlocked ", Tile(h, -1, 1));
         gs.Scrap++;
-        ClickAt(h, At(h, -1, 1));
+        h.ClickAt(h.TileAt(-1, 1));
         Assert.Equal(("occupied rocket", 0), (Tile(h, -1, 1), gs.Scrap));
 
         gs.Scrap = gs.GetTileCost() - 1;
         Pick(h, "rocket"); // pressing the picked module again clears the pick
         Assert.Equal("", Grid(h).SelectedModule);
-        ClickAt(h, At(h, 1, -1));
+        h.ClickAt(h.TileAt(1, -1));
         Assert.Equal("locked ", Tile(h, 1, -1));
     }
 
@@ -189,7 +147,7 @@ public class BuildingTests : NoErrorsLogged
         using var h = Play();
         var gs = h.State;
         var auto = Find<Button>(Menu(h), b => b.Text == "AUTO ALL");
-        Click(h, auto);
+        h.Click(auto);
         Assert.Equal("AUTO OFF", auto.Text);
         var unlocked = gs.Upgrades.Keys.Select(k => (string)k).Where(gs.IsUpgradeUnlocked).ToArray();
         gs.ResearchPoints = 10 * unlocked.Length; // one first level each
@@ -197,7 +155,7 @@ public class BuildingTests : NoErrorsLogged
         Assert.All(unlocked, k => Assert.Equal(1, gs.GetUpgradeLevel(k)));
         Assert.Equal(0f, gs.ResearchPoints);
 
-        Click(h, auto);
+        h.Click(auto);
         gs.ResearchPoints = 40;
         h.Step(30);
         Assert.Equal(40f, gs.ResearchPoints);
@@ -230,32 +188,32 @@ public class BuildingTests : NoErrorsLogged
         using var h = Play();
         var gs = h.State;
         var settings = h.Main.GetNode<SettingsOverlay>("OverlayLayer/SettingsOverlay");
-        Key(h, Godot.Key.Escape);
+        h.Key(Key.Escape);
         Assert.True(settings.Visible && h.Tree.Paused);
         float distance = gs.Distance;
         var sliders = All(settings).OfType<HSlider>().ToArray();
         Vector2 P(int i, float f) => sliders[i].GetGlobalRect().Position + new Vector2(sliders[i].Size.X * f, sliders[i].Size.Y / 2);
-        ClickAt(h, P(0, 0.2f));
-        ClickAt(h, P(1, 0.4f));
-        ClickAt(h, P(2, 0.6f));
+        h.ClickAt(P(0, 0.2f));
+        h.ClickAt(P(1, 0.4f));
+        h.ClickAt(P(2, 0.6f));
         Assert.Equal(distance, gs.Distance);
         Assert.Equal(-20f, AudioServer.GetBusVolumeDb(AudioServer.GetBusIndex("Master")), 2);
         Assert.Equal(Mathf.LinearToDb(0.2f), Find<AudioStreamPlayer>(h.Get<Node>("/root/SoundManager"), _ => true).VolumeDb, 2);
         Assert.Equal(0.3f, gs.MusicVolume, 3);
 
-        Click(h, Find<Button>(settings, b => b.Text == "CLOSE"));
+        h.Click(Find<Button>(settings, b => b.Text == "CLOSE"));
         Assert.False(settings.Visible || h.Tree.Paused);
-        Key(h, Godot.Key.Escape);
+        h.Key(Key.Escape);
         Assert.True(settings.Visible);
-        Key(h, Godot.Key.Escape);
+        h.Key(Key.Escape);
         Assert.False(settings.Visible || h.Tree.Paused);
 
-        var again = Restart();
-        var gs2 = again.Root.GetNode<GameState>("GameState");
+        using var again = new Host(userDir: h.UserDir); // the game started again, as a restart does
+        var gs2 = again.State;
         Assert.Equal(0.1f, gs2.MasterVolume, 3);
         Assert.Equal(0.2f, gs2.SfxVolume, 3);
         Assert.Equal(0.3f, gs2.MusicVolume, 3);
-        for (int i = 0; i < 12; i++) again.Step();
+        again.Step(12);
         Assert.Equal(-20f, AudioServer.GetBusVolumeDb(AudioServer.GetBusIndex("Master")), 2);
     }
 
@@ -265,7 +223,7 @@ public class BuildingTests : NoErrorsLogged
         using var h = Play();
         h.State.TakeDamage(1000, "kinetic");
         h.Step();
-        Key(h, Godot.Key.Escape);
+        h.Key(Key.Escape);
         Assert.False(h.Main.GetNode<SettingsOverlay>("OverlayLayer/SettingsOverlay").Visible);
     }
 
@@ -277,24 +235,24 @@ public class BuildingTests : NoErrorsLogged
         var tip = h.Main.GetNode<TutorialOverlay>("OverlayLayer/TutorialOverlay");
         Label Title() => All(tip).OfType<Label>().First();
         Assert.Equal(("Your Ship", true), (Title().Text, h.Tree.Paused));
-        Click(h, Find<Button>(tip, b => b.Text == "Got it"));
+        h.Click(Find<Button>(tip, b => b.Text == "Got it"));
         Assert.Equal("Build Menu", Title().Text);
-        Click(h, Find<Button>(tip, b => b.Text == "Got it"));
+        h.Click(Find<Button>(tip, b => b.Text == "Got it"));
 
         Assert.Equal("Tractor Beam", Title().Text);
         Pick(h, "shield");
-        ClickAt(h, At(h, 1, 0));
+        h.ClickAt(h.TileAt(1, 0));
         Assert.Equal(("occupied shield", "Tractor Beam"), (Tile(h, 1, 0), Title().Text)); // only the tractor the tip asks for ends it
         Pick(h, "tractor");
-        ClickAt(h, At(h, 0, -1));
+        h.ClickAt(h.TileAt(0, -1));
         Assert.Equal(("occupied tractor", "Shield Generator"), (Tile(h, 0, -1), Title().Text));
         Pick(h, "shield");
-        ClickAt(h, At(h, 0, 1));
+        h.ClickAt(h.TileAt(0, 1));
         Assert.False(tip.Visible || h.Tree.Paused);
         Assert.Equal(new[] { "your_ship", "build_menu", "tractor_beam", "shield_gen" }, gs.TutorialsSeen.ToArray());
 
-        var again = Restart();
-        Assert.False(again.Paused || again.Root.GetNode<Control>("Main/OverlayLayer/TutorialOverlay").Visible);
+        using var again = new Host(userDir: h.UserDir);
+        Assert.False(again.Tree.Paused || again.Get<Control>("Main/OverlayLayer/TutorialOverlay").Visible);
     }
 
     [Fact]

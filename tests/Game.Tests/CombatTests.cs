@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using Godot;
 using Xunit;
+using static Host;
 using GDict = Godot.Collections.Dictionary;
 
 /// <summary>Combat, death and the next run, autosave and its backup, music and sound, played in the running game; then the rules they rest on.</summary>
@@ -12,26 +13,13 @@ public class CombatTests : NoErrorsLogged
     private const string Sub = "HBoxContainer/GameView/SubViewport/";
 
     private static T Part<T>(Host h, string name) where T : Node => h.Main.GetNode<T>(Sub + name);
-    private static IEnumerable<Node> All(Node n) => new[] { n }.Concat(n.GetChildren().SelectMany(All));
-    private static T Find<T>(Node root, Func<T, bool> match) where T : Node => All(root).OfType<T>().FirstOrDefault(match);
 
-    /// <summary>A left click at a point of the window, delivered in the next frame.</summary>
-    private static void ClickAt(Host h, Vector2 p)
-    {
-        Input.ParseInputEvent(new InputEventMouseMotion { Position = p, GlobalPosition = p });
-        Input.ParseInputEvent(new InputEventMouseButton { Position = p, GlobalPosition = p, ButtonIndex = MouseButton.Left, Pressed = true });
-        Input.ParseInputEvent(new InputEventMouseButton { Position = p, GlobalPosition = p, ButtonIndex = MouseButton.Left, Pressed = false });
-        h.Step();
-    }
-
-    /// <summary>Clicks the tile on the screen (grid -> world -> camera -> GameView), after picking the module in the build menu if one is named.</summary>
+    /// <summary>Clicks the tile on the screen, after picking the module in the build menu if one is named.</summary>
     private static void Build(Host h, int x, int y, string module = null)
     {
         if (module != null)
-            ClickAt(h, Find<Button>(h.Main.GetNode("HBoxContainer/BuildMenu"), b => (string)b.GetMeta("module_type", "") == module).GetGlobalRect().GetCenter());
-        var grid = Part<ShipGrid>(h, "ShipGrid");
-        Vector2 world = grid.ToGlobal(new Vector2(x, y) * ShipGrid.CellSize + new Vector2(ShipGrid.TileSize, ShipGrid.TileSize) / 2);
-        ClickAt(h, h.Main.GetNode<Control>("HBoxContainer/GameView").GetGlobalRect().Position + grid.GetViewport().GetCanvasTransform() * world);
+            h.Click(Find<Button>(h.Main.GetNode("HBoxContainer/BuildMenu"), b => (string)b.GetMeta("module_type", "") == module));
+        h.ClickAt(h.TileAt(x, y));
     }
 
     private static GDict Tile(Host h, int x, int y) => (GDict)Part<ShipGrid>(h, "ShipGrid").Grid[new Vector2I(x, y)];
@@ -58,7 +46,7 @@ public class CombatTests : NoErrorsLogged
     [Fact]
     public void Combat_PlacedWeaponsDestroyEnemiesForScrap_TheShieldTakesHits_TheTractorBringsInAsteroids()
     {
-        using var h = PartsTests.Play();
+        using var h = Play();
         var gs = h.State;
         Build(h, 1, -1);
         Build(h, 1, -1, "weapon");
@@ -99,7 +87,7 @@ public class CombatTests : NoErrorsLogged
     [Fact]
     public void Death_InCombatEndsTheRun_ContinueStartsTheNextRun_WhichFightsOnWithThePrestigeKept()
     {
-        using var h = PartsTests.Play();
+        using var h = Play();
         var gs = h.State;
         var music = h.Get<MusicManager>("MusicManager").GetChild<AudioStreamPlayer>(0);
         int startMaxHp = gs.MaxHp;
@@ -138,7 +126,7 @@ public class CombatTests : NoErrorsLogged
     [Fact]
     public void Save_PlayIsAutosavedAndRestoredAtTheNextStart_ADamagedSaveFallsBackToTheAutosaveBefore()
     {
-        using var h = PartsTests.Play();
+        using var h = Play();
         var gs = h.State;
         gs.Distance = 250; // 2 PP earned, then back to calm space
         h.Step();
@@ -162,7 +150,7 @@ public class CombatTests : NoErrorsLogged
     [Fact]
     public void MusicAndSound_TheFirstTrackPlays_EachFinishedTrackGivesTheNext_GameEventsPlayTheirEffects()
     {
-        using var h = PartsTests.Play();
+        using var h = Play();
         var music = h.Get<MusicManager>("MusicManager");
         Assert.Equal("Void Drift", music.GetCurrentTrackName());
         Assert.True(music.IsPlaying());
@@ -190,7 +178,7 @@ public class CombatTests : NoErrorsLogged
     [Fact]
     public void Enemy_ShieldTakesHitsByType_TheRestReachesTheHull_AndAKillPaysOnce()
     {
-        using var h = PartsTests.Play();
+        using var h = Play();
         var gs = h.State;
         var e = EnemySpawner.EnemySceneRef.Instantiate<Enemy>();
         e.MaxHp = e.CurrentHp = 20;
@@ -219,7 +207,7 @@ public class CombatTests : NoErrorsLogged
     [Fact]
     public void Spawner_BelowDistance100OnlyMiniSwarmerGroups_FromDistance200EveryEnemyHasAFullShield()
     {
-        using var h = PartsTests.Play();
+        using var h = Play();
         var gs = h.State;
         var spawned = Spawned(h);
         gs.Distance = 50;
@@ -237,7 +225,7 @@ public class CombatTests : NoErrorsLogged
     [Fact]
     public void Boss_SpawnsOnceWhereTheSectorEnds_HoldsTheDistance_AndItsDefeatOpensTheChoiceOfTheNextSector()
     {
-        using var h = PartsTests.Play();
+        using var h = Play();
         var gs = h.State;
         var bosses = new List<Enemy>();
         Part<EnemySpawner>(h, "EnemySpawner").EnemySpawned += e => { if (((Enemy)e).IsBoss) bosses.Add((Enemy)e); };
@@ -268,7 +256,7 @@ public class CombatTests : NoErrorsLogged
     [Fact]
     public void HullHits_TakeTheModuleThenTheTile_ShipHpFollowsTheTiles_AndClicksRepairThemForScrap()
     {
-        using var h = PartsTests.Play(); // enemies are still far off in the first seconds
+        using var h = Play(); // enemies are still far off in the first seconds
         var gs = h.State;
         var grid = Part<ShipGrid>(h, "ShipGrid");
         int ShipHp()
@@ -305,7 +293,7 @@ public class CombatTests : NoErrorsLogged
     [Fact]
     public void Shield_ABreakKeepsItDownFiveSeconds_ThenItComesBackAndRegenerates()
     {
-        using var h = PartsTests.Play();
+        using var h = Play();
         var gs = h.State;
         Build(h, -1, -1, "shield");
         h.Step(60);

@@ -205,7 +205,7 @@ public class GameStateTests : NoErrorsLogged
     [Fact]
     public void RunningGame_AutosavesEveryTenSeconds_NotWhileDead()
     {
-        using var h = PartsTests.Play();
+        using var h = Host.Play();
         string save = Path.Combine(h.UserDir, "save.json");
         File.Delete(save);
         h.Step(9 * 60);

@@ -1,55 +1,14 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
 using Godot;
 using Xunit;
-
-/// <summary>Fails a test when the engine stand-in caught and logged an error (GD.PushError: "ERROR: " on stderr) while it ran.</summary>
-public abstract class NoErrorsLogged : IDisposable
-{
-    private readonly TextWriter _stderr = Console.Error;
-    private readonly StringWriter _log = new();
-    protected NoErrorsLogged() => Console.SetError(_log);
-    public void Dispose()
-    {
-        Console.SetError(_stderr);
-        _stderr.Write(_log);
-        Assert.DoesNotContain("ERROR:", _log.ToString());
-    }
-}
+using static Host;
 
 /// <summary>The game-over overlay, the stats panel's assist toggles and the build menu, driven as a player does in the running game.</summary>
 public class PartsTests : NoErrorsLogged
 {
-    private static readonly string[] Tips = { "your_ship", "build_menu", "tractor_beam", "shield_gen", "resources", "upgrading", "shield_enemies", "status_panel", "targeting", "prestige", "thrust_slider" };
-
-    /// <summary>The game started by a returning player: every tip seen, the open one dismissed with its button.</summary>
-    internal static Host Play()
-    {
-        var h = new Host();
-        foreach (var id in Tips) h.State.TutorialsSeen.Add(id);
-        Find<Button>(h.Main, b => b.Text == "Got it").EmitSignal(BaseButton.SignalName.Pressed);
-        h.Step();
-        Assert.False(h.Tree.Paused);
-        return h;
-    }
-
-    private static IEnumerable<Node> All(Node n) => new[] { n }.Concat(n.GetChildren().SelectMany(All));
-    private static T Find<T>(Node root, Func<T, bool> match) where T : Node => All(root).OfType<T>().FirstOrDefault(match);
-
-    /// <summary>A left click at the control's centre through Input.ParseInputEvent, delivered in the next frame.</summary>
-    private static void Click(Host h, Control c)
-    {
-        h.Step();
-        Assert.True(c.IsVisibleInTree());
-        Vector2 p = c.GetGlobalRect().GetCenter();
-        foreach (bool down in new[] { true, false })
-            Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = down, Position = p, GlobalPosition = p });
-        h.Step();
-    }
-
     private static JsonElement Saved(Host h, string key) =>
         JsonDocument.Parse(File.ReadAllText(Path.Combine(h.UserDir, "save.json"))).RootElement.GetProperty(key);
 
@@ -63,7 +22,7 @@ public class PartsTests : NoErrorsLogged
         var before = Levels(h.State);
         var prices = before.Keys.ToDictionary(k => k, h.State.GetPrestigeCost);
         int pp = h.State.PrestigePoints;
-        Click(h, Tiles(overlay)[0]);
+        h.Click(Tiles(overlay)[0]);
         string key = Assert.Single(before.Keys, k => h.State.GetPrestigeLevel(k) != before[k]);
         Assert.Equal((before[key] + 1, pp - prices[key]), (h.State.GetPrestigeLevel(key), h.State.PrestigePoints));
         Assert.Equal(before[key] + 1, Saved(h, "prestige_upgrades").GetProperty(key).GetInt32());
@@ -88,7 +47,7 @@ public class PartsTests : NoErrorsLogged
         h.Step(100); // explosion 1.5 s, then the stats
         Assert.True(Find<Label>(ov, l => l.Text == "Prestige Points: 20").IsVisibleInTree());
 
-        Click(h, ok);
+        h.Click(ok);
         Assert.True(Find<Label>(ov, l => l.Text == "PRESTIGE SHOP").IsVisibleInTree());
         BuyFirstTile(h, ov);
     }
@@ -101,13 +60,13 @@ public class PartsTests : NoErrorsLogged
         h.State.Distance = 550;
         h.Step();
         Assert.Equal(5, h.State.PrestigePoints);
-        Click(h, Find<Button>(oldMain.FindChild("StatsPanel", true, false), b => b.Text.StartsWith("PRESTIGE")));
+        h.Click(Find<Button>(oldMain.FindChild("StatsPanel", true, false), b => b.Text.StartsWith("PRESTIGE")));
         var ov = oldMain.GetNode<GameOverOverlay>("OverlayLayer/GameOverOverlay");
         Assert.True(h.State.IsDead && ov.Visible);
         BuyFirstTile(h, ov);
 
         var bought = Levels(h.State);
-        Click(h, Find<Button>(ov, b => b.Text.StartsWith("CONTINUE")));
+        h.Click(Find<Button>(ov, b => b.Text.StartsWith("CONTINUE")));
         Assert.NotSame(oldMain, h.Main);
         Assert.False(GodotObject.IsInstanceValid(oldMain));
         Assert.Equal((1, false), (h.State.TotalPrestiges, h.State.IsDead));
@@ -133,15 +92,15 @@ public class PartsTests : NoErrorsLogged
 
         h.State.PrestigePoints = 34;
         foreach (var k in new[] { "auto_target", "auto_upgrade", "auto_repair" }) Assert.True(h.State.BuyPrestigeUpgrade(k));
-        Click(h, target);
+        h.Click(target);
         Assert.Equal((1, "TARGET: CLOSEST"), (h.State.AutoTargetMode, target.Text));
-        Click(h, target);
-        Click(h, target);
+        h.Click(target);
+        h.Click(target);
         Assert.Equal((0, "TARGET: OFF"), (h.State.AutoTargetMode, target.Text));
-        Click(h, Btn("AUTO-UPGRADE"));
+        h.Click(Btn("AUTO-UPGRADE"));
         Assert.True(h.State.AutoUpgradeEnabled);
         var repair = Btn("AUTO-REPAIR");
-        Click(h, repair);
+        h.Click(repair);
         Assert.Equal((true, "AUTO-REPAIR: ON"), (h.State.AutoRepairEnabled, repair.Text));
         Assert.True(Saved(h, "auto_repair_enabled").GetBoolean());
     }
@@ -183,7 +142,7 @@ public class PartsTests : NoErrorsLogged
         var row = UpgradeRow(h.Main.FindChild("BuildMenu", true, false), "DAMAGE");
         h.State.ResearchPoints = 12;
         Assert.Equal("0/10 10", Row(row).Item1);
-        Click(h, row);
+        h.Click(row);
         Assert.Equal((1, 2f), (h.State.GetUpgradeLevel("damage"), h.State.ResearchPoints));
         Assert.Equal(("1/10 15", BuildMenu.ColorRed), Row(row));
     }
@@ -193,7 +152,7 @@ public class PartsTests : NoErrorsLogged
     {
         using var h = Play();
         var row = UpgradeRow(h.Main.FindChild("BuildMenu", true, false), "DAMAGE");
-        Click(h, row.GetChildren().OfType<CheckBox>().Single());
+        h.Click(row.GetChildren().OfType<CheckBox>().Single());
         h.State.ResearchPoints = 100;
         h.Step(120); // 8 passes; 10 + 15 + 22.5 + 33.75 spent, 50 for the next
         Assert.Equal((4, 18.75f), (h.State.GetUpgradeLevel("damage"), h.State.ResearchPoints));

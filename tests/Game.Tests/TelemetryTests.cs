@@ -20,10 +20,18 @@ public sealed class TelemetryTests : IDisposable
     private readonly List<Host> _hosts = new();
     private TelemetryServer _server;
 
+    // A test holds a pool thread while it steps frames, and the server stand-in handles each post
+    // synchronously on another: at the default minimum (the core count) a post's continuations
+    // could wait most of a second for the pool to grow, past a snapshot's wait.
+    static TelemetryTests()
+    {
+        ThreadPool.GetMinThreads(out int workers, out int io);
+        ThreadPool.SetMinThreads(Math.Max(workers, 16), io);
+    }
+
     public void Dispose()
     {
-        // Leaving the tree runs ErrorHandler._ExitTree, which unhooks its static exception events.
-        foreach (var h in _hosts) { h.Tree.Quit(); h.Tree.Run(); h.Dispose(); }
+        foreach (var h in _hosts) h.Dispose();
         _server?.Stop();
         Environment.SetEnvironmentVariable("GODOT_HTTP_ORIGIN", _origin);
         Directory.Delete(_dir, true);
@@ -40,17 +48,17 @@ public sealed class TelemetryTests : IDisposable
         return host;
     }
 
-    /// <summary>The posts that this host's session made (other tests' hosts may still post).</summary>
-    private List<JsonElement> Posts(Host host, string trigger)
+    /// <summary>The posts the server got with this trigger.</summary>
+    private List<JsonElement> Posts(string trigger)
     {
-        string path = Path.Combine(_dir, "telemetry.jsonl"), session = host.Get<Profiler>("/root/Profiler").SessionId;
+        string path = Path.Combine(_dir, "telemetry.jsonl");
         if (!File.Exists(path)) return new();
         var posts = new List<JsonElement>();
         foreach (var line in File.ReadAllLines(path))
         {
             try { posts.Add(JsonDocument.Parse(line).RootElement); } catch (JsonException) { } // a line still being written
         }
-        return posts.Where(p => p.GetProperty("session_id").GetString() == session && p.GetProperty("trigger").GetString() == trigger).ToList();
+        return posts.Where(p => p.GetProperty("trigger").GetString() == trigger).ToList();
     }
 
     private static bool StepUntil(Host host, Func<bool> done, int frames = 400)
@@ -90,26 +98,21 @@ public sealed class TelemetryTests : IDisposable
         }
     }
 
-    /// <summary>This host's session's crash log lines that hold the message (other tests' ErrorHandlers may still be hooked).</summary>
-    private static string[] CrashLog(Host host, string message)
-    {
-        string path = Path.Combine(host.UserDir, "crash_log.jsonl"), session = host.Get<Profiler>("/root/Profiler").SessionId;
-        return File.ReadAllLines(path).Where(l => l.Contains(message) && l.Contains($"\"session_id\":\"{session}\"")).ToArray();
-    }
+    /// <summary>The host's crash log lines that hold the message.</summary>
+    private static string[] CrashLog(Host host, string message) =>
+        File.ReadAllLines(Path.Combine(host.UserDir, "crash_log.jsonl")).Where(l => l.Contains(message)).ToArray();
 
     private static bool OverlayShown(Host host) => host.Get<ErrorOverlay>("/root/ErrorOverlay").GetChild<Control>(0).Visible;
-
-    private static void Press(Key key) => Input.ParseInputEvent(new InputEventKey { Keycode = key, Pressed = true });
 
     [Fact]
     public void GameRunPostsSessionStartAndPeriodicSnapshots()
     {
         var host = Start();
         SkipTutorials(host);
-        Assert.True(StepUntil(host, () => Posts(host, "periodic").Count >= 2, 700));
+        Assert.True(StepUntil(host, () => Posts("periodic").Count >= 2, 700));
 
-        Assert.Single(Posts(host, "session_start"));
-        var snapshot = Posts(host, "periodic")[^1];
+        Assert.Single(Posts("session_start"));
+        var snapshot = Posts("periodic")[^1];
         var categories = snapshot.GetProperty("timing").EnumerateArray().Select(t => t.GetProperty("category").GetString()).ToHashSet();
         Assert.Superset(new HashSet<string> { Profiler.CatProcess, Profiler.CatDraw }, categories);
         Assert.Equal(120, snapshot.GetProperty("frame_stats").GetProperty("samples").GetInt32());
@@ -126,8 +129,8 @@ public sealed class TelemetryTests : IDisposable
         Assert.Equal("unobserved_task", entry.GetProperty("source").GetString());
         Assert.False(entry.GetProperty("sent").GetBoolean());
         Assert.True(OverlayShown(host));
-        Assert.True(StepUntil(host, () => Posts(host, "error").Any(p => p.TryGetProperty("error_source", out var s) && s.GetString() == "unobserved_task")));
-        Assert.Contains("telemetry test boom", Posts(host, "error")[0].GetProperty("error").GetString());
+        Assert.True(StepUntil(host, () => Posts("error").Any(p => p.TryGetProperty("error_source", out var s) && s.GetString() == "unobserved_task")));
+        Assert.Contains("telemetry test boom", Posts("error")[0].GetProperty("error").GetString());
     }
 
     [Fact]
@@ -135,8 +138,8 @@ public sealed class TelemetryTests : IDisposable
     {
         var host = Start();
         var perf = host.Main.GetNode<PerfOverlay>("OverlayLayer/PerfOverlay");
-        Press(Key.F3);
-        host.Step(30);
+        host.Key(Key.F3);
+        host.Step(29);
 
         Assert.True(perf.Visible);
         var labels = perf.FindChildren("*", "", true, false).OfType<Label>().ToList();
@@ -145,16 +148,13 @@ public sealed class TelemetryTests : IDisposable
         Assert.True(sparkline.IsVisibleInTree() && sparkline.Size.X > 0);
 
         var copy = perf.FindChildren("*", "", true, false).OfType<Button>().Single(b => b.Text == "[COPY REPORT]");
-        Vector2 at = copy.GetGlobalRect().GetCenter();
-        Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, Position = at, GlobalPosition = at });
-        Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false, Position = at, GlobalPosition = at });
-        host.Step(2);
+        host.ClickAt(copy.GetGlobalRect().GetCenter());
+        host.Step();
         Assert.Contains("--- FPS History (last ", DisplayServer.ClipboardGet());
         Assert.EndsWith("=== END REPORT ===\n", DisplayServer.ClipboardGet());
         Assert.Equal("COPIED!", copy.Text);
 
-        Press(Key.F3);
-        host.Step();
+        host.Key(Key.F3);
         Assert.False(perf.Visible);
     }
 
@@ -168,15 +168,14 @@ public sealed class TelemetryTests : IDisposable
         var panel = profiler.GetChild<Control>(0);
         profiler.Begin("test_draw", "Test draw", Profiler.CatDraw);
         profiler.End("test_draw");
-        Press(Key.F3);
-        host.Step(3);
+        host.Key(Key.F3);
+        host.Step(2);
         Assert.True(panel.Visible);
 
-        Press(Key.F3);
-        host.Step();
+        host.Key(Key.F3);
         Assert.False(panel.Visible);
-        Assert.True(StepUntil(host, () => Posts(host, "periodic").Count > 0, 320));
-        var timing = Posts(host, "periodic")[0].GetProperty("timing").EnumerateArray().Single(t => t.GetProperty("key").GetString() == "test_draw");
+        Assert.True(StepUntil(host, () => Posts("periodic").Count > 0, 320));
+        var timing = Posts("periodic")[0].GetProperty("timing").EnumerateArray().Single(t => t.GetProperty("key").GetString() == "test_draw");
         Assert.Equal(Profiler.CatDraw, timing.GetProperty("category").GetString());
     }
 
@@ -203,7 +202,7 @@ public sealed class TelemetryTests : IDisposable
             File.Copy(Path.Combine(host.UserDir, "crash_log.jsonl"), Path.Combine(next.UserDir, "crash_log.jsonl"));
             next.Get<ErrorHandler>("/root/ErrorHandler").Call("DeferredInit");
             SkipTutorials(next);
-            Assert.True(StepUntil(next, () => Posts(next, "crash_log_retry").Any(p => p.GetProperty("original_entry").GetString().Contains("telemetry test offline"))));
+            Assert.True(StepUntil(next, () => Posts("crash_log_retry").Any(p => p.GetProperty("original_entry").GetString().Contains("telemetry test offline"))));
             Assert.DoesNotContain("telemetry test offline", File.ReadAllText(Path.Combine(next.UserDir, "crash_log.jsonl")));
         }
         finally { Console.SetError(stderr); }
@@ -222,11 +221,11 @@ public sealed class TelemetryTests : IDisposable
         // next snapshot.
         Assert.Single(CrashLog(host, "telemetry test first"));
         Assert.Single(CrashLog(host, "telemetry test second"));
-        Assert.True(StepUntil(host, () => Posts(host, "periodic").Any(p => p.TryGetProperty("errors", out _)), 400));
-        var posted = Posts(host, "error").Select(p => p.GetProperty("error").GetString()).ToList();
+        Assert.True(StepUntil(host, () => Posts("periodic").Any(p => p.TryGetProperty("errors", out _)), 400));
+        var posted = Posts("error").Select(p => p.GetProperty("error").GetString()).ToList();
         Assert.Equal(2, posted.Count);
         Assert.Single(posted.Distinct());
-        var logged = Posts(host, "periodic").Single(p => p.TryGetProperty("errors", out _)).GetProperty("errors").EnumerateArray().Select(e => e.GetString()).ToList();
+        var logged = Posts("periodic").Single(p => p.TryGetProperty("errors", out _)).GetProperty("errors").EnumerateArray().Select(e => e.GetString()).ToList();
         Assert.Contains(logged, e => e.Contains("telemetry test first"));
         Assert.Contains(logged, e => e.Contains("telemetry test second"));
     }
