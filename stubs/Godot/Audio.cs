@@ -17,14 +17,11 @@ namespace Godot
         public StringName Bus { get; set; } = "Master";
         public bool Autoplay { get; set; }
         public bool StreamPaused { get; set; }
-        public int MaxPolyphony { get; set; } = 1;
         public bool Playing { get; private set; }
         private double _pos;
 
         public void Play(float fromPosition = 0) { if (Stream == null) return; Playing = true; _pos = fromPosition; }
         public void Stop() { Playing = false; _pos = 0; }
-        public void Seek(float toPosition) => _pos = toPosition;
-        public float GetPlaybackPosition() => (float)_pos;
 
         public override void _Ready() { if (Autoplay) Play(); }
         /// <summary>Advances the play position by game time; a stream of known length that does not loop ends and emits finished.</summary>
@@ -47,12 +44,8 @@ namespace Godot
         private static readonly List<string> Buses = new() { "Master", "Music", "SFX" };
         private static readonly Dictionary<int, float> Volumes = new();
         private static readonly Dictionary<int, bool> Mutes = new();
-        public static int BusCount => Buses.Count;
         public static int GetBusIndex(StringName busName) => Buses.IndexOf(busName);
-        public static string GetBusName(int busIdx) => busIdx >= 0 && busIdx < Buses.Count ? Buses[busIdx] : "";
         public static void SetBusVolumeDb(int busIdx, float volumeDb) => Volumes[busIdx] = volumeDb;
         public static float GetBusVolumeDb(int busIdx) => Volumes.TryGetValue(busIdx, out var v) ? v : 0;
-        public static void SetBusMute(int busIdx, bool enable) => Mutes[busIdx] = enable;
-        public static bool IsBusMute(int busIdx) => Mutes.TryGetValue(busIdx, out var m) && m;
     }
 }

@@ -35,17 +35,12 @@ namespace Godot
                 if (!value) EmitSignal(SignalName.Hidden);
             }
         }
-        public void Show() => Visible = true;
-        public void Hide() => Visible = false;
         public Color Modulate { get; set; } = Colors.White;
-        public Color SelfModulate { get; set; } = Colors.White;
         public int ZIndex { get; set; }
         public bool ZAsRelative { get; set; } = true;
         public bool TopLevel { get; set; }
-        public bool ShowBehindParent { get; set; }
 
         public event Action Draw { add => Connect(SignalName.Draw, Callable.From(value)); remove => Disconnect(SignalName.Draw, Callable.From(value)); }
-        public event Action VisibilityChanged { add => Connect(SignalName.VisibilityChanged, Callable.From(value)); remove => Disconnect(SignalName.VisibilityChanged, Callable.From(value)); }
 
         public virtual void _Draw() { }
         public void QueueRedraw() => _redraw = true;
@@ -60,7 +55,6 @@ namespace Godot
 
         // --- transforms ---
         internal virtual Transform2D LocalTransform => Transform2D.Identity;
-        public Transform2D GetTransform() => LocalTransform;
         public Transform2D GetGlobalTransform() =>
             !TopLevel && GetParent() is CanvasItem p ? p.GetGlobalTransform() * LocalTransform : LocalTransform;
         public Transform2D GetGlobalTransformWithCanvas() => GetCanvasTransform() * GetGlobalTransform();
@@ -76,28 +70,20 @@ namespace Godot
             if (layer != null) return layer.Transform;
             return GetViewport()?.GetCanvasTransform() ?? Transform2D.Identity;
         }
-        public Transform2D GetViewportTransform() => GetCanvasTransform();
         public Vector2 GetGlobalMousePosition() => GetCanvasTransform().AffineInverse() * (GetViewport()?.GetMousePosition() ?? Vector2.Zero);
-        public Vector2 GetLocalMousePosition() => GetGlobalTransform().AffineInverse() * GetGlobalMousePosition();
         public Rect2 GetViewportRect() => GetViewport()?.GetVisibleRect() ?? new Rect2();
 
         // --- drawing: nothing is drawn; each call is one command ---
         private void Cmd() => _commands++;
         public void DrawLine(Vector2 from, Vector2 to, Color color, float width = -1, bool antialiased = false) => Cmd();
-        public void DrawPolyline(Vector2[] points, Color color, float width = -1, bool antialiased = false) => Cmd();
-        public void DrawMultiline(Vector2[] points, Color color, float width = -1, bool antialiased = false) => Cmd();
         public void DrawRect(Rect2 rect, Color color, bool filled = true, float width = -1, bool antialiased = false) => Cmd();
         public void DrawCircle(Vector2 position, float radius, Color color, bool filled = true, float width = -1, bool antialiased = false) => Cmd();
         public void DrawArc(Vector2 center, float radius, float startAngle, float endAngle, int pointCount, Color color, float width = -1, bool antialiased = false) => Cmd();
         public void DrawColoredPolygon(Vector2[] points, Color color, Vector2[] uvs = null, Texture2D texture = null) => Cmd();
         public void DrawPolygon(Vector2[] points, Color[] colors, Vector2[] uvs = null, Texture2D texture = null) => Cmd();
-        public void DrawTexture(Texture2D texture, Vector2 position, Color? modulate = null) => Cmd();
         public void DrawTextureRect(Texture2D texture, Rect2 rect, bool tile, Color? modulate = null, bool transpose = false) => Cmd();
-        public void DrawTextureRectRegion(Texture2D texture, Rect2 rect, Rect2 srcRect, Color? modulate = null, bool transpose = false, bool clipUV = true) => Cmd();
         public void DrawString(Font font, Vector2 pos, string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1, int fontSize = 16, Color? modulate = null) => Cmd();
-        public void DrawStyleBox(StyleBox styleBox, Rect2 rect) => Cmd();
         public void DrawSetTransform(Vector2 position, float rotation = 0, Vector2? scale = null) { }
-        public void DrawSetTransformMatrix(Transform2D xform) { }
 
         /// <summary>End of frame: runs _Draw and emits draw for visible items that asked for a redraw (or were never drawn), and counts draw commands.</summary>
         internal static void RedrawTree(Node root)
@@ -142,7 +128,6 @@ namespace Godot
         public Vector2 Position { get; set; }
         public float Rotation { get; set; }
         public Vector2 Scale { get; set; } = Vector2.One;
-        public float RotationDegrees { get => Mathf.RadToDeg(Rotation); set => Rotation = Mathf.DegToRad(value); }
         internal override Transform2D LocalTransform => new(Rotation, Scale, Position);
         public Transform2D Transform
         {
@@ -151,12 +136,8 @@ namespace Godot
         }
         private Transform2D ParentGlobal => !TopLevel && GetParent() is CanvasItem p ? p.GetGlobalTransform() : Transform2D.Identity;
         public Vector2 GlobalPosition { get => GetGlobalTransform().Origin; set => Position = ParentGlobal.AffineInverse() * value; }
-        public float GlobalRotation { get => GetGlobalTransform().X.Angle(); set => Rotation = value - ParentGlobal.X.Angle(); }
-        public Transform2D GlobalTransform { get => GetGlobalTransform(); set => Transform = ParentGlobal.AffineInverse() * value; }
         public Vector2 ToLocal(Vector2 globalPoint) => GetGlobalTransform().AffineInverse() * globalPoint;
         public Vector2 ToGlobal(Vector2 localPoint) => GetGlobalTransform() * localPoint;
-        public void Translate(Vector2 offset) => Position += offset;
-        public void Rotate(float radians) => Rotation += radians;
     }
 
     public partial class Sprite2D : Node2D
@@ -166,9 +147,6 @@ namespace Godot
         public new class SignalName : Node2D.SignalName { }
         public Texture2D Texture { get; set; }
         public bool Centered { get; set; } = true;
-        public Vector2 Offset { get; set; }
-        public bool FlipH { get; set; }
-        public bool FlipV { get; set; }
         internal override int BuiltinDraws => Texture != null ? 1 : 0;
     }
 
@@ -181,8 +159,6 @@ namespace Godot
         public Vector2 Offset { get; set; }
         public bool Enabled { get; set; } = true;
         public void MakeCurrent() { var vp = GetViewport(); if (vp != null) vp._camera = this; }
-        public bool IsCurrent() => GetViewport() is Viewport vp && vp._camera == this;
-        public Vector2 GetScreenCenterPosition() => GlobalPosition + Offset;
         /// <summary>Canvas transform this camera gives its viewport: world point at the camera goes to the viewport's centre, scaled by Zoom.</summary>
         internal Transform2D CanvasTransform(Vector2 viewportSize)
         {
@@ -200,16 +176,12 @@ namespace Godot
         public Vector2 Offset { get; set; }
         public float Rotation { get; set; }
         public Vector2 Scale { get; set; } = Vector2.One;
-        public bool FollowViewportEnabled { get; set; }
         private bool _visible = true;
         public bool Visible { get => _visible; set { if (_visible == value) return; _visible = value; Control.MinSizeChanged(); EmitSignal(SignalName.VisibilityChanged); } }
-        public void Show() => Visible = true;
-        public void Hide() => Visible = false;
         public Transform2D Transform
         {
             get => new(Rotation, Scale, Offset);
             set { Offset = value.Origin; Rotation = value.X.Angle(); Scale = new Vector2(value.X.Length(), value.Y.Length()); }
         }
-        public event Action VisibilityChanged { add => Connect(SignalName.VisibilityChanged, Callable.From(value)); remove => Disconnect(SignalName.VisibilityChanged, Callable.From(value)); }
     }
 }

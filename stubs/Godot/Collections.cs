@@ -34,22 +34,16 @@ namespace Godot.Collections
         public int Count => Items.Count;
         public bool IsReadOnly => false;
         public void Add(Variant item) => Items.Add(item);
-        public void Append(Variant item) => Items.Add(item);
-        public void AddRange<T>(IEnumerable<T> items) { foreach (var i in items) Items.Add(Variant.FromObject(i)); }
         public void Clear() => Items.Clear();
         public bool Contains(Variant item) => Items.Contains(item);
         public int IndexOf(Variant item) => Items.IndexOf(item);
         public void Insert(int index, Variant item) => Items.Insert(index, item);
         public bool Remove(Variant item) => Items.Remove(item);
         public void RemoveAt(int index) => Items.RemoveAt(index);
-        public void Resize(int size) { while (Items.Count > size) Items.RemoveAt(Items.Count - 1); while (Items.Count < size) Items.Add(default); }
         public void Shuffle() { for (int i = Items.Count - 1; i > 0; i--) { int j = (int)(GD.Randi() % (uint)(i + 1)); (Items[i], Items[j]) = (Items[j], Items[i]); } }
         public void Sort() { var sorted = Items.OrderBy(v => v, VariantComparer.Instance).ToList(); Items.Clear(); Items.AddRange(sorted); }
         public void Reverse() => Items.Reverse();
         public Variant PickRandom() => Items.Count == 0 ? default : Items[(int)(GD.Randi() % (uint)Items.Count)];
-        public bool IsEmpty() => Items.Count == 0;
-        public Variant Max() => Items.Count == 0 ? default : Items.Max(VariantComparer.Instance);
-        public Variant Min() => Items.Count == 0 ? default : Items.Min(VariantComparer.Instance);
         public Array Duplicate(bool deep = false) => new Array(Items.Select(v => deep ? DeepCopy(v) : v));
         public Array Slice(int begin, int end = int.MaxValue)
         {
@@ -86,7 +80,6 @@ namespace Godot.Collections
         public int Count => _a.Count;
         public bool IsReadOnly => false;
         public void Add(T item) => _a.Add(Variant.FromObject(item));
-        public void AddRange(IEnumerable<T> items) { foreach (var i in items) Add(i); }
         public void Clear() => _a.Clear();
         public bool Contains(T item) => _a.Contains(Variant.FromObject(item));
         public int IndexOf(T item) => _a.IndexOf(Variant.FromObject(item));
@@ -94,12 +87,7 @@ namespace Godot.Collections
         public bool Remove(T item) => _a.Remove(Variant.FromObject(item));
         public void RemoveAt(int index) => _a.RemoveAt(index);
         public void Sort() => _a.Sort();
-        public void Shuffle() => _a.Shuffle();
-        public void Reverse() => _a.Reverse();
-        public T PickRandom() => Get(_a.PickRandom());
-        public bool IsEmpty() => _a.Count == 0;
         public Array<T> Duplicate(bool deep = false) => new Array<T>(_a.Duplicate(deep));
-        public Array<T> Slice(int begin, int end = int.MaxValue) => new Array<T>(_a.Slice(begin, end));
         public void CopyTo(T[] array, int arrayIndex) { for (int i = 0; i < Count; i++) array[arrayIndex + i] = this[i]; }
         public IEnumerator<T> GetEnumerator() { for (int i = 0; i < _a.Count; i++) yield return this[i]; }
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -137,7 +125,6 @@ namespace Godot.Collections
         public bool Remove(Variant key) => Items.Remove(key);
         bool ICollection<KeyValuePair<Variant, Variant>>.Remove(KeyValuePair<Variant, Variant> item) => Contains(item) && Items.Remove(item.Key);
         public bool TryGetValue(Variant key, out Variant value) => Items.TryGetValue(key, out value);
-        public void Merge(Dictionary dictionary, bool overwrite = false) { foreach (var kv in dictionary.Items) if (overwrite || !Items.ContainsKey(kv.Key)) Items[kv.Key] = kv.Value; }
         public Dictionary Duplicate(bool deep = false)
         {
             var d = new Dictionary();
@@ -190,9 +177,6 @@ namespace Godot.Collections
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         public override string ToString() => _d.ToString();
 
-        public static explicit operator Dictionary(Dictionary<TKey, TValue> from) => from?._d;
-        public static implicit operator Variant(Dictionary<TKey, TValue> from) => Variant.FromObject(from?._d);
-        public static explicit operator Dictionary<TKey, TValue>(Variant from) => (Dictionary<TKey, TValue>)Variant.ConvertTo(from, typeof(Dictionary<TKey, TValue>));
     }
 }
 

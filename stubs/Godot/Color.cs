@@ -20,12 +20,6 @@ namespace Godot
         }
         public Color Darkened(float amount) => new(R * (1 - amount), G * (1 - amount), B * (1 - amount), A);
         public Color Lightened(float amount) => new(R + (1 - R) * amount, G + (1 - G) * amount, B + (1 - B) * amount, A);
-        public Color Lerp(Color to, float w) => new(R + (to.R - R) * w, G + (to.G - G) * w, B + (to.B - B) * w, A + (to.A - A) * w);
-        public string ToHtml(bool withAlpha = true)
-        {
-            string X(float v) => ((int)MathF.Round(Math.Clamp(v, 0f, 1f) * 255)).ToString("x2");
-            return X(R) + X(G) + X(B) + (withAlpha ? X(A) : "");
-        }
         public static Color operator *(Color a, Color b) => new(a.R * b.R, a.G * b.G, a.B * b.B, a.A * b.A);
         public static Color operator *(Color a, float s) => new(a.R * s, a.G * s, a.B * s, a.A * s);
         public static Color operator *(float s, Color a) => a * s;
@@ -40,8 +34,6 @@ namespace Godot
     public static class Colors
     {
         public static Color White => new(1, 1, 1);
-        public static Color Black => new(0, 0, 0);
-        public static Color Transparent => new(1, 1, 1, 0);
         public static Color Red => new(1, 0, 0);
         public static Color Green => new(0, 1, 0);
         public static Color Yellow => new(1, 1, 0);

@@ -13,12 +13,10 @@ namespace Godot
         public const int NotificationPreSortChildren = 50, NotificationSortChildren = 51;
 
         public Container() { MouseFilter = MouseFilterEnum.Pass; }
-        public event Action SortChildren { add => Connect(SignalName.SortChildren, Callable.From(value)); remove => Disconnect(SignalName.SortChildren, Callable.From(value)); }
 
         private bool _sortQueued = true;
         private Vector2 _sortedSize;
         private Node[] _sortedKids = Array.Empty<Node>();
-        public void QueueSort() => _sortQueued = true;
 
         /// <summary>The visible, non-top-level Control children that the container places.</summary>
         internal List<Control> LayoutChildren()
@@ -270,7 +268,6 @@ namespace Godot
         public ScrollMode VerticalScrollMode { get; set; } = ScrollMode.Auto;
         public int ScrollHorizontal { get; set; }
         public int ScrollVertical { get; set; }
-        public bool FollowFocus { get; set; }
         public ScrollContainer() { ClipContents = true; }
 
         internal override Vector2 MinSize()
@@ -302,12 +299,6 @@ namespace Godot
             InLayout = true;
             try { PlaceChildren(); } finally { InLayout = false; }
             AcceptEvent();
-        }
-        public void EnsureControlVisible(Control control)
-        {
-            float top = control.GlobalPosition.Y - GlobalPosition.Y, bottom = top + control.Size.Y;
-            if (top < 0) ScrollVertical += (int)top;
-            else if (bottom > Size.Y) ScrollVertical += (int)(bottom - Size.Y);
         }
     }
 

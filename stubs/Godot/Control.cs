@@ -27,7 +27,6 @@ namespace Godot
         public event GuiInputEventHandler GuiInput { add => Connect(SignalName.GuiInput, Callable.From(value)); remove => Disconnect(SignalName.GuiInput, Callable.From(value)); }
         public event Action MouseEntered { add => Connect(SignalName.MouseEntered, Callable.From(value)); remove => Disconnect(SignalName.MouseEntered, Callable.From(value)); }
         public event Action MouseExited { add => Connect(SignalName.MouseExited, Callable.From(value)); remove => Disconnect(SignalName.MouseExited, Callable.From(value)); }
-        public event Action Resized { add => Connect(SignalName.Resized, Callable.From(value)); remove => Disconnect(SignalName.Resized, Callable.From(value)); }
 
         public virtual void _GuiInput(InputEvent @event) { }
 
@@ -37,7 +36,6 @@ namespace Godot
         public SizeFlags SizeFlagsVertical { get; set; } = SizeFlags.Fill;
         public float SizeFlagsStretchRatio { get; set; } = 1;
         public bool ClipContents { get; set; }
-        public string TooltipText { get; set; } = "";
         public GrowDirection GrowHorizontal { get; set; } = GrowDirection.End;
         public GrowDirection GrowVertical { get; set; } = GrowDirection.End;
 
@@ -53,7 +51,6 @@ namespace Godot
         public Vector2 CustomMinimumSize { get => _customMin; set { _customMin = value; MinSizeChanged(); } }
         /// <summary>The control's own minimum size (Godot's get_minimum_size).</summary>
         internal virtual Vector2 MinSize() => Vector2.Zero;
-        public Vector2 GetMinimumSize() => MinSize();
         public Vector2 GetCombinedMinimumSize()
         {
             long frame = SceneTree.Current?.FrameCount ?? 0;
@@ -63,8 +60,6 @@ namespace Godot
             _minKeyVer = _minVersion; _minKeyFrame = frame; _minKeyKids = ChildList.Count;
             return _minCache;
         }
-        public void UpdateMinimumSize() => MinSizeChanged();
-        public void ResetSize() => Size = Vector2.Zero;
 
         // --- anchors and offsets: the rect is computed from them against the parent's rect ---
         private readonly float[] _anchor = new float[4], _offset = new float[4];
@@ -76,8 +71,6 @@ namespace Godot
         public float OffsetTop { get => _offset[1]; set => SetOffset(Side.Top, value); }
         public float OffsetRight { get => _offset[2]; set => SetOffset(Side.Right, value); }
         public float OffsetBottom { get => _offset[3]; set => SetOffset(Side.Bottom, value); }
-        public float GetAnchor(Side side) => _anchor[(int)side];
-        public float GetOffset(Side side) => _offset[(int)side];
         public void SetOffset(Side side, float offset) { _offset[(int)side] = offset; if (!InLayout) MinSizeChanged(); }
 
         public void SetAnchor(Side side, float anchor, bool keepOffset = false, bool pushOppositeAnchor = true)
@@ -209,9 +202,6 @@ namespace Godot
                 SetRectOffsets(Position, new Vector2(Math.Max(value.X, min.X), Math.Max(value.Y, min.Y)));
             }
         }
-        public void SetPosition(Vector2 position, bool keepOffsets = false) => Position = position;
-        public void SetSize(Vector2 size, bool keepOffsets = false) => Size = size;
-        public Rect2 GetRect() => ComputeRect();
         internal override Transform2D LocalTransform => new(Vector2.Right, Vector2.Down, Position);
         private Transform2D ParentGlobal => !TopLevel && GetParent() is CanvasItem p ? p.GetGlobalTransform() : Transform2D.Identity;
         public Vector2 GlobalPosition { get => GetGlobalTransform().Origin; set => Position = ParentGlobal.AffineInverse() * value; }
@@ -230,16 +220,11 @@ namespace Godot
         public void AddThemeColorOverride(StringName name, Color color) => SetOverride("color", name, color);
         public void AddThemeConstantOverride(StringName name, int constant) => SetOverride("constant", name, constant);
         public void AddThemeFontSizeOverride(StringName name, int fontSize) => SetOverride("font_size", name, fontSize);
-        public void AddThemeFontOverride(StringName name, Font font) => SetOverride("font", name, font);
         public void AddThemeStyleboxOverride(StringName name, StyleBox stylebox) => SetOverride("stylebox", name, stylebox);
-        public void RemoveThemeStyleboxOverride(StringName name) => _themeOverrides?.Remove("stylebox/" + name);
-        public void RemoveThemeColorOverride(StringName name) => _themeOverrides?.Remove("color/" + name);
-        public bool HasThemeStyleboxOverride(StringName name) => GetOverride("stylebox", name) != null;
         public Color GetThemeColor(StringName name, StringName themeType = null) => GetOverride("color", name) is Color c ? c : Colors.White;
         public int GetThemeConstant(StringName name, StringName themeType = null) =>
             GetOverride("constant", name) is int c ? c : ((string)name).StartsWith("margin_") ? 0 : 4;
         public int GetThemeFontSize(StringName name = null, StringName themeType = null) => GetOverride("font_size", name ?? "font_size") is int s ? s : ThemeDB.FallbackFontSize;
-        public Font GetThemeFont(StringName name = null, StringName themeType = null) => GetOverride("font", name ?? "font") as Font ?? ThemeDB.FallbackFont;
         public StyleBox GetThemeStylebox(StringName name, StringName themeType = null) => GetOverride("stylebox", name) as StyleBox ?? StyleBox.Default(name);
 
         // --- input ---
@@ -255,9 +240,6 @@ namespace Godot
             BuiltinGuiInput(e);
         }
         internal virtual void BuiltinGuiInput(InputEvent e) { }
-        public bool HasFocus() => GetViewport()?._focus == this;
-        public void GrabFocus() { var vp = GetViewport(); if (vp != null && FocusMode != FocusModeEnum.None) vp._focus = this; }
-        public void ReleaseFocus() { var vp = GetViewport(); if (vp?._focus == this) vp._focus = null; }
 
         /// <summary>Lays out the GUI under a node: containers place their children (parents first) and get NotificationSortChildren when their children or size changed; resized controls are redrawn.</summary>
         internal static void LayoutTree(Node root)

@@ -17,8 +17,6 @@ namespace Godot
         public delegate void ToggledEventHandler(bool toggledOn);
         public event Action Pressed { add => Connect(SignalName.Pressed, Callable.From(value)); remove => Disconnect(SignalName.Pressed, Callable.From(value)); }
         public event ToggledEventHandler Toggled { add => Connect(SignalName.Toggled, Callable.From(value)); remove => Disconnect(SignalName.Toggled, Callable.From(value)); }
-        public event Action ButtonDown { add => Connect(SignalName.ButtonDown, Callable.From(value)); remove => Disconnect(SignalName.ButtonDown, Callable.From(value)); }
-        public event Action ButtonUp { add => Connect(SignalName.ButtonUp, Callable.From(value)); remove => Disconnect(SignalName.ButtonUp, Callable.From(value)); }
 
         public bool ToggleMode { get; set; }
         public bool Disabled { get; set; }
@@ -44,7 +42,6 @@ namespace Godot
             }
         }
         public void SetPressedNoSignal(bool pressed) { if (ToggleMode) { _pressed = pressed; QueueRedraw(); } }
-        public bool IsPressed() => _pressed;
         private void UnpressGroup()
         {
             if (_group == null) return;
@@ -89,8 +86,6 @@ namespace Godot
         public new class SignalName : Resource.SignalName { public static readonly StringName Pressed = "pressed"; }
         public bool AllowUnpress { get; set; }
         internal readonly List<BaseButton> Buttons = new();
-        public Godot.Collections.Array<BaseButton> GetButtons() => new(Buttons);
-        public BaseButton GetPressedButton() => Buttons.FirstOrDefault(b => b.ButtonPressed);
     }
 
     public partial class Button : BaseButton
@@ -103,7 +98,6 @@ namespace Godot
         public bool Flat { get; set; }
         public bool ClipText { get; set; }
         public HorizontalAlignment Alignment { get; set; } = HorizontalAlignment.Center;
-        public Texture2D Icon { get; set; }
         internal override Vector2 MinSize()
         {
             var b = GetThemeStylebox("normal");
@@ -137,10 +131,8 @@ namespace Godot
         private TextServer.AutowrapMode _wrap;
         public string Text { get => _text; set { _text = value ?? ""; MinSizeChanged(); QueueRedraw(); } }
         public HorizontalAlignment HorizontalAlignment { get; set; }
-        public VerticalAlignment VerticalAlignment { get; set; }
         public TextServer.AutowrapMode AutowrapMode { get => _wrap; set { _wrap = value; MinSizeChanged(); } }
         public bool ClipText { get; set; }
-        public int GetLineCount() => Lines(RawWidth());
         private int Lines(float width)
         {
             var lines = _text.Split('\n');
@@ -246,7 +238,6 @@ namespace Godot
                 EmitSignal(SignalName.ValueChanged, _value);
             }
         }
-        public void SetValueNoSignal(double value) => _value = Fix(value);
         public double Ratio { get => _max == _min ? 0 : (_value - _min) / (_max - _min); set => Value = _min + value * (_max - _min); }
         internal override int BuiltinDraws => 2;
     }
@@ -296,9 +287,6 @@ namespace Godot
             float m = side switch { 0 => ContentMarginLeft, 1 => ContentMarginTop, 2 => ContentMarginRight, _ => ContentMarginBottom };
             return m >= 0 ? m : DefaultMargin(side);
         }
-        public float GetMargin(Side margin) => Margin((int)margin);
-        public Vector2 GetMinimumSize() => new(Margin(0) + Margin(2), Margin(1) + Margin(3));
-        public void SetContentMarginAll(float offset) { ContentMarginLeft = ContentMarginTop = ContentMarginRight = ContentMarginBottom = offset; }
 
         private static readonly Dictionary<string, StyleBox> Defaults = new();
         /// <summary>The stand-in theme's style box for a name (shared, like a theme resource).</summary>
@@ -326,12 +314,7 @@ namespace Godot
         public int CornerRadiusTopRight { get; set; }
         public int CornerRadiusBottomLeft { get; set; }
         public int CornerRadiusBottomRight { get; set; }
-        public bool DrawCenter { get; set; } = true;
-        public Color ShadowColor { get; set; } = new(0, 0, 0, 0.6f);
-        public int ShadowSize { get; set; }
-        public bool AntiAliasing { get; set; } = true;
         public void SetBorderWidthAll(int width) { BorderWidthLeft = BorderWidthTop = BorderWidthRight = BorderWidthBottom = width; }
-        public void SetCornerRadiusAll(int radius) { CornerRadiusTopLeft = CornerRadiusTopRight = CornerRadiusBottomLeft = CornerRadiusBottomRight = radius; }
         internal override float DefaultMargin(int side) => side switch { 0 => BorderWidthLeft, 1 => BorderWidthTop, 2 => BorderWidthRight, _ => BorderWidthBottom };
     }
 
@@ -339,9 +322,6 @@ namespace Godot
     {
         public Color Color { get; set; } = new(0, 0, 0);
         public int Thickness { get; set; } = 1;
-        public bool Vertical { get; set; }
-        public float GrowBegin { get; set; } = 1;
-        public float GrowEnd { get; set; } = 1;
     }
 
     /// <summary>The stand-in font: every character is 0.6 x font size wide, a line is 1.4 x font size high.</summary>
@@ -353,8 +333,6 @@ namespace Godot
             new(text.Split('\n').Max(l => l.Length) * CharWidth(fontSize), LineHeight(fontSize) * text.Split('\n').Length);
         public Vector2 GetStringSize(string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1, int fontSize = 16) =>
             new((text ?? "").Length * CharWidth(fontSize), LineHeight(fontSize));
-        public Vector2 GetMultilineStringSize(string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1, int fontSize = 16) => TextSize(text ?? "", fontSize);
-        public float GetHeight(int fontSize = 16) => LineHeight(fontSize);
     }
     public partial class SystemFont : Font { }
 

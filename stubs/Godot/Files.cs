@@ -43,7 +43,6 @@ namespace Godot
         private FileStream _stream;
         private string _path;
 
-        public static Error GetOpenError() => _openError;
         public static bool FileExists(string path) => File.Exists(ProjectSettings.GlobalizePath(path));
 
         public static FileAccess Open(string path, ModeFlags flags)
@@ -70,12 +69,6 @@ namespace Godot
             return f?.GetAsText() ?? "";
         }
 
-        public bool IsOpen() => _stream != null;
-        public string GetPath() => _path;
-        public ulong GetLength() => (ulong)(_stream?.Length ?? 0);
-        public ulong GetPosition() => (ulong)(_stream?.Position ?? 0);
-        public bool EofReached() => _stream == null || _stream.Position >= _stream.Length;
-
         public string GetAsText(bool skipCr = false)
         {
             if (_stream == null) return "";
@@ -87,15 +80,6 @@ namespace Godot
             return skipCr ? s.Replace("\r", "") : s;
         }
 
-        public string GetLine()
-        {
-            if (_stream == null) return "";
-            int b;
-            var buf = new System.Collections.Generic.List<byte>();
-            while ((b = _stream.ReadByte()) >= 0 && b != '\n') buf.Add((byte)b);
-            return Encoding.UTF8.GetString(buf.ToArray()).TrimEnd('\r');
-        }
-
         public bool StoreString(string @string)
         {
             if (_stream == null) return false;
@@ -103,8 +87,6 @@ namespace Godot
             _stream.Flush();
             return true;
         }
-        public bool StoreLine(string line) => StoreString(line + "\n");
-        public void Flush() => _stream?.Flush();
 
         protected override void Dispose(bool disposing) => Close();
         public void Close()
@@ -124,17 +106,9 @@ namespace Godot
             return Directory.Exists(dir) ? new DirAccess { _dir = dir } : null;
         }
 
-        public string GetCurrentDir(bool includeDrive = true) => _dir;
         private string Resolve(string path) => path.Contains("://") ? ProjectSettings.GlobalizePath(path) : Path.Combine(_dir, path);
 
-        public bool FileExists(string path) => File.Exists(Resolve(path));
-        public bool DirExists(string path) => Directory.Exists(Resolve(path));
-        public Error MakeDirRecursive(string path) => MakeDirRecursiveAbsolute(Resolve(path));
         public Error Remove(string path) => RemoveAbsolute(Resolve(path));
-        public string[] GetFiles() => Array.ConvertAll(Directory.GetFiles(_dir), Path.GetFileName);
-        public string[] GetDirectories() => Array.ConvertAll(Directory.GetDirectories(_dir), Path.GetFileName);
-
-        public static bool DirExistsAbsolute(string path) => Directory.Exists(ProjectSettings.GlobalizePath(path));
 
         public static Error MakeDirRecursiveAbsolute(string path)
         {

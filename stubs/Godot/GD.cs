@@ -10,9 +10,6 @@ namespace Godot
 
         public static void Print(string what) => Console.Out.WriteLine(what);
         public static void Print(params object[] what) => Console.Out.WriteLine(Join(what));
-        public static void PrintRich(params object[] what) => Console.Out.WriteLine(Join(what));
-        public static void PrintS(params object[] what) => Console.Out.WriteLine(string.Join(" ", (what ?? System.Array.Empty<object>()).Select(Str)));
-        public static void PrintErr(params object[] what) => Console.Error.WriteLine(Join(what));
         public static void PushError(string message) => Console.Error.WriteLine("ERROR: " + message);
         public static void PushError(params object[] what) => PushError(Join(what));
         public static void PushWarning(string message) => Console.Error.WriteLine("WARNING: " + message);
@@ -27,14 +24,10 @@ namespace Godot
             catch (Exception e) { PushError(e.ToString()); }
         }
 
-        public static void Randomize() => _rng = new Random();
-        public static void Seed(ulong seed) => _rng = new Random(unchecked((int)seed ^ (int)(seed >> 32)));
         public static float Randf() => (float)_rng.NextDouble();
         public static uint Randi() => (uint)_rng.NextInt64(0, 1L << 32);
         public static double RandRange(double from, double to) => from + _rng.NextDouble() * (to - from);
         public static int RandRange(int from, int to) => from <= to ? _rng.Next(from, to + 1) : _rng.Next(to, from + 1);
-        public static double Randfn(double mean = 0, double deviation = 1)
-            => mean + deviation * Math.Sqrt(-2 * Math.Log(1 - _rng.NextDouble())) * Math.Cos(2 * Math.PI * _rng.NextDouble());
 
         public static Resource Load(string path) => ResourceLoader.Load(path);
         public static T Load<T>(string path) where T : class => ResourceLoader.Load<T>(path);

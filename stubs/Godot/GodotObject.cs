@@ -60,7 +60,6 @@ namespace Godot
 
         public ulong GetInstanceId() => _id;
         public static bool IsInstanceValid(GodotObject instance) => instance is not null && !instance._freed;
-        public static GodotObject InstanceFromId(ulong id) => null;
         public virtual bool IsQueuedForDeletion() => false;
         public void Dispose() { Dispose(true); GC.SuppressFinalize(this); }
         protected virtual void Dispose(bool disposing) { }
@@ -97,7 +96,6 @@ namespace Godot
             return @default;
         }
         public bool HasMeta(StringName name) => _meta != null && _meta.ContainsKey(name);
-        public void RemoveMeta(StringName name) => _meta?.Remove(name);
 
         /// <summary>The attached C# script (a Resource whose ResourcePath is the script's file), or Nil for a plain engine object.</summary>
         public Variant GetScript()
@@ -251,7 +249,6 @@ namespace Godot
 
         public GodotObject Target => _target;
         public StringName Method => _method ?? _delegate?.Method.Name;
-        public Delegate Delegate => _delegate;
 
         public static Callable From(Delegate d) => new Callable(d);
         public static Callable From(Action action) => new Callable(action);
@@ -265,9 +262,6 @@ namespace Godot
 
         /// <summary>False once the object it calls into has been freed.</summary>
         public bool IsValid() => _target is null ? _delegate != null : GodotObject.IsInstanceValid(_target);
-
-        public Variant Call(params Variant[] args) => Invoke(args);
-        public void CallDeferred(params Variant[] args) { var self = this; SceneTree.Defer(_target, () => self.Invoke(args)); }
 
         internal Variant Invoke(Variant[] args)
         {
@@ -293,8 +287,6 @@ namespace Godot
             : other._delegate == null && ReferenceEquals(_target, other._target) && _method == other._method;
         public override bool Equals(object obj) => obj is Callable c && Equals(c);
         public override int GetHashCode() => _delegate?.GetHashCode() ?? HashCode.Combine(_target, _method?.ToString());
-        public static bool operator ==(Callable a, Callable b) => a.Equals(b);
-        public static bool operator !=(Callable a, Callable b) => !a.Equals(b);
         public override string ToString() => _delegate != null ? $"Delegate::{_delegate.Method.Name}" : $"{_target}::{_method}";
     }
 

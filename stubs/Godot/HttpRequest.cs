@@ -26,20 +26,12 @@ namespace Godot
             BodySizeLimitExceeded, BodyDecompressFailed, RequestFailed, DownloadFileCantOpen, DownloadFileWriteError, RedirectLimitReached, Timeout
         }
 
-        public delegate void RequestCompletedEventHandler(long result, long responseCode, string[] headers, byte[] body);
-        public event RequestCompletedEventHandler RequestCompleted
-        {
-            add => Connect(SignalName.RequestCompleted, Callable.From(value));
-            remove => Disconnect(SignalName.RequestCompleted, Callable.From(value));
-        }
-
         private static readonly System.Net.Http.HttpClient _client = new(new SocketsHttpHandler { UseCookies = false }) { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
         private HttpClient.Status _status = HttpClient.Status.Disconnected;
         private CancellationTokenSource _cts;
 
         /// <summary>Seconds before the request fails with Result.Timeout; 0 = none.</summary>
         public double Timeout { get; set; }
-        public int MaxRedirects { get; set; } = 8;
         public HttpClient.Status GetHttpClientStatus() => _status;
 
         /// <summary>The URL actually used: with GODOT_HTTP_ORIGIN set, its scheme, host and port replace the URL's.</summary>
@@ -52,8 +44,6 @@ namespace Godot
 
         public Error Request(string url, string[] customHeaders = null, HttpClient.Method method = HttpClient.Method.Get, string requestData = "")
             => Send(url, customHeaders, method, Encoding.UTF8.GetBytes(requestData ?? ""));
-        public Error RequestRaw(string url, string[] customHeaders, HttpClient.Method method, byte[] requestDataRaw)
-            => Send(url, customHeaders, method, requestDataRaw ?? System.Array.Empty<byte>());
 
         private Error Send(string url, string[] customHeaders, HttpClient.Method method, byte[] body)
         {

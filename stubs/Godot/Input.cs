@@ -19,7 +19,6 @@ namespace Godot
     {
         public int Device { get; set; }
         public virtual bool IsPressed() => false;
-        public bool IsEcho() => this is InputEventKey { Echo: true };
         /// <summary>A copy with positions mapped by a transform (Godot's xformed_by); the global position is kept.</summary>
         public virtual InputEvent XformedBy(Transform2D xform, Vector2? localOfs = null) => this;
         internal T CopyBase<T>(T e) where T : InputEvent { e.Device = Device; return e; }
@@ -38,8 +37,6 @@ namespace Godot
         public bool Pressed { get; set; }
         public bool Echo { get; set; }
         public Key Keycode { get; set; }
-        public Key PhysicalKeycode { get; set; }
-        public long Unicode { get; set; }
         public override bool IsPressed() => Pressed;
     }
 

@@ -14,8 +14,6 @@ namespace Godot
 
         public Variant Data { get; set; }
         public string GetErrorMessage() => _error;
-        public int GetErrorLine() => _errorLine;
-        public string GetParsedText() => "";
 
         public Error Parse(string jsonText, bool keepText = false)
         {

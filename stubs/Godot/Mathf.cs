@@ -11,12 +11,8 @@ namespace Godot
         public static double Abs(double s) => Math.Abs(s);
         public static float Ceil(float s) => MathF.Ceiling(s);
         public static double Ceil(double s) => Math.Ceiling(s);
-        public static float Floor(float s) => MathF.Floor(s);
-        public static double Floor(double s) => Math.Floor(s);
         public static int FloorToInt(float s) => (int)MathF.Floor(s);
         public static int FloorToInt(double s) => (int)Math.Floor(s);
-        public static int CeilToInt(float s) => (int)MathF.Ceiling(s);
-        public static int RoundToInt(float s) => (int)MathF.Round(s, MidpointRounding.AwayFromZero);
         public static float Round(float s) => MathF.Round(s, MidpointRounding.AwayFromZero);
         public static double Round(double s) => Math.Round(s, MidpointRounding.AwayFromZero);
         public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
@@ -32,7 +28,6 @@ namespace Godot
         public static double Sin(double s) => Math.Sin(s);
         public static float Cos(float s) => MathF.Cos(s);
         public static double Cos(double s) => Math.Cos(s);
-        public static float Atan2(float y, float x) => MathF.Atan2(y, x);
         public static float Sqrt(float s) => MathF.Sqrt(s);
         public static double Sqrt(double s) => Math.Sqrt(s);
         public static float Pow(float x, float y) => MathF.Pow(x, y);
@@ -45,7 +40,6 @@ namespace Godot
         public static int Sign(double s) => Math.Sign(s);
         public static float Lerp(float from, float to, float w) => from + (to - from) * w;
         public static double Lerp(double from, double to, double w) => from + (to - from) * w;
-        public static float InverseLerp(float from, float to, float w) => (w - from) / (to - from);
         public static float LerpAngle(float from, float to, float w)
         {
             float d = (to - from) % Tau;
@@ -56,13 +50,11 @@ namespace Godot
             double t = Math.PI * 2, d = (to - from) % t;
             return from + ((2 * d) % t - d) * w;
         }
-        public static float MoveToward(float from, float to, float delta) => MathF.Abs(to - from) <= delta ? to : from + MathF.Sign(to - from) * delta;
         public static bool IsEqualApprox(float a, float b) => a == b || MathF.Abs(a - b) < MathF.Max(Epsilon * MathF.Abs(a), Epsilon);
         public static bool IsEqualApprox(double a, double b) => a == b || Math.Abs(a - b) < Math.Max(1e-14 * Math.Abs(a), 1e-14);
         public static bool IsZeroApprox(float s) => MathF.Abs(s) < Epsilon;
         public static float LinearToDb(float l) => MathF.Log(l) * 8.6858896380650365530225783783321f;
         public static double LinearToDb(double l) => Math.Log(l) * 8.6858896380650365530225783783321;
-        public static float DbToLinear(float db) => MathF.Exp(db * 0.11512925464970228420089957273422f);
         public static int PosMod(int a, int b) { int c = a % b; return (c < 0 && b > 0) || (c > 0 && b < 0) ? c + b : c; }
         public static float PosMod(float a, float b) { float c = a % b; return (c < 0 && b > 0) || (c > 0 && b < 0) ? c + b : c; }
         public static double PosMod(double a, double b) { double c = a % b; return (c < 0 && b > 0) || (c > 0 && b < 0) ? c + b : c; }

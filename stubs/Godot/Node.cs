@@ -52,22 +52,9 @@ namespace Godot
         }
 
         public ProcessModeEnum ProcessMode { get; set; } = ProcessModeEnum.Inherit;
-        public int ProcessPriority { get; set; }
-        public Node Owner { get; set; }
         public string SceneFilePath { get; set; } = "";
-        private bool _processing = true, _physicsProcessing = true, _processInput = true, _processUnhandledInput = true;
-        public void SetProcess(bool enable) => _processing = enable;
-        public bool IsProcessing() => _processing;
-        public void SetPhysicsProcess(bool enable) => _physicsProcessing = enable;
-        public void SetProcessInput(bool enable) => _processInput = enable;
-        public void SetProcessUnhandledInput(bool enable) => _processUnhandledInput = enable;
-        internal bool InputEnabled => _processInput;
-        internal bool UnhandledInputEnabled => _processUnhandledInput;
 
-        public event Action Ready { add => Connect(SignalName.Ready, Callable.From(value)); remove => Disconnect(SignalName.Ready, Callable.From(value)); }
-        public event Action TreeEntered { add => Connect(SignalName.TreeEntered, Callable.From(value)); remove => Disconnect(SignalName.TreeEntered, Callable.From(value)); }
         public event Action TreeExiting { add => Connect(SignalName.TreeExiting, Callable.From(value)); remove => Disconnect(SignalName.TreeExiting, Callable.From(value)); }
-        public event Action TreeExited { add => Connect(SignalName.TreeExited, Callable.From(value)); remove => Disconnect(SignalName.TreeExited, Callable.From(value)); }
 
         public virtual void _Ready() { }
         public virtual void _EnterTree() { }
@@ -81,7 +68,6 @@ namespace Godot
 
         // --- tree structure ---
         public bool IsInsideTree() => _tree != null;
-        public bool IsNodeReady() => _readyDone;
         public SceneTree GetTree()
         {
             if (_tree == null) GD.PushError("Parameter \"data.tree\" is null.");
@@ -94,7 +80,6 @@ namespace Godot
         internal List<Node> ChildList => _children;
         public Node GetChild(int idx, bool includeInternal = false) => _children[idx < 0 ? idx + _children.Count : idx];
         public T GetChild<T>(int idx, bool includeInternal = false) where T : class => GetChild(idx) as T;
-        public int GetIndex(bool includeInternal = false) => _parent?._children.IndexOf(this) ?? -1;
 
         public Viewport GetViewport()
         {
@@ -123,20 +108,6 @@ namespace Godot
             if (_tree != null) node.EnterTree(_tree);
         }
 
-        public void AddSibling(Node sibling, bool forceReadableName = false)
-        {
-            if (_parent == null) { GD.PushError("Can't add sibling to a node without a parent."); return; }
-            _parent.AddChild(sibling, forceReadableName);
-            _parent.MoveChild(sibling, GetIndex() + 1);
-        }
-
-        public void MoveChild(Node childNode, int toIndex)
-        {
-            if (!_children.Remove(childNode)) return;
-            if (toIndex < 0) toIndex += _children.Count + 1;
-            _children.Insert(Math.Clamp(toIndex, 0, _children.Count), childNode);
-        }
-
         public void RemoveChild(Node node)
         {
             if (node == null || node._parent != this) { GD.PushError($"Cannot remove child node '{node?.Name}' as it is not a child of this node."); return; }
@@ -145,12 +116,6 @@ namespace Godot
             node._parent = null;
             node.Notification(NotificationUnparented);
             if (node._tree == null && _tree != null) node.AfterExitTree();
-        }
-
-        public void Reparent(Node newParent, bool keepGlobalTransform = true)
-        {
-            _parent?.RemoveChild(this);
-            newParent.AddChild(this);
         }
 
         private void ValidateChildName(Node child)
@@ -316,8 +281,6 @@ namespace Godot
                 _ => !_tree.Paused,
             };
         }
-        internal bool ProcessEnabled => _processing;
-        internal bool PhysicsProcessEnabled => _physicsProcessing;
 
         public override string ToString() => _name.IsEmpty ? base.ToString() : $"{_name}:{base.ToString()}";
     }

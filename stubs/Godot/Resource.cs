@@ -20,7 +20,6 @@ namespace Godot
         public new class PropertyName : RefCounted.PropertyName { }
 
         public string ResourcePath { get; set; } = "";
-        public string ResourceName { get; set; } = "";
 
         /// <summary>A shallow copy (sub-resources shared) as a new object without path or connections.</summary>
         public virtual Resource Duplicate(bool subresources = false)
@@ -47,7 +46,6 @@ namespace Godot
     {
         internal Func<Node> Factory;
         public enum GenEditState { Disabled, Instance, Main, MainInherited }
-        public bool CanInstantiate() => Factory != null;
 
         public Node Instantiate(GenEditState editState = GenEditState.Disabled)
         {
@@ -139,7 +137,6 @@ namespace Godot
         public new class PropertyName : Resource.PropertyName { }
         public virtual int GetWidth() => 0;
         public virtual int GetHeight() => 0;
-        public Vector2 GetSize() => new Vector2(GetWidth(), GetHeight());
         /// <summary>Nothing is rendered here: a blank (transparent black) image of the texture's size.</summary>
         public virtual Image GetImage() => Image.CreateEmpty(GetWidth(), GetHeight(), false, Image.Format.Rgba8);
     }
@@ -154,7 +151,6 @@ namespace Godot
     public partial class ImageTexture : Texture2D
     {
         private Image _image;
-        public static ImageTexture CreateFromImage(Image image) => new ImageTexture { _image = image };
         public override int GetWidth() => _image?.GetWidth() ?? 0;
         public override int GetHeight() => _image?.GetHeight() ?? 0;
         public override Image GetImage() => _image;
@@ -168,11 +164,9 @@ namespace Godot
 
         public static Image CreateEmpty(int width, int height, bool useMipmaps, Format format)
             => new Image { _w = width, _h = height, _rgba = new byte[Math.Max(0, width * height * 4)] };
-        public static Image Create(int width, int height, bool useMipmaps, Format format) => CreateEmpty(width, height, useMipmaps, format);
 
         public int GetWidth() => _w;
         public int GetHeight() => _h;
-        public Vector2I GetSize() => new Vector2I(_w, _h);
         public Color GetPixel(int x, int y)
         {
             if (x < 0 || y < 0 || x >= _w || y >= _h) { GD.PushError($"Index p_x = {x}, p_y = {y} is out of bounds."); return new Color(0, 0, 0, 0); }
@@ -185,7 +179,6 @@ namespace Godot
             int i = (y * _w + x) * 4;
             _rgba[i] = B(color.R); _rgba[i + 1] = B(color.G); _rgba[i + 2] = B(color.B); _rgba[i + 3] = B(color.A);
         }
-        public void Fill(Color color) { for (int y = 0; y < _h; y++) for (int x = 0; x < _w; x++) SetPixel(x, y, color); }
         private static byte B(float f) => (byte)Math.Clamp((int)Math.Round(f * 255), 0, 255);
 
         /// <summary>Writes a real RGBA8 PNG file.</summary>
@@ -257,7 +250,6 @@ namespace Godot
     public partial class AudioStreamOggVorbis : AudioStream
     {
         public bool Loop { get; set; }
-        public double LoopOffset { get; set; }
         internal double Length;
         public override double GetLength() => Length;
         /// <summary>Seconds in an Ogg Vorbis file: the last page's granule position over the identification header's sample rate; 0 if unreadable.</summary>

@@ -14,7 +14,6 @@ namespace Godot
         public new class PropertyName : GodotObject.PropertyName { }
         public virtual void _Initialize() { }
         public virtual bool _Process(double delta) => false;
-        public virtual bool _PhysicsProcess(double delta) => false;
         public virtual void _Finalize() { }
     }
 
@@ -34,7 +33,6 @@ namespace Godot
         public Window GetRoot() => Root;
         public Node CurrentScene { get; set; }
         public bool Paused { get; set; }
-        public bool AutoAcceptQuit { get; set; } = true;
 
         // Host API (stand-in only).
         public static SceneTree Current { get; private set; }
@@ -51,9 +49,6 @@ namespace Godot
         private static readonly ConcurrentQueue<(GodotObject target, Action action)> _deferred = new(); // call_deferred is thread-safe in Godot
         private static readonly List<Node> _deleteQueue = new();
         private static readonly ConcurrentQueue<Action> _posted = new();
-
-        public event Action ProcessFrame { add => Connect(SignalName.ProcessFrame, Callable.From(value)); remove => Disconnect(SignalName.ProcessFrame, Callable.From(value)); }
-        public event Action PhysicsFrame { add => Connect(SignalName.PhysicsFrame, Callable.From(value)); remove => Disconnect(SignalName.PhysicsFrame, Callable.From(value)); }
 
         public SceneTree()
         {
@@ -95,23 +90,7 @@ namespace Godot
             return Error.Ok;
         }
 
-        public Error ChangeSceneToPacked(PackedScene packedScene)
-        {
-            if (packedScene == null) return Error.InvalidParameter;
-            var old = CurrentScene;
-            Defer(this, () =>
-            {
-                if (IsInstanceValid(old)) old.Free();
-                var scene = packedScene.Instantiate();
-                Root.AddChild(scene);
-                CurrentScene = scene;
-            });
-            return Error.Ok;
-        }
-        public Error ChangeSceneToFile(string path) => ChangeSceneToPacked(ResourceLoader.Load<PackedScene>(path));
-
         public int GetNodeCount() { var l = new List<Node>(); Root.CollectTree(l); return l.Count; }
-        public long GetFrame() => FrameCount;
 
         /// <summary>Makes this the current tree, calls _Initialize once, then runs frames until Quit (returns its code) or maxFrames ran (returns 0).</summary>
         public int Run(int maxFrames = -1)
@@ -178,12 +157,12 @@ namespace Godot
             var nodes = new List<Node>();
             Root.CollectTree(nodes);
             foreach (var n in nodes)
-                if (IsInstanceValid(n) && n.PhysicsProcessEnabled && n.CanProcess()) GD.Guard(() => n._PhysicsProcess(FrameTime));
+                if (IsInstanceValid(n) && n.CanProcess()) GD.Guard(() => n._PhysicsProcess(FrameTime));
             bool quit = false;
             GD.Guard(() => quit = _Process(FrameTime));
             if (quit) Quit();
             foreach (var n in nodes)
-                if (IsInstanceValid(n) && n.ProcessEnabled && n.CanProcess()) GD.Guard(() => n._Process(FrameTime));
+                if (IsInstanceValid(n) && n.CanProcess()) GD.Guard(() => n._Process(FrameTime));
             LastProcessTime = sw.Elapsed.TotalSeconds;
             AfterProcess();
             FlushMessages();

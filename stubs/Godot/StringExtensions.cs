@@ -24,11 +24,6 @@ namespace Godot
             int dot = path.LastIndexOf('.');
             return dot > path.LastIndexOf('/') ? path.Substring(0, dot) : path;
         }
-        public static string GetExtension(this string path)
-        {
-            int dot = path.LastIndexOf('.');
-            return dot > path.LastIndexOf('/') ? path.Substring(dot + 1) : "";
-        }
         public static string StripEdges(this string s, bool left = true, bool right = true) =>
             left && right ? s.Trim() : left ? s.TrimStart() : right ? s.TrimEnd() : s;
         public static string Substr(this string s, int from, int len = -1)

@@ -19,16 +19,10 @@ namespace Godot
             int i = System.Array.FindIndex(a, x => x == "--" || x == "++");
             return i < 0 ? System.Array.Empty<string>() : a.Skip(i + 1).ToArray();
         }
-        public static string[] GetCmdlineArgs() => Environment.GetCommandLineArgs().Skip(1).ToArray();
         public static string GetName() => OperatingSystem.IsWindows() ? "Windows" : OperatingSystem.IsMacOS() ? "macOS" : "Linux";
         public static string GetVersion() => Environment.OSVersion.Version.ToString();
-        public static string GetLocale() => "en_US";
         public static string GetLocaleLanguage() => "en";
         public static int GetProcessorCount() => Environment.ProcessorCount;
-        public static bool IsDebugBuild() => true;
-        public static bool HasFeature(string tagName) => tagName is "pc" or "headless" or "debug" or "template" || tagName == GetName().ToLowerInvariant();
-        public static string GetUserDataDir() => ProjectSettings.UserDir;
-        public static string GetEnvironment(string variable) => Environment.GetEnvironmentVariable(variable) ?? "";
     }
 
     public static partial class Time
@@ -45,11 +39,6 @@ namespace Godot
     {
         public static double GetFramesPerSecond() => 60.0;
         public static ulong GetProcessFrames() => (ulong)(SceneTree.Current?.FrameCount ?? 0);
-        public static ulong GetPhysicsFrames() => GetProcessFrames();
-        public static double TimeScale { get; set; } = 1.0;
-        public static int MaxFps { get; set; }
-        public static bool IsEditorHint() => false;
-        public static MainLoop GetMainLoop() => SceneTree.Current;
     }
 
     public static partial class Performance
@@ -99,6 +88,5 @@ namespace Godot
         public static string ClipboardGet() => _clipboard;
         public static int ScreenGetDpi(int screen = -1) => 96;
         public static Vector2I ScreenGetSize(int screen = -1) => new Vector2I(1920, 1080);
-        public static int GetScreenCount() => 1;
     }
 }

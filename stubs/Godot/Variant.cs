@@ -30,15 +30,7 @@ namespace Godot
         public static Variant From<T>(in T from) => FromObject(from);
         public static Variant CreateFrom<T>(in T from) => FromObject(from);
         public T As<T>() => (T)ConvertTo(this, typeof(T));
-        public bool AsBool() => (bool)this;
-        public int AsInt32() => (int)this;
-        public long AsInt64() => (long)this;
         public float AsSingle() => (float)this;
-        public double AsDouble() => (double)this;
-        public string AsString() => ToString();
-        public StringName AsStringName() => (StringName)this;
-        public Vector2 AsVector2() => (Vector2)this;
-        public GodotObject AsGodotObject() => (GodotObject)this;
         public Godot.Collections.Array AsGodotArray() => (Godot.Collections.Array)this;
         public Godot.Collections.Dictionary AsGodotDictionary() => (Godot.Collections.Dictionary)this;
 
@@ -266,8 +258,6 @@ namespace Godot
         private readonly string _path;
         public NodePath() { _path = ""; }
         public NodePath(string path) { _path = path ?? ""; }
-        public bool IsAbsolute() => _path.StartsWith("/");
-        public bool IsEmpty => _path.Length == 0;
         public static implicit operator NodePath(string from) => from == null ? null : new NodePath(from);
         public static implicit operator string(NodePath from) => from?._path;
         public bool Equals(NodePath other) => other is not null && other._path == _path;

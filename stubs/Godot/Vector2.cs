@@ -11,19 +11,15 @@ namespace Godot
         public static Vector2 Zero => new(0, 0);
         public static Vector2 One => new(1, 1);
         public static Vector2 Right => new(1, 0);
-        public static Vector2 Left => new(-1, 0);
-        public static Vector2 Up => new(0, -1);
         public static Vector2 Down => new(0, 1);
         public float Length() => MathF.Sqrt(X * X + Y * Y);
         public float LengthSquared() => X * X + Y * Y;
         public Vector2 Normalized() { float l = Length(); return l == 0 ? Zero : new(X / l, Y / l); }
         public float Angle() => MathF.Atan2(Y, X);
-        public float Dot(Vector2 o) => X * o.X + Y * o.Y;
         public float DistanceTo(Vector2 o) => (o - this).Length();
         public float DistanceSquaredTo(Vector2 o) => (o - this).LengthSquared();
         public Vector2 Lerp(Vector2 to, float w) => new(X + (to.X - X) * w, Y + (to.Y - Y) * w);
         public Vector2 Rotated(float a) { float c = MathF.Cos(a), s = MathF.Sin(a); return new(X * c - Y * s, X * s + Y * c); }
-        public Vector2 Abs() => new(MathF.Abs(X), MathF.Abs(Y));
         public static Vector2 FromAngle(float a) => new(MathF.Cos(a), MathF.Sin(a));
         public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.X + b.X, a.Y + b.Y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.X - b.X, a.Y - b.Y);
@@ -46,20 +42,11 @@ namespace Godot
     {
         public int X, Y;
         public Vector2I(int x, int y) { X = x; Y = y; }
-        public static Vector2I Zero => new(0, 0);
-        public static Vector2I One => new(1, 1);
         public static Vector2I Left => new(-1, 0);
-        public static Vector2I Right => new(1, 0);
-        public static Vector2I Up => new(0, -1);
-        public static Vector2I Down => new(0, 1);
         public static Vector2I operator +(Vector2I a, Vector2I b) => new(a.X + b.X, a.Y + b.Y);
-        public static Vector2I operator -(Vector2I a, Vector2I b) => new(a.X - b.X, a.Y - b.Y);
-        public static Vector2I operator -(Vector2I a) => new(-a.X, -a.Y);
-        public static Vector2I operator *(Vector2I a, int s) => new(a.X * s, a.Y * s);
         public static bool operator ==(Vector2I a, Vector2I b) => a.X == b.X && a.Y == b.Y;
         public static bool operator !=(Vector2I a, Vector2I b) => !(a == b);
         public static implicit operator Vector2(Vector2I v) => new(v.X, v.Y);
-        public static explicit operator Vector2I(Vector2 v) => new((int)v.X, (int)v.Y);
         public bool Equals(Vector2I o) => this == o;
         public override bool Equals(object o) => o is Vector2I v && this == v;
         public override int GetHashCode() => HashCode.Combine(X, Y);
@@ -83,7 +70,6 @@ namespace Godot
             e = new(MathF.Max(e.X, to.X), MathF.Max(e.Y, to.Y));
             return new Rect2(b, e - b);
         }
-        public bool Intersects(Rect2 o) => Position.X < o.End.X && o.Position.X < End.X && Position.Y < o.End.Y && o.Position.Y < End.Y;
         public static bool operator ==(Rect2 a, Rect2 b) => a.Position == b.Position && a.Size == b.Size;
         public static bool operator !=(Rect2 a, Rect2 b) => !(a == b);
         public bool Equals(Rect2 o) => this == o;

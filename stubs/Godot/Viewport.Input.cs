@@ -21,7 +21,6 @@ namespace Godot
         public Vector2 GetMousePosition() => _mousePos;
         public Rect2 GetVisibleRect() => new(Vector2.Zero, ViewportSize);
         public Camera2D GetCamera2D() => _camera is { } c && IsInstanceValid(c) && c.IsInsideTree() && c.GetViewport() == this ? c : null;
-        public Control GuiGetFocusOwner() => _focus;
         /// <summary>The current Camera2D's transform, else CanvasTransform.</summary>
         public Transform2D GetCanvasTransform() =>
             GetCamera2D() is { Enabled: true } cam ? cam.CanvasTransform(GetVisibleRect().Size) : CanvasTransform;
@@ -36,7 +35,7 @@ namespace Godot
             for (int i = nodes.Count - 1; i >= 0 && !_inputHandled; i--)
             {
                 var n = nodes[i];
-                if (IsInstanceValid(n) && n.IsInsideTree() && n.InputEnabled && n.CanProcess()) GD.Guard(() => n._Input(@event));
+                if (IsInstanceValid(n) && n.IsInsideTree() && n.CanProcess()) GD.Guard(() => n._Input(@event));
             }
             if (!_inputHandled && !GuiDisableInput) GuiInputEvent(@event);
             if (@event is InputEventKey)
@@ -44,12 +43,12 @@ namespace Godot
                 for (int i = nodes.Count - 1; i >= 0 && !_inputHandled; i--)
                     if (nodes[i] is var n && IsInstanceValid(n) && n.IsInsideTree() && n.CanProcess()) GD.Guard(() => n._ShortcutInput(@event));
                 for (int i = nodes.Count - 1; i >= 0 && !_inputHandled; i--)
-                    if (nodes[i] is var n && IsInstanceValid(n) && n.IsInsideTree() && n.UnhandledInputEnabled && n.CanProcess()) GD.Guard(() => n._UnhandledKeyInput(@event));
+                    if (nodes[i] is var n && IsInstanceValid(n) && n.IsInsideTree() && n.CanProcess()) GD.Guard(() => n._UnhandledKeyInput(@event));
             }
             for (int i = nodes.Count - 1; i >= 0 && !_inputHandled; i--)
             {
                 var n = nodes[i];
-                if (IsInstanceValid(n) && n.IsInsideTree() && n.UnhandledInputEnabled && n.CanProcess()) GD.Guard(() => n._UnhandledInput(@event));
+                if (IsInstanceValid(n) && n.IsInsideTree() && n.CanProcess()) GD.Guard(() => n._UnhandledInput(@event));
             }
         }
 

@@ -22,7 +22,6 @@ namespace Godot
 
         public Vector2I Size { get; set; } = new Vector2I(1920, 1080);
         public float ContentScaleFactor { get; set; } = 1f;
-        public string Title { get; set; } = "";
         internal override Vector2I ViewportSize => Size;
     }
 
