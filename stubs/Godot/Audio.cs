@@ -30,7 +30,7 @@ namespace Godot
             if (!Playing || StreamPaused || Stream == null) return;
             _pos += delta * PitchScale;
             double len = Stream.GetLength();
-            bool loop = Stream is AudioStreamOggVorbis { Loop: true } or AudioStreamMP3 { Loop: true };
+            bool loop = Stream is AudioStreamOggVorbis { Loop: true };
             if (len <= 0 || _pos < len) return;
             if (loop) { _pos %= len; return; }
             Playing = false;
@@ -43,7 +43,6 @@ namespace Godot
     {
         private static readonly List<string> Buses = new() { "Master", "Music", "SFX" };
         private static readonly Dictionary<int, float> Volumes = new();
-        private static readonly Dictionary<int, bool> Mutes = new();
         public static int GetBusIndex(StringName busName) => Buses.IndexOf(busName);
         public static void SetBusVolumeDb(int busIdx, float volumeDb) => Volumes[busIdx] = volumeDb;
         public static float GetBusVolumeDb(int busIdx) => Volumes.TryGetValue(busIdx, out var v) ? v : 0;

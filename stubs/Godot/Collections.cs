@@ -40,18 +40,9 @@ namespace Godot.Collections
         public void Insert(int index, Variant item) => Items.Insert(index, item);
         public bool Remove(Variant item) => Items.Remove(item);
         public void RemoveAt(int index) => Items.RemoveAt(index);
-        public void Shuffle() { for (int i = Items.Count - 1; i > 0; i--) { int j = (int)(GD.Randi() % (uint)(i + 1)); (Items[i], Items[j]) = (Items[j], Items[i]); } }
         public void Sort() { var sorted = Items.OrderBy(v => v, VariantComparer.Instance).ToList(); Items.Clear(); Items.AddRange(sorted); }
         public void Reverse() => Items.Reverse();
-        public Variant PickRandom() => Items.Count == 0 ? default : Items[(int)(GD.Randi() % (uint)Items.Count)];
         public Array Duplicate(bool deep = false) => new Array(Items.Select(v => deep ? DeepCopy(v) : v));
-        public Array Slice(int begin, int end = int.MaxValue)
-        {
-            if (begin < 0) begin += Items.Count;
-            if (end < 0) end += Items.Count;
-            end = Math.Min(end, Items.Count);
-            return new Array(Items.Skip(begin).Take(Math.Max(0, end - begin)));
-        }
         public void CopyTo(Variant[] array, int arrayIndex) => Items.CopyTo(array, arrayIndex);
         public IEnumerator<Variant> GetEnumerator() { int count = Items.Count; for (int i = 0; i < count; i++) yield return Items[i]; }
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

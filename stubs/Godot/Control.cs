@@ -20,8 +20,6 @@ namespace Godot
         public enum MouseFilterEnum { Stop, Pass, Ignore }
         public enum FocusModeEnum { None, Click, All }
         public enum GrowDirection { Begin, End, Both }
-        public const int NotificationResized = 40, NotificationMouseEnter = 41, NotificationMouseExit = 42, NotificationFocusEnter = 43,
-            NotificationFocusExit = 44, NotificationThemeChanged = 45;
 
         public delegate void GuiInputEventHandler(InputEvent @event);
         public event GuiInputEventHandler GuiInput { add => Connect(SignalName.GuiInput, Callable.From(value)); remove => Disconnect(SignalName.GuiInput, Callable.From(value)); }

@@ -40,11 +40,10 @@ namespace Godot
             public static readonly StringName EmitSignal = "emit_signal", Call = "call", CallDeferred = "call_deferred", Connect = "connect",
                 Disconnect = "disconnect", Free = "free", SetMeta = "set_meta", GetMeta = "get_meta", HasMethod = "has_method";
         }
-        public class SignalName { public static readonly StringName ScriptChanged = "script_changed", PropertyListChanged = "property_list_changed"; }
+        public class SignalName { }
         public class PropertyName { }
 
         public enum ConnectFlags { Deferred = 1, Persist = 2, OneShot = 4, ReferenceCounted = 8 }
-        public const long NotificationPostinitialize = 0;
         public const long NotificationPredelete = 1;
 
         private static ulong _nextId = 1;

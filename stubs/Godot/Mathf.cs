@@ -34,7 +34,6 @@ namespace Godot
         public static double Pow(double x, double y) => Math.Pow(x, y);
         public static float DegToRad(float d) => d * (Pi / 180f);
         public static double DegToRad(double d) => d * (Math.PI / 180.0);
-        public static float RadToDeg(float r) => r * (180f / Pi);
         public static int Sign(int s) => Math.Sign(s);
         public static int Sign(float s) => Math.Sign(s);
         public static int Sign(double s) => Math.Sign(s);

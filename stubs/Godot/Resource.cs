@@ -104,8 +104,6 @@ namespace Godot
                     var (w, h) = Image.ReadPngSize(file);
                     return new CompressedTexture2D { Width = w, Height = h };
                 case ".ogg": return new AudioStreamOggVorbis { Length = AudioStreamOggVorbis.ReadLength(file) };
-                case ".wav": return new AudioStreamWav();
-                case ".mp3": return new AudioStreamMP3();
                 default: return new Resource();
             }
         }
@@ -148,14 +146,6 @@ namespace Godot
         public override int GetHeight() => Height;
     }
 
-    public partial class ImageTexture : Texture2D
-    {
-        private Image _image;
-        public override int GetWidth() => _image?.GetWidth() ?? 0;
-        public override int GetHeight() => _image?.GetHeight() ?? 0;
-        public override Image GetImage() => _image;
-    }
-
     public partial class Image : Resource
     {
         public enum Format { L8, La8, R8, Rg8, Rgb8, Rgba8 }
@@ -173,13 +163,6 @@ namespace Godot
             int i = (y * _w + x) * 4;
             return new Color(_rgba[i] / 255f, _rgba[i + 1] / 255f, _rgba[i + 2] / 255f, _rgba[i + 3] / 255f);
         }
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x < 0 || y < 0 || x >= _w || y >= _h) return;
-            int i = (y * _w + x) * 4;
-            _rgba[i] = B(color.R); _rgba[i + 1] = B(color.G); _rgba[i + 2] = B(color.B); _rgba[i + 3] = B(color.A);
-        }
-        private static byte B(float f) => (byte)Math.Clamp((int)Math.Round(f * 255), 0, 255);
 
         /// <summary>Writes a real RGBA8 PNG file.</summary>
         public Error SavePng(string path)
@@ -262,6 +245,4 @@ namespace Godot
             return rate == 0 ? 0 : BitConverter.ToInt64(b, last + 6) / (double)rate;
         }
     }
-    public partial class AudioStreamWav : AudioStream { }
-    public partial class AudioStreamMP3 : AudioStream { public bool Loop { get; set; } }
 }

@@ -38,7 +38,6 @@ namespace Godot
     public static partial class Engine
     {
         public static double GetFramesPerSecond() => 60.0;
-        public static ulong GetProcessFrames() => (ulong)(SceneTree.Current?.FrameCount ?? 0);
     }
 
     public static partial class Performance

@@ -31,7 +31,6 @@ namespace Godot
         public static Variant CreateFrom<T>(in T from) => FromObject(from);
         public T As<T>() => (T)ConvertTo(this, typeof(T));
         public float AsSingle() => (float)this;
-        public Godot.Collections.Array AsGodotArray() => (Godot.Collections.Array)this;
         public Godot.Collections.Dictionary AsGodotDictionary() => (Godot.Collections.Dictionary)this;
 
         internal static Variant FromObject(object o)

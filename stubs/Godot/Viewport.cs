@@ -4,7 +4,7 @@ namespace Godot
     public partial class Viewport : Node
     {
         public new class MethodName : Node.MethodName { }
-        public new class SignalName : Node.SignalName { public static readonly StringName SizeChanged = "size_changed"; }
+        public new class SignalName : Node.SignalName { }
         public new class PropertyName : Node.PropertyName { }
 
         /// <summary>The viewport's size in pixels (Window.Size or SubViewport.Size).</summary>
@@ -17,7 +17,7 @@ namespace Godot
     public partial class Window : Viewport
     {
         public new class MethodName : Viewport.MethodName { }
-        public new class SignalName : Viewport.SignalName { public static readonly StringName CloseRequested = "close_requested"; }
+        public new class SignalName : Viewport.SignalName { }
         public new class PropertyName : Viewport.PropertyName { }
 
         public Vector2I Size { get; set; } = new Vector2I(1920, 1080);
