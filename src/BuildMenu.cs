@@ -319,7 +319,10 @@ public partial class BuildMenu : Control
         GameState gs = GetNode<GameState>("/root/GameState");
         // The currency amount passed in is not used; affordability is recomputed from scratch.
         gs.CurrencyChanged += (int _a) => { UpdateAffordability(); };
-        gs.StatsChanged += UpdateResourceDisplay;
+        // Prices depend on ModuleCounts, which change after the scrap is spent.
+        gs.StatsChanged += UpdateAffordability;
+        // Research points grow every frame without a signal.
+        GetTree().Connect(SceneTree.SignalName.ProcessFrame, Callable.From(UpdateResourceDisplay));
 
         // Prestige: rebuild module grid + upgrades when multi-modules unlock
         gs.PrestigeChanged += OnPrestigeChanged;
@@ -1086,8 +1089,6 @@ public partial class BuildMenu : Control
         bool affordable = gs.Scrap >= cost;
         label.Text = cost.ToString();
         label.AddThemeColorOverride("font_color", affordable ? ColorYellow : ColorRed);
-        // Unaffordable buttons are dimmed but stay selectable.
-        btn.Modulate = affordable ? Colors.White : new Color(1, 1, 1, 0.5f);
     }
 
     void UpdateUpgradeRow(string key)

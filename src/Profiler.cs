@@ -35,7 +35,7 @@ public partial class Profiler : CanvasLayer
 	// Accumulated errors (sent with next snapshot)
 	private readonly Array<string> _errorLog = [];
 	private HttpRequest _httpRequest;
-	private float _sessionStartTime;
+	private double _sessionStartTime;
 	private const int MaxErrorLog = 50;
 	private string _gameVersion = "dev";
 	private const float SpikeThresholdMs = 33.3f;
@@ -81,9 +81,7 @@ public partial class Profiler : CanvasLayer
 
 		// Generate session ID
 		SessionId = GenerateSessionId();
-		// This value is stored as a float. At current Unix times, a float only resolves to about
-		// 128 seconds, so uptime values derived from it are coarse.
-		_sessionStartTime = (float)Time.GetUnixTimeFromSystem();
+		_sessionStartTime = Time.GetUnixTimeFromSystem();
 
 		// Setup HTTP request for snapshots
 		_httpRequest = new HttpRequest { Timeout = 5.0 };

@@ -612,6 +612,15 @@ public partial class ShipGrid : Node2D
         DrawInteriorWalls(bobOffset);
         DrawHullPlating(bobOffset);
         DrawRangeCircles(bobOffset);
+        // Warnings fade out as their timer runs down; a repeated warning shows its count.
+        var font = ThemeDB.FallbackFont;
+        foreach (var w in _warningLog)
+        {
+            string text = (int)w["count"] > 1 ? $"{(string)w["text"]} x{(int)w["count"]}" : (string)w["text"];
+            float textWidth = font.GetStringSize(text, HorizontalAlignment.Left, -1, 10).X;
+            var warnColor = new Color(1, 0.3f, 0.2f, Mathf.Clamp((float)w["timer"] / 2.0f, 0f, 1f));
+            DrawString(font, (Vector2)w["pos"] + new Vector2(-textWidth * 0.5f, 0), text, HorizontalAlignment.Left, -1, 10, warnColor);
+        }
     }
 
     /// <summary>
@@ -1211,6 +1220,7 @@ public partial class ShipGrid : Node2D
             TileCentersDirty = true;
             _hullBoundaryDirty = true;
             ShipBoundsDirty = true;
+            NotifyStats();
             sm.PlayUpgrade();
             return true;
         }
@@ -1349,6 +1359,7 @@ public partial class ShipGrid : Node2D
                 {
                     _gameState.Scrap -= repairCost;
                     tileData["hp"] = tileData["max_hp"];
+                    RecalculateShipHp();
                     SpawnRepairEffect(pos);
                     sm.PlayRepair();
                 }

@@ -197,7 +197,9 @@ public partial class StatsPanel : PanelContainer
         gameState.PrestigeChanged += UpdateAll;
         gameState.HpChanged += (int _current, int _max) => UpdateHp();
         gameState.ShieldChanged += (float _current, float _max) => UpdateShields();
-        gameState.DistanceChanged += (float _distance) => UpdateDistanceAndBoss();
+        // Research points, threat and the boss fight change during play without a signal, so
+        // those readouts refresh every frame.
+        GetTree().Connect(SceneTree.SignalName.ProcessFrame, Callable.From(() => { UpdateResearch(); UpdateDistanceAndBoss(); }));
 
         UpdateAll();
     }

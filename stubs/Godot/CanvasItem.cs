@@ -5,7 +5,6 @@ using System.Collections.Generic;
 namespace Godot
 {
     public enum HorizontalAlignment { Left, Center, Right, Fill }
-    public enum VerticalAlignment { Top, Center, Bottom, Fill }
     public enum Side { Left, Top, Right, Bottom }
 
     public partial class CanvasItem : Node
@@ -14,7 +13,6 @@ namespace Godot
         public new class PropertyName : Node.PropertyName { public static readonly StringName Visible = "visible", Modulate = "modulate"; }
         public new class SignalName : Node.SignalName { public static readonly StringName Draw = "draw", VisibilityChanged = "visibility_changed", Hidden = "hidden"; }
 
-        public const int NotificationDraw = 30, NotificationVisibilityChanged = 31;
         /// <summary>Draw commands held by the visible canvas items this frame (stand-in figure for Performance).</summary>
         internal static int DrawCallsInFrame;
 
@@ -82,7 +80,9 @@ namespace Godot
         public void DrawColoredPolygon(Vector2[] points, Color color, Vector2[] uvs = null, Texture2D texture = null) => Cmd();
         public void DrawPolygon(Vector2[] points, Color[] colors, Vector2[] uvs = null, Texture2D texture = null) => Cmd();
         public void DrawTextureRect(Texture2D texture, Rect2 rect, bool tile, Color? modulate = null, bool transpose = false) => Cmd();
-        public void DrawString(Font font, Vector2 pos, string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1, int fontSize = 16, Color? modulate = null) => Cmd();
+        /// <summary>Host API: the strings this item drew in its last _Draw.</summary>
+        public readonly List<string> DrawnStrings = new();
+        public void DrawString(Font font, Vector2 pos, string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1, int fontSize = 16, Color? modulate = null) { DrawnStrings.Add(text); Cmd(); }
         public void DrawSetTransform(Vector2 position, float rotation = 0, Vector2? scale = null) { }
 
         /// <summary>End of frame: runs _Draw and emits draw for visible items that asked for a redraw (or were never drawn), and counts draw commands.</summary>
@@ -108,6 +108,7 @@ namespace Godot
                     {
                         ci._redraw = false;
                         ci._commands = 0;
+                        ci.DrawnStrings.Clear();
                         GD.Guard(ci._Draw);
                         ci.EmitSignal(SignalName.Draw);
                     }

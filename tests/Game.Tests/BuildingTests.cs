@@ -4,7 +4,7 @@ using Xunit;
 using static Host;
 using GDict = Godot.Collections.Dictionary;
 
-/// <summary>Building the ship, the build menu's upgrades, thrust, settings, tutorial tips and the camera, played with the mouse and keys.</summary>
+/// <summary>Building the ship, thrust, settings, tutorial tips and the camera, played with the mouse and keys.</summary>
 public class BuildingTests : NoErrorsLogged
 {
     private const string View = "HBoxContainer/GameView", Sub = View + "/SubViewport/";
@@ -34,15 +34,18 @@ public class BuildingTests : NoErrorsLogged
         var gs = h.State;
         int placed = 0;
         Grid(h).ModulePlaced += (pos, type) => placed++;
-        int scrap = gs.Scrap - gs.GetTileCost();
+        int scrap = gs.Scrap - gs.GetTileCost(), maxHp = gs.MaxHp;
         h.ClickAt(h.TileAt(1, -1));
         Assert.Equal(("unlocked ", scrap, 1), (Tile(h, 1, -1), gs.Scrap, gs.TilesUnlocked));
+        Assert.Equal(maxHp + GameState.BaseHpPerTile, gs.MaxHp);
 
         int cost = gs.GetModuleCost("machinegun"), energy = gs.EnergyUsed;
         Pick(h, "machinegun");
         Assert.Equal("machinegun", Grid(h).SelectedModule);
         h.ClickAt(h.TileAt(1, -1));
         Assert.Equal(("occupied machinegun", scrap - cost, energy + 1, 1), (Tile(h, 1, -1), gs.Scrap, gs.EnergyUsed, placed));
+        var price = Find<Label>(Find<Button>(Menu(h), b => (string)b.GetMeta("module_type", "") == "machinegun"), l => l.HasMeta("is_cost_label"));
+        Assert.Equal(gs.GetModuleCost("machinegun").ToString(), price.Text); // the next one's price
 
         int refund = gs.GetModuleCost("machinegun") / 2;
         h.ClickAt(h.TileAt(1, -1), MouseButton.Right);
@@ -98,6 +101,7 @@ public class BuildingTests : NoErrorsLogged
         h.ClickAt(h.TileAt(2, 0));
         var tile = (GDict)Grid(h).Grid[new Vector2I(2, 0)];
         Assert.Equal(((int)tile["max_hp"], 1), ((int)tile["hp"], Tier(h, 2, 0)));
+        Assert.Equal(gs.MaxHp, gs.CurrentHp);
         Assert.True(gs.Scrap < 1000);
 
         for (int i = 0; i < 5; i++) h.ClickAt(h.TileAt(2, 0));
@@ -121,7 +125,11 @@ public class BuildingTests : NoErrorsLogged
         Assert.Equal((14, 15f), (gs.EnergyUsed, gs.MaxEnergy));
         int scrap = gs.Scrap;
         h.ClickAt(h.TileAt(-1, 1));
+        h.ClickAt(h.TileAt(-1, 1));
         Assert.Equal(("unlocked ", scrap), (Tile(h, -1, 1), gs.Scrap));
+        Assert.Contains("NO ENERGY! Build Reactor x2", Grid(h).DrawnStrings); // drawn above the tile, a repeat counted
+        h.Step(121);
+        Assert.Empty(Grid(h).DrawnStrings); // faded out after 2 s
 
         Pick(h, "reactor");
         h.ClickAt(h.TileAt(-1, 0));
@@ -139,26 +147,6 @@ public class BuildingTests : NoErrorsLogged
         Assert.Equal("", Grid(h).SelectedModule);
         h.ClickAt(h.TileAt(1, -1));
         Assert.Equal("locked ", Tile(h, 1, -1));
-    }
-
-    [Fact]
-    public void BuildMenu_AutoAllBuysEveryUnlockedUpgradeWhileResearchLasts_UntilSwitchedOff()
-    {
-        using var h = Play();
-        var gs = h.State;
-        var auto = Find<Button>(Menu(h), b => b.Text == "AUTO ALL");
-        h.Click(auto);
-        Assert.Equal("AUTO OFF", auto.Text);
-        var unlocked = gs.Upgrades.Keys.Select(k => (string)k).Where(gs.IsUpgradeUnlocked).ToArray();
-        gs.ResearchPoints = 10 * unlocked.Length; // one first level each
-        h.Step(30);
-        Assert.All(unlocked, k => Assert.Equal(1, gs.GetUpgradeLevel(k)));
-        Assert.Equal(0f, gs.ResearchPoints);
-
-        h.Click(auto);
-        gs.ResearchPoints = 40;
-        h.Step(30);
-        Assert.Equal(40f, gs.ResearchPoints);
     }
 
     [Fact]

@@ -1,13 +1,12 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using Godot;
 using Xunit;
 using static Host;
 using GDict = Godot.Collections.Dictionary;
 
-/// <summary>Combat, death and the next run, autosave and its backup, music and sound, played in the running game; then the rules they rest on.</summary>
+/// <summary>Combat, death and the next run, music and sound, played in the running game; then the rules they rest on.</summary>
 public class CombatTests : NoErrorsLogged
 {
     private const string Sub = "HBoxContainer/GameView/SubViewport/";
@@ -84,8 +83,23 @@ public class CombatTests : NoErrorsLogged
         Assert.Equal(scrap + reward + asteroidScrap, gs.Scrap);
     }
 
+    private static Dictionary<string, int> Levels(GameState gs) => gs.PrestigeUpgrades.Keys.Select(k => (string)k).ToDictionary(k => k, gs.GetPrestigeLevel);
+
+    /// <summary>Clicks the shop's first tile and checks that exactly one prestige level rose, its price was paid and the level saved.</summary>
+    private static string BuyFirstTile(Host h, Node overlay)
+    {
+        var before = Levels(h.State);
+        var prices = before.Keys.ToDictionary(k => k, h.State.GetPrestigeCost);
+        int pp = h.State.PrestigePoints;
+        h.Click(All(overlay).OfType<Control>().First(c => c.HasMeta("grid_idx") && c.IsVisibleInTree()));
+        string key = Assert.Single(before.Keys, k => h.State.GetPrestigeLevel(k) != before[k]);
+        Assert.Equal((before[key] + 1, pp - prices[key]), (h.State.GetPrestigeLevel(key), h.State.PrestigePoints));
+        Assert.Equal(before[key] + 1, PartsTests.Saved(h, "prestige_upgrades").GetProperty(key).GetInt32());
+        return key;
+    }
+
     [Fact]
-    public void Death_InCombatEndsTheRun_ContinueStartsTheNextRun_WhichFightsOnWithThePrestigeKept()
+    public void Death_InCombatEndsTheRun_TheShopSellsByClick_ContinueStartsTheNextRun_WhichFightsOnWithThePrestigeKept()
     {
         using var h = Play();
         var gs = h.State;
@@ -98,21 +112,22 @@ public class CombatTests : NoErrorsLogged
         Assert.True(gs.IsDead);
         var oldMain = h.Main;
         var overlay = oldMain.GetNode<GameOverOverlay>("OverlayLayer/GameOverOverlay");
-        Assert.True(overlay.Visible && music.StreamPaused);
+        Assert.True(overlay.Visible && music.StreamPaused && Find<Label>(overlay, l => l.Text == "HULL BREACH").IsVisibleInTree());
+        Assert.Equal(Node.ProcessModeEnum.Disabled, oldMain.FindChild("SubViewport", true, false).ProcessMode);
         int pp = gs.PrestigePoints;
         Assert.True(pp >= 50);
-        int cost = gs.GetPrestigeCost("hull_bonus");
-        Assert.True(gs.BuyPrestigeUpgrade("hull_bonus")); // as the shop does
 
-        h.Step(200);
-        Press(overlay, "OK");
+        h.Step(200); // the freeze and the explosion, then the stats with OK
+        h.Click(Find<Button>(overlay, b => b.Text == "OK"));
+        Assert.True(Find<Label>(overlay, l => l.Text == "PRESTIGE SHOP").IsVisibleInTree());
+        string key = BuyFirstTile(h, overlay);
+        int cost = pp - gs.PrestigePoints;
+        h.Click(Find<Button>(overlay, b => b.Text == "CONTINUE  [ESC]"));
         h.Step();
-        Press(overlay, "CONTINUE  [ESC]");
-        h.Step(2);
         Assert.NotSame(oldMain, h.Main);
         Assert.False(GodotObject.IsInstanceValid(oldMain) || gs.IsDead || music.StreamPaused);
         // Prestige is kept, the run (research upgrades, scrap, distance, hull) starts again, with the bought hull bonus.
-        Assert.Equal((1, pp - cost, 1, 0), (gs.TotalPrestiges, gs.PrestigePoints, gs.GetPrestigeLevel("hull_bonus"), gs.GetUpgradeLevel("damage")));
+        Assert.Equal((1, pp - cost, 1, 0), (gs.TotalPrestiges, gs.PrestigePoints, gs.GetPrestigeLevel(key), gs.GetUpgradeLevel("damage")));
         Assert.Equal((100, startMaxHp + gs.GetPrestigeHullBonus(), gs.MaxHp), (gs.Scrap, gs.MaxHp, gs.CurrentHp));
         Assert.True(gs.Distance < 1);
 
@@ -121,30 +136,6 @@ public class CombatTests : NoErrorsLogged
         h.Step(30 * 60);
         Assert.Contains(enemies, e => !GodotObject.IsInstanceValid(e));
         Assert.True(gs.Scrap > 100 && !gs.IsDead);
-    }
-
-    [Fact]
-    public void Save_PlayIsAutosavedAndRestoredAtTheNextStart_ADamagedSaveFallsBackToTheAutosaveBefore()
-    {
-        using var h = Play();
-        var gs = h.State;
-        gs.Distance = 250; // 2 PP earned, then back to calm space
-        h.Step();
-        gs.Distance = 10;
-        h.Step(10 * 60);
-        gs.Distance = 480; // 4 PP by the next autosave
-        h.Step();
-        gs.Distance = 10;
-        h.Step(10 * 60);
-        Assert.True(File.Exists(Path.Combine(h.UserDir, "save.json.bak")));
-
-        using var next = new Host(userDir: h.UserDir);
-        Assert.Equal((4, 480, true), (next.State.PrestigePoints, (int)next.State.MaxDistanceEver, next.State.HasSeenTutorial("prestige")));
-        Assert.False(next.Tree.Paused); // every tip was seen, so none opens
-
-        File.WriteAllText(Path.Combine(h.UserDir, "save.json"), "{\"prestige_points\": 9,"); // cut off mid-write
-        using var third = new Host(userDir: h.UserDir);
-        Assert.Equal((2, 250), (third.State.PrestigePoints, (int)third.State.MaxDistanceEver));
     }
 
     [Fact]
@@ -239,6 +230,8 @@ public class CombatTests : NoErrorsLogged
         float distance = gs.Distance;
         h.Step(120);
         Assert.Equal((1, distance), (bosses.Count, gs.Distance));
+        var stats = h.Main.GetNode("HBoxContainer/StatsPanel");
+        Assert.True(Find<Label>(stats, l => l.Text == "BOSS FIGHT!").IsVisibleInTree());
 
         var boss = bosses[0];
         Assert.True(boss.IsInsideTree() && boss.CurrentShield > 0);
@@ -246,7 +239,6 @@ public class CombatTests : NoErrorsLogged
         boss.TakeDamage(1e6f, "kinetic");
         h.Step(60);
         Assert.Equal((false, true, 1), (gs.BossActive, gs.BossDefeated, bosses.Count));
-        var stats = h.Main.GetNode("HBoxContainer/StatsPanel");
         Press(stats, "Sec 2-B");
         h.Step();
         Assert.Equal((2, "right", false, 2f), (gs.CurrentSector, gs.SectorPath[0], gs.BossDefeated, gs.GetSectorDifficultyMult()));

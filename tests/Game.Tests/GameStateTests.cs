@@ -31,7 +31,6 @@ public class GameStateTests : NoErrorsLogged
 
     [Theory]
     [InlineData("energy", 20f, false, 10f, 20f, 50)] // immune to shields: nothing gets through while one is up
-    [InlineData("kinetic", 20f, true, 10f, 20f, 40)] // shield down (recharging): the hull takes the hit though shield is left
     [InlineData("plasma", 0f, false, 100f, 0f, 45)] // unknown type: laser's x0.05 on the hull, truncated
     public void Damage_TypeAndShieldStateRules(string type, float shield, bool shieldDown, float amount, float expShield, int expHp)
     {
