@@ -94,7 +94,7 @@ public class CombatTests : NoErrorsLogged
         h.Click(All(overlay).OfType<Control>().First(c => c.HasMeta("grid_idx") && c.IsVisibleInTree()));
         string key = Assert.Single(before.Keys, k => h.State.GetPrestigeLevel(k) != before[k]);
         Assert.Equal((before[key] + 1, pp - prices[key]), (h.State.GetPrestigeLevel(key), h.State.PrestigePoints));
-        Assert.Equal(before[key] + 1, PartsTests.Saved(h, "prestige_upgrades").GetProperty(key).GetInt32());
+        Assert.Equal(before[key] + 1, Saved(h, "prestige_upgrades").GetProperty(key).GetInt32());
         return key;
     }
 

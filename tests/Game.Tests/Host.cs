@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.Json;
 using Godot;
 using Xunit;
 
@@ -46,6 +47,10 @@ public sealed class Host : IDisposable
     public GameState State => Tree.Root.GetNode<GameState>("GameState");
     public Node Main => Tree.CurrentScene;
     public T Get<T>(string path) where T : Node => Tree.Root.GetNode<T>(path);
+
+    /// <summary>One key of the game's user://save.json as it stands on disk.</summary>
+    public static JsonElement Saved(Host h, string key) =>
+        JsonDocument.Parse(File.ReadAllText(Path.Combine(h.UserDir, "save.json"))).RootElement.GetProperty(key);
 
     public static IEnumerable<Node> All(Node n) => new[] { n }.Concat(n.GetChildren().SelectMany(All));
     public static T Find<T>(Node root, Func<T, bool> match) where T : Node => All(root).OfType<T>().FirstOrDefault(match);

@@ -1,6 +1,4 @@
-using System.IO;
 using System.Linq;
-using System.Text.Json;
 using Godot;
 using Xunit;
 using static Host;
@@ -8,9 +6,6 @@ using static Host;
 /// <summary>The prestige button, the stats panel's assist toggles and the build menu, driven as a player does in the running game.</summary>
 public class PartsTests : NoErrorsLogged
 {
-    public static JsonElement Saved(Host h, string key) =>
-        JsonDocument.Parse(File.ReadAllText(Path.Combine(h.UserDir, "save.json"))).RootElement.GetProperty(key);
-
     [Fact]
     public void VoluntaryPrestige_TheStatsPanelButtonOpensTheShop()
     {
