@@ -43,26 +43,25 @@ public partial class CaptureVisualBaseline : SceneTree
         // Capture default state
         for (int i = 0; i < 10; i++)
             await ToSignal(this, SceneTree.SignalName.ProcessFrame);
-        // A Quit inside Capture does not return from this method; the following waits and captures
-        // still run.
-        Capture("01-default.png", "default game state");
+        // A failed capture has already called Quit(1), so the run stops here.
+        if (!Capture("01-default.png", "default game state")) return;
 
         // Capture shop open state (BuildMenu visible by default — capture as-is)
         for (int i = 0; i < 10; i++)
             await ToSignal(this, SceneTree.SignalName.ProcessFrame);
         // This image is taken with no state change, only ten frames after the first one.
-        Capture("02-shop-open.png", "build menu populated");
+        if (!Capture("02-shop-open.png", "build menu populated")) return;
 
         // Wait for stats to populate
         await ToSignal(CreateTimer(1.0), Timer.SignalName.Timeout);
         // The one-second timer gives the stats panel time to fill in before this capture.
-        Capture("03-stats-populated.png", "stats panel populated");
+        if (!Capture("03-stats-populated.png", "stats panel populated")) return;
 
         GD.Print("\n=== CAPTURE COMPLETE ===");
         Quit(0);
     }
 
-    private void Capture(string filename, string label)
+    private bool Capture(string filename, string label)
     {
         // A null image is treated as fatal because nothing can be saved from it.
         var image = Root.GetViewport().GetTexture().GetImage();
@@ -70,7 +69,7 @@ public partial class CaptureVisualBaseline : SceneTree
         {
             GD.PushError("Viewport returned null image — running in --headless mode? Use xvfb-run.");
             Quit(1);
-            return;
+            return false;
         }
 
         var savePath = ScreenshotDir + filename;
@@ -81,9 +80,10 @@ public partial class CaptureVisualBaseline : SceneTree
         {
             GD.PushError($"Failed to save {savePath} (err={err})");
             Quit(1);
-            return;
+            return false;
         }
 
         GD.Print($"Saved {savePath} ({label}) — {image.GetWidth()}x{image.GetHeight()}");
+        return true;
     }
 }

@@ -475,14 +475,14 @@ public partial class CombatManager : Node2D
 
             Vector2 enemyPos = enemy.GlobalPosition;
             // Each gun searches again after earlier shots. A rocket queued for freeing may still
-            // be in Projectiles and be picked again in the same volley.
+            // be in Projectiles, so it is skipped and not picked again in the same volley.
             for (int g = 0; g < guns; g++)
             {
                 Projectile closestRocket = null;
                 float closestDistSq = pdRangeSq;
                 foreach (Projectile proj in Projectiles)
                 {
-                    if (!GodotObject.IsInstanceValid(proj) || proj.IsEnemyProjectile || !proj.IsRocket) continue;
+                    if (!GodotObject.IsInstanceValid(proj) || proj.IsQueuedForDeletion() || proj.IsEnemyProjectile || !proj.IsRocket) continue;
                     float d = enemyPos.DistanceSquaredTo(proj.GlobalPosition);
                     if (d < closestDistSq) { closestDistSq = d; closestRocket = proj; }
                 }

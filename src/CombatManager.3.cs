@@ -213,8 +213,8 @@ public partial class CombatManager : Node2D
             Node2D target = FindUnshieldedOnlyInRange(worldPos, range);
             if (target != null && GodotObject.IsInstanceValid(target))
             {
-                // Beam base damage is the DroneHitRadius value scaled by 1.3 per tier.
-                float shotDamage = DroneHitRadius * Mathf.Pow(1.3f, tier - 1);
+                // Beam base damage is 12, scaled by 1.3 per tier.
+                float shotDamage = 12f * Mathf.Pow(1.3f, tier - 1);
                 SpawnEnergyBolt(worldPos, target.GlobalPosition, shotDamage);
                 fired++;
             }

@@ -165,9 +165,6 @@ public partial class Enemy : Node2D
         float dt = (float)delta;
         _aliveTime += dt;
 
-        // Any SlowFactor set between frames is overwritten here before movement reads it.
-        SlowFactor = 1f;
-
         GameState gs = GetNode<GameState>("/root/GameState");
 
         // ---- MOVEMENT ----
@@ -181,6 +178,9 @@ public partial class Enemy : Node2D
         {
             ProcessAttackRun(dt);
         }
+        // Slow effects set SlowFactor again each frame before this runs, so it is cleared only
+        // once movement has read it.
+        SlowFactor = 1f;
 
         // ---- SCROLL WITH BACKGROUND ----
         float scrollSpeed = 15f + Mathf.Min(gs.CurrentSpeed * 0.1f, 30f);
@@ -417,6 +417,8 @@ public partial class Enemy : Node2D
                     // Outward and sideways are weighted equally, so the break heads 45° away.
                     // BreakDist 180 gives about 127 px out and 127 px sideways.
                     BreakTarget = GlobalPosition + (breakPerp + breakStrafe).Normalized() * BreakDist;
+                    // Kept inside the 50 to 1030 movement clamp, or the break could never end.
+                    BreakTarget = new Vector2(BreakTarget.X, Mathf.Clamp(BreakTarget.Y, 50f, 1030f));
                 }
             }
             break;

@@ -64,7 +64,9 @@ public partial class ErrorHandler : Node
             ? $"UNHANDLED: {ex.GetType().Name}: {ex.Message}\n{ex.StackTrace}"
             : $"UNHANDLED: {e.ExceptionObject}";
         
-        CaptureError(error, "unhandled_exception");
+        // This runs on the thread that threw, and the process ends right after it, so only the
+        // crash log is written here; the next start uploads it.
+        WriteCrashLog(error, "unhandled_exception");
     }
     
     private void OnUnobservedTaskException(object sender, UnobservedTaskExceptionEventArgs e)

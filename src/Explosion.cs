@@ -337,7 +337,7 @@ public partial class Explosion : Node2D
             float g = Mathf.Lerp(0.6f, 0f, glow);
             // Stays fully opaque until lp drops to 0.5, then fades linearly.
             float alpha = Mathf.Clamp(lp * 2f, 0f, 1f);
-            Color tintC = new Color(1f, r, g, alpha);
+            Color tintC = new Color(r, g, 0f, alpha);
 
             // Fragment points are local to the fragment, so the canvas is moved and rotated here.
             // The transform is reset at the end so later draws use node space.

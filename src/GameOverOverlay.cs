@@ -632,25 +632,27 @@ public partial class GameOverOverlay : Control
         {
             float angle = GD.Randf() * Mathf.Tau;
             float speed = GD.RandRange(60, 350);
+            float life = (float)GD.RandRange(0.8, 2.5);
             _explosionParticles.Add(new ExplosionParticle
             {
                 Pos = Vector2.Zero,
                 Vel = new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * speed,
                 Size = GD.RandRange(3, 14),
-                Life = (float)GD.RandRange(0.8, 2.5),
-                MaxLife = (float)GD.RandRange(0.8, 2.5),
+                Life = life,
+                MaxLife = life,
                 Color = new Color((float)GD.RandRange(0.8,1.0), (float)GD.RandRange(0.1,0.6), 0.05f, 1f),
             });
         }
         for (int i = 0; i < 20; i++)
         {
             float angle = GD.Randf() * Mathf.Tau;
+            float life = (float)GD.RandRange(0.3, 1.0);
             _explosionParticles.Add(new ExplosionParticle
             {
                 Pos = Vector2.Zero,
                 Vel = new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * (float)GD.RandRange(20, 120),
                 Size = GD.RandRange(6, 18),
-                Life = (float)GD.RandRange(0.3, 1.0), MaxLife = (float)GD.RandRange(0.3, 1.0),
+                Life = life, MaxLife = life,
                 Color = new Color(1f, 1f, (float)GD.RandRange(0.5,0.9), 1f),
             });
         }

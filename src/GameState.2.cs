@@ -87,8 +87,8 @@ public partial class GameState : Node
 		ShieldDownTimer = 0;
 
 		// Energy
-		Energy = AutoSaveInterval;
-		MaxEnergy = AutoSaveInterval + GetPrestigeEnergyBonus();
+		Energy = 10f;
+		MaxEnergy = 10f + GetPrestigeEnergyBonus();
 		EnergyUsed = 0;
 
 		// Modules
@@ -444,7 +444,7 @@ public partial class GameState : Node
 		MaxHp = StartingHp + GetPrestigeHullBonus();
 		CurrentHp = MaxHp;
 
-		MaxEnergy = AutoSaveInterval + GetPrestigeEnergyBonus();
+		MaxEnergy = 10f + GetPrestigeEnergyBonus();
 
 		Distance = startingDistance;
 		// Count distance up to the unlocked start as already awarded

@@ -363,8 +363,7 @@ public partial class MusicManager : Node
     {
         if (_player?.Playing == true)
             _player.StreamPaused = true;
-        // Stopping the fade leaves the volume wherever it had reached. Resume does not restart the
-        // fade, so that level holds until SetVolume or the next track.
+        // Stopping the fade leaves the volume wherever it had reached; Resume carries it on.
         _fadingIn = false;  // stop fade-in loop too
     }
 
@@ -372,6 +371,7 @@ public partial class MusicManager : Node
     {
         if (_player?.StreamPaused == true)
             _player.StreamPaused = false;
+        _fadingIn = _fadeElapsed < FadeDuration;
     }
 
     public bool IsPlaying() => _player?.Playing == true;

@@ -24,10 +24,8 @@ public partial class PerfOverlaySparkline : Control
         // Keeps a reference to the caller's array instead of a copy, so later changes to it are
         // drawn on the next redraw.
         _history = history;
-        // A single point cannot form a line, so a redraw is only queued once there are at least
-        // two samples.
-        if (_history.Count > 1)
-            QueueRedraw();
+        // Redrawn even with fewer than two samples, which _Draw shows as the background only.
+        QueueRedraw();
     }
 
     public override void _Draw()

@@ -283,9 +283,9 @@ public partial class SettingsOverlay : Control
 
     public override void _UnhandledInput(InputEvent @event)
     {
-        // _UnhandledInput only sees keys no control has taken, and key.Pressed means holding
-        // Escape with echo can toggle repeatedly.
-        if (@event is InputEventKey key && key.Pressed && key.Keycode == Key.Escape)
+        // _UnhandledInput only sees keys no control has taken. Echo is filtered so holding Escape
+        // does not toggle repeatedly.
+        if (@event is InputEventKey key && key.Pressed && !key.Echo && key.Keycode == Key.Escape)
         {
             // Don't open pause if dead.
             var gs = GetNode<GameState>("/root/GameState");

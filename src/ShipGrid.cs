@@ -154,10 +154,8 @@ public partial class ShipGrid : Node2D
         _turretLayer.ZIndex = 8;
         AddChild(_turretLayer);
         InitDefaultShip();
-        // Stats are recomputed from the grid whenever GameState reports an upgrade purchase or a
-        // lost module or tile.
+        // Stats are recomputed from the grid whenever GameState reports an upgrade purchase.
         GetNode<GameState>("/root/GameState").UpgradePurchased += NotifyStats;
-        GetNode<GameState>("/root/GameState").TileDestroyed += _ => NotifyStats();
         _repairTexture = TexRepair;
     }
 
@@ -286,6 +284,8 @@ public partial class ShipGrid : Node2D
                 tileData["hp"] = 0;
                 gameState.EmitSignal(GameState.SignalName.TileDestroyed, gridPos);
             }
+            // The lost module, offline multi parts or tile leave the stats and active tile count.
+            NotifyStats();
         }
         else gameState.EmitSignal(GameState.SignalName.TileDamaged, gridPos, (int)tileData["hp"], (int)tileData["max_hp"]);
         TileCentersDirty = true;

@@ -115,10 +115,10 @@ public partial class Starfield : Node2D
 			// scroll about 1.73x, or roughly 139 px/s for the near layer.
 			float speedMult = effectiveMult > 1f ? Mathf.Sqrt(effectiveMult) : effectiveMult;
 			_starScrollOffset += StarBaseSpeed * speedMult * dt;
-			// Wrapping by one tile width keeps the offset bounded; because the tile pattern
-			// repeats every _tileW, subtracting it leaves the drawn stars unchanged.
-			if (_starScrollOffset > _tileW)
-				_starScrollOffset -= _tileW;
+			// Wrapping by five tile widths keeps the offset bounded; the near layer then moves by 5
+			// tiles and the far layer (0.6x) by 3, so the drawn stars of both stay unchanged.
+			if (_starScrollOffset > _tileW * 5f)
+				_starScrollOffset -= _tileW * 5f;
 
 			// Nebulae scroll much slower and independently
 			_nebScrollOffset += 5f * effectiveMult * dt;

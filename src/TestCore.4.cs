@@ -589,6 +589,7 @@ public partial class TestCore : SceneTree
         bool ok = s.UnlockModulePrestige("ion_cannon");
         Assert(ok, "Prestige module unlock still works after localStorage removal");
         Assert(s.PrestigePoints < 100, "PrestigePoints deducted after unlock");
+        s.Free();
     }
     // ------------------------------------------------------------------
     //  Profiler session_end: no new HttpRequest in body.

@@ -586,9 +586,8 @@ public partial class TestCore : SceneTree
         gs.IsDead = true;
         gs.Reset();
         AssertEqInt(gs.Scrap, 100, "Scrap reset to 100");
-        // The expected value reuses the grid cell size, which is 50. That means a reset puts HP at
-        // 50, not at the initial 100 checked earlier.
-        AssertEqInt(gs.CurrentHp, GridCellSize, "HP reset to starting");
+        // A reset puts HP at the starting value, 50, not at the initial 100 checked earlier.
+        AssertEqInt(gs.CurrentHp, GameState.StartingHp, "HP reset to starting");
         AssertApprox(gs.Distance, 0, 0.01, "Distance reset to 0");
         AssertEqBool(gs.IsDead, false, "IsDead cleared");
         gs.Free();

@@ -96,10 +96,13 @@ public partial class TestVisualScenarios : SceneTree
 
         // Only tutorial_tractor gets the stepped flow; every other name, unknown ones included,
         // produces a single "<scenario>.png".
+        // A failed capture has already called Quit(1), so the run stops there.
         if (scenario == "tutorial_tractor")
-            await RunTractorTutorialFlow(mainInst, gs, scenario);
-        else
-            Capture($"{scenario}.png", scenario);
+        {
+            if (!await RunTractorTutorialFlow(mainInst, gs, scenario)) return;
+        }
+        else if (!Capture($"{scenario}.png", scenario))
+            return;
 
         GD.Print($"[visual-test] Done: {scenario}");
         Quit(0);
@@ -109,7 +112,7 @@ public partial class TestVisualScenarios : SceneTree
     // tutorial_tractor: stepped screenshots reproducing the playtest sequence.
     // ------------------------------------------------------------------
 
-    private async Task RunTractorTutorialFlow(Node mainInst, GameState gs, string scenario)
+    private async Task<bool> RunTractorTutorialFlow(Node mainInst, GameState gs, string scenario)
     {
         // Phase A: popup is shown (first frame after load with tractor_beam unseen).
         Capture("tutorial_tractor_a.png", "tutorial_tractor Phase A: popup");
@@ -123,14 +126,12 @@ public partial class TestVisualScenarios : SceneTree
         if (buildMenu == null)
         {
             GD.PushError("[visual-test] tutorial_tractor: BuildMenu not found — flow aborted");
-            Capture($"{scenario}.png", scenario);
-            return;
+            return Capture($"{scenario}.png", scenario);
         }
         if (shipGrid == null)
         {
             GD.PushError("[visual-test] tutorial_tractor: ShipGrid not found — flow aborted");
-            Capture($"{scenario}.png", scenario);
-            return;
+            return Capture($"{scenario}.png", scenario);
         }
 
         // Select tractor module from menu → GameView shows PlaceHelper.
@@ -156,7 +157,7 @@ public partial class TestVisualScenarios : SceneTree
 
         // The last phase saves under the plain scenario name, matching the file name every other
         // scenario produces.
-        Capture($"{scenario}.png", "tutorial_tractor Phase C: game resumed");
+        return Capture($"{scenario}.png", "tutorial_tractor Phase C: game resumed");
     }
 
     // ------------------------------------------------------------------
@@ -292,7 +293,7 @@ public partial class TestVisualScenarios : SceneTree
     // Screenshot helper
     // ------------------------------------------------------------------
 
-    private void Capture(string filename, string label)
+    private bool Capture(string filename, string label)
     {
         // Under plain --headless there is no rendering, so no image comes back.
         Image? img = Root.GetViewport().GetTexture().GetImage();
@@ -300,7 +301,7 @@ public partial class TestVisualScenarios : SceneTree
         {
             GD.PushError("[visual-test] Viewport returned null — use xvfb-run, not --headless");
             Quit(1);
-            return;
+            return false;
         }
         // ScreenshotDir ends with a slash, so the name is appended directly.
         string path = ScreenshotDir + filename;
@@ -309,8 +310,9 @@ public partial class TestVisualScenarios : SceneTree
         {
             GD.PushError($"[visual-test] Failed to save {path} (err={err})");
             Quit(1);
-            return;
+            return false;
         }
         GD.Print($"[visual-test] Saved {path} ({label}) — {img.GetWidth()}x{img.GetHeight()}");
+        return true;
     }
 }

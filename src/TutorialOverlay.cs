@@ -706,7 +706,7 @@ public partial class TutorialOverlay : Control
         FindBuildMenu();
         // If the build menu is missing, lacks the method, or returns an empty rect, this falls
         // back to a column of the build menu area 60 px from the top and 400 px tall.
-        if (_buildMenu != null && _buildMenu.HasMethod("get_module_icon_rect"))
+        if (_buildMenu != null && _buildMenu.HasMethod("GetModuleIconRect"))
         {
             Rect2 r = _buildMenu.GetModuleIconRect(moduleType);
             if (r.Size.X > 0) return r;

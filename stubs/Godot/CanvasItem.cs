@@ -74,14 +74,15 @@ namespace Godot
         // --- drawing: nothing is drawn; each call is one command ---
         private void Cmd() => _commands++;
         public void DrawLine(Vector2 from, Vector2 to, Color color, float width = -1, bool antialiased = false) => Cmd();
-        public void DrawRect(Rect2 rect, Color color, bool filled = true, float width = -1, bool antialiased = false) => Cmd();
+        public void DrawRect(Rect2 rect, Color color, bool filled = true, float width = -1, bool antialiased = false) { DrawnRects.Add(rect); Cmd(); }
         public void DrawCircle(Vector2 position, float radius, Color color, bool filled = true, float width = -1, bool antialiased = false) => Cmd();
         public void DrawArc(Vector2 center, float radius, float startAngle, float endAngle, int pointCount, Color color, float width = -1, bool antialiased = false) => Cmd();
         public void DrawColoredPolygon(Vector2[] points, Color color, Vector2[] uvs = null, Texture2D texture = null) => Cmd();
         public void DrawPolygon(Vector2[] points, Color[] colors, Vector2[] uvs = null, Texture2D texture = null) => Cmd();
         public void DrawTextureRect(Texture2D texture, Rect2 rect, bool tile, Color? modulate = null, bool transpose = false) => Cmd();
-        /// <summary>Host API: the strings this item drew in its last _Draw.</summary>
+        /// <summary>Host API: the strings and rects this item drew in its last _Draw.</summary>
         public readonly List<string> DrawnStrings = new();
+        public readonly List<Rect2> DrawnRects = new();
         public void DrawString(Font font, Vector2 pos, string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1, int fontSize = 16, Color? modulate = null) { DrawnStrings.Add(text); Cmd(); }
         public void DrawSetTransform(Vector2 position, float rotation = 0, Vector2? scale = null) { }
 
@@ -109,6 +110,7 @@ namespace Godot
                         ci._redraw = false;
                         ci._commands = 0;
                         ci.DrawnStrings.Clear();
+                        ci.DrawnRects.Clear();
                         GD.Guard(ci._Draw);
                         ci.EmitSignal(SignalName.Draw);
                     }

@@ -184,7 +184,7 @@ namespace Godot
             const BindingFlags bf = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
             foreach (var n in new[] { name, ToPascal(name) })
             {
-                var ms = GetType().GetMethods(bf).Where(m => m.Name == n && !m.IsGenericMethodDefinition).ToList();
+                var ms = GetType().GetMethods(bf).Where(m => Named(m, name, n) && !m.IsGenericMethodDefinition).ToList();
                 var m = ms.FirstOrDefault(m => m.GetParameters().Length == argc)
                      ?? ms.FirstOrDefault(m => m.GetParameters().Length > argc && m.GetParameters().Skip(argc).All(p => p.IsOptional || p.IsDefined(typeof(ParamArrayAttribute))))
                      ?? ms.FirstOrDefault(m => m.GetParameters() is var ps && ps.Length > 0 && ps.Length - 1 <= argc && ps[^1].IsDefined(typeof(ParamArrayAttribute)));
@@ -193,10 +193,14 @@ namespace Godot
             return null;
         }
 
+        /// <summary>A script's methods go by their C# names; only the engine's own answer to snake_case too.</summary>
+        private static bool Named(MethodInfo m, string name, string pascal) =>
+            m.Name == name || m.Name == pascal && m.GetBaseDefinition().DeclaringType.Assembly == typeof(GodotObject).Assembly;
+
         public bool HasMethod(StringName method)
         {
             string n = method, p = ToPascal(n);
-            return GetType().GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).Any(m => m.Name == n || m.Name == p);
+            return GetType().GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).Any(m => Named(m, n, p));
         }
 
         public Variant Call(StringName method, params Variant[] args)

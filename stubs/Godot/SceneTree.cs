@@ -75,9 +75,9 @@ namespace Godot
             return t;
         }
 
+        /// <summary>As in Godot, the last call's exit code is the one the run ends with.</summary>
         public void Quit(int exitCode = 0)
         {
-            if (QuitRequested) return;
             QuitRequested = true;
             ExitCode = exitCode;
         }

@@ -228,6 +228,8 @@ public class BuildingTests : NoErrorsLogged
         h.Click(Find<Button>(tip, b => b.Text == "Got it"));
 
         Assert.Equal("Tractor Beam", Title().Text);
+        var tractor = Find<Button>(Menu(h), b => (string)b.GetMeta("module_type", "") == "tractor");
+        Assert.Contains(tractor.GetGlobalRect(), tip.DrawnRects); // the tip outlines the button to press
         Pick(h, "shield");
         h.ClickAt(h.TileAt(1, 0));
         Assert.Equal(("occupied shield", "Tractor Beam"), (Tile(h, 1, 0), Title().Text)); // only the tractor the tip asks for ends it

@@ -145,6 +145,12 @@ public class CombatTests : NoErrorsLogged
         var music = h.Get<MusicManager>("MusicManager");
         Assert.Equal("Void Drift", music.GetCurrentTrackName());
         Assert.True(music.IsPlaying());
+        var player = music.GetChild<AudioStreamPlayer>(0);
+        music.Pause(); // during the fade-in, which goes on after the resume
+        music.Resume();
+        float db = player.VolumeDb;
+        h.Step();
+        Assert.True(player.VolumeDb > db);
         var tracks = new List<string>();
         music.TrackChanged += tracks.Add;
 
@@ -193,6 +199,44 @@ public class CombatTests : NoErrorsLogged
         Assert.Equal((reward, scrap + reward), (paid, gs.Scrap));
         h.Step();
         Assert.False(GodotObject.IsInstanceValid(e));
+    }
+
+    /// <summary>An enemy added and announced by the spawner, as its waves are, in the given attack-run state.</summary>
+    private static Enemy Enlist(Host h, Vector2 at, string state)
+    {
+        var e = EnemySpawner.EnemySceneRef.Instantiate<Enemy>();
+        e.Position = at;
+        e.State = state;
+        e.MaxHp = e.CurrentHp = 1e6f;
+        var spawner = Part<EnemySpawner>(h, "EnemySpawner");
+        spawner.AddChild(e);
+        spawner.EmitSignal(EnemySpawner.SignalName.EnemySpawned, e);
+        return e;
+    }
+
+    [Fact]
+    public void EnemyRuns_ASlowFieldSlowsThoseInRange_AndABreakAwayAtTheScreenEdgeEndsInARegroup()
+    {
+        using var h = Play();
+        var gs = h.State;
+        gs.PrestigePoints = 1;
+        Assert.True(gs.UnlockModulePrestige("slow_field"));
+        h.Step(); // the build menu adds its button
+        Build(h, 0, 1, "slow_field");
+        var grid = Part<ShipGrid>(h, "ShipGrid");
+        var slowed = Enlist(h, grid.ToGlobal(new Vector2(24, 74)) + new Vector2(60, 0), "attack_run");
+        slowed.RunDirection = new Vector2(0, 1);
+        h.Step(3); // the combat manager's target grid picks it up
+        float y = slowed.GlobalPosition.Y;
+        h.Step();
+        Assert.Equal(slowed.Speed * slowed.RunSpeedMult * 0.6f / 60f, slowed.GlobalPosition.Y - y, 3); // tier 1 takes 40% off
+
+        // Near the top edge the break heads outward, past the 50 px line the enemies keep below.
+        var top = Enlist(h, new Vector2(grid.GlobalPosition.X + 300, 60), "attack_run");
+        top.RunDirection = new Vector2(0, -1);
+        top.DiveTimer = top.RunDurationMax;
+        for (int f = 0; f < 10 * 60 && top.State != "regroup"; f++) h.Step();
+        Assert.Equal("regroup", top.State);
     }
 
     [Fact]
@@ -280,6 +324,15 @@ public class CombatTests : NoErrorsLogged
         cost = gs.GetTileCost();
         Build(h, 2, 0); // restoring a destroyed tile costs a tile unlock
         Assert.Equal(("unlocked", scrap - cost), ((string)Tile(h, 2, 0)["state"], gs.Scrap));
+
+        // Losing one part of a broadside battery takes all three parts (10 dps each) offline.
+        gs.PrestigePoints = 3;
+        Assert.True(gs.UnlockModulePrestige("broadside_battery"));
+        Build(h, 1, -1);
+        Build(h, -1, -1, "broadside_battery");
+        dps = gs.Dps;
+        grid.DamageTile(new Vector2I(0, -1), 100f, "kinetic");
+        Assert.Equal(dps - 30f, gs.Dps, 3);
     }
 
     [Fact]

@@ -20,8 +20,8 @@ public sealed class Host : IDisposable
     public SceneTree Tree { get; }
     public string UserDir { get; }
 
-    /// <summary>userDir: an existing user:// folder to start in (as a restart does), else a fresh one.</summary>
-    public Host(bool game = true, string userDir = null)
+    /// <summary>userDir: an existing user:// folder to start in (as a restart does), else a fresh one; script: a SceneTree script to run instead of the game.</summary>
+    public Host(bool game = true, string userDir = null, SceneTree script = null)
     {
         _ownDir = userDir == null;
         UserDir = userDir ?? Directory.CreateTempSubdirectory("game-test-").FullName;
@@ -29,7 +29,7 @@ public sealed class Host : IDisposable
         if (Environment.GetEnvironmentVariable("GODOT_HTTP_ORIGIN") == null)
             Environment.SetEnvironmentVariable("GODOT_HTTP_ORIGIN", "http://127.0.0.1:9");
         ProjectSettings.ResourceRoot = FindRoot();
-        Tree = game ? Program.CreateGameTree() : Program.CreateTree(new SceneTree());
+        Tree = script != null ? Program.CreateTree(script) : game ? Program.CreateGameTree() : Program.CreateTree(new SceneTree());
         Step();
     }
 
