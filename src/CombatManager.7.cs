@@ -1,5 +1,0 @@
-using Godot;
-
-public partial class CombatManager : Node2D
-{
-}
