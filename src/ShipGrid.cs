@@ -164,8 +164,8 @@ public partial class ShipGrid : Node2D
         var _gameState = GetNode<GameState>("/root/GameState");
         // The starter hull is a five-tile row from x -2 to 2, plus (0,-1), (0,1), (-1,-1) and
         // (-1,1). Each starts as an empty tile with 20 hp.
-        Vector2I[] defaultLocked = { new Vector2I(0, -1), new Vector2I(-2, 0), new Vector2I(-1, 0), new Vector2I(0, 0), new Vector2I(1, 0), new Vector2I(2, 0), new Vector2I(0, 1), new Vector2I(-1, -1), new Vector2I(-1, 1) };
-        foreach (Vector2I pos in defaultLocked)
+        Vector2I[] starterTiles = { new Vector2I(0, -1), new Vector2I(-2, 0), new Vector2I(-1, 0), new Vector2I(0, 0), new Vector2I(1, 0), new Vector2I(2, 0), new Vector2I(0, 1), new Vector2I(-1, -1), new Vector2I(-1, 1) };
+        foreach (Vector2I pos in starterTiles)
         {
             Grid[pos] = new Dictionary { { "state", "unlocked" }, { "module", "" }, { "hp", 20 }, { "max_hp", 20 } };
         }
@@ -651,10 +651,10 @@ public partial class ShipGrid : Node2D
             // keeps the sign, so negative coordinates give negative offsets: (-2, 0) has seed -146
             // and an X offset of -26 + 5.
             int seed = gridKey.X * 73 + gridKey.Y * 137;
-            float d1X = rectPos.X + (seed % 30) + 5;
-            float d1Y = rectPos.Y + (seed * 7 % 30) + 5;
-            DrawLine(new Vector2(d1X, d1Y), new Vector2(d1X + 20, d1Y + 18), new Color(0.3f, 0.05f, 0.0f, 0.6f), 1.5f);
-            DrawLine(new Vector2(d1X + 10, d1Y - 5), new Vector2(d1X + 5, d1Y + 25), new Color(0.3f, 0.05f, 0.0f, 0.5f), 1.0f);
+            float scratchX = rectPos.X + (seed % 30) + 5;
+            float scratchY = rectPos.Y + (seed * 7 % 30) + 5;
+            DrawLine(new Vector2(scratchX, scratchY), new Vector2(scratchX + 20, scratchY + 18), new Color(0.3f, 0.05f, 0.0f, 0.6f), 1.5f);
+            DrawLine(new Vector2(scratchX + 10, scratchY - 5), new Vector2(scratchX + 5, scratchY + 25), new Color(0.3f, 0.05f, 0.0f, 0.5f), 1.0f);
             if (DamageParticles.ContainsKey(gridKey)) DrawTileParticles(rectPos, (Godot.Collections.Array)DamageParticles[gridKey]);
             return;
         }
@@ -676,18 +676,18 @@ public partial class ShipGrid : Node2D
             megaColor.A = 0.3f;
             DrawRect(megaRect, megaColor, true);
             DrawRect(megaRect, MultiModuleColor(megaType), false, 2.0f);
-            Font font5 = ThemeDB.FallbackFont;
+            Font font = ThemeDB.FallbackFont;
             // mega_reactor is shown as MEGA REACTOR.
             string megaName = megaType.Replace("mega_", "MEGA ").ToUpper();
             Vector2 megaCenter = rectPos + new Vector2((TileSize * 2 + TileGap) * 0.5f, (TileSize * 2 + TileGap) * 0.5f);
-            var mnSize = font5.GetStringSize(megaName, HorizontalAlignment.Left, -1, 10);
-            DrawString(font5, megaCenter + new Vector2(-mnSize.X * 0.5f, -4), megaName, HorizontalAlignment.Left, -1, 10, MultiModuleColor(megaType));
+            var mnSize = font.GetStringSize(megaName, HorizontalAlignment.Left, -1, 10);
+            DrawString(font, megaCenter + new Vector2(-mnSize.X * 0.5f, -4), megaName, HorizontalAlignment.Left, -1, 10, MultiModuleColor(megaType));
             int megaTier = tile.ContainsKey("tier") ? (int)tile["tier"] : 1;
             string tierMegaStr = $"T{megaTier}";
             // Tier text is dim at tier 1 and takes the module color once upgraded.
-            Color tmc = megaTier > 1 ? MultiModuleColor(megaType) : ColorTextDim;
-            var tmSize = font5.GetStringSize(tierMegaStr, HorizontalAlignment.Left, -1, 9);
-            DrawString(font5, megaCenter + new Vector2(-tmSize.X * 0.5f, 10), tierMegaStr, HorizontalAlignment.Left, -1, 9, tmc);
+            Color tierColor = megaTier > 1 ? MultiModuleColor(megaType) : ColorTextDim;
+            var tmSize = font.GetStringSize(tierMegaStr, HorizontalAlignment.Left, -1, 9);
+            DrawString(font, megaCenter + new Vector2(-tmSize.X * 0.5f, 10), tierMegaStr, HorizontalAlignment.Left, -1, 9, tierColor);
             return;
         }
         // Mega parts draw nothing, since the anchor's 98 px rectangle already covers them.
@@ -707,15 +707,15 @@ public partial class ShipGrid : Node2D
             multiColor.A = 0.2f;
             DrawRect(rect, multiColor, true);
             DrawRect(rect, MultiModuleColor(multiType).Darkened(0.2f), false, 2.0f);
-            Font font4 = ThemeDB.FallbackFont;
+            Font font = ThemeDB.FallbackFont;
             string shortName = multiType.ToUpper().Substr(0, 4);
-            DrawString(font4, rectPos + new Vector2(2, 10), shortName, HorizontalAlignment.Left, -1, 7, MultiModuleColor(multiType));
+            DrawString(font, rectPos + new Vector2(2, 10), shortName, HorizontalAlignment.Left, -1, 7, MultiModuleColor(multiType));
             // When one part is destroyed, multi_complete is cleared on every part, and the group
             // is tinted red and labelled OFF.
             if (tile.ContainsKey("multi_complete") && !(bool)tile["multi_complete"])
             {
                 DrawRect(rect, new Color(0.5f, 0.0f, 0.0f, 0.3f), true);
-                DrawString(font4, rectPos + new Vector2(4, TileSize - 4), "OFF", HorizontalAlignment.Left, -1, 8, ColorRed);
+                DrawString(font, rectPos + new Vector2(4, TileSize - 4), "OFF", HorizontalAlignment.Left, -1, 8, ColorRed);
             }
             return;
         }
@@ -870,7 +870,7 @@ public partial class ShipGrid : Node2D
     /// Fills the 10 x 10 px corner square where two open sides meet, so plates on adjacent sides
     /// join. Left corners are skipped for an engine with an open left side, as with its left plate.
     /// </summary>
-    private void DrawHullCorner(Vector2I pos, float bobOffset, float pt)
+    private void DrawHullCorner(Vector2I pos, float bobOffset, float protrude)
     {
         float x = pos.X * CellSize;
         float y = pos.Y * CellSize + bobOffset;
@@ -884,18 +884,18 @@ public partial class ShipGrid : Node2D
         if (!(isEngine && leftLocked))
         {
             bool topLocked = !Grid.ContainsKey(topKey) || (string)((Dictionary)Grid[topKey])["state"] == "locked";
-            if (topLocked && leftLocked) DrawTextureRect(TexHullCorner, new Rect2(x - pt, y - pt, pt, pt), false);
+            if (topLocked && leftLocked) DrawTextureRect(TexHullCorner, new Rect2(x - protrude, y - protrude, protrude, protrude), false);
         }
         bool topRightLocked = !Grid.ContainsKey(topKey) || (string)((Dictionary)Grid[topKey])["state"] == "locked";
         bool rightLocked = !Grid.ContainsKey(rightKey) || (string)((Dictionary)Grid[rightKey])["state"] == "locked";
-        if (topRightLocked && rightLocked) DrawTextureRect(TexHullCorner, new Rect2(x + TileSize, y - pt, pt, pt), false);
+        if (topRightLocked && rightLocked) DrawTextureRect(TexHullCorner, new Rect2(x + TileSize, y - protrude, protrude, protrude), false);
         if (!(isEngine && leftLocked))
         {
             bool bottomLocked = !Grid.ContainsKey(bottomKey) || (string)((Dictionary)Grid[bottomKey])["state"] == "locked";
-            if (bottomLocked && leftLocked) DrawTextureRect(TexHullCorner, new Rect2(x - pt, y + TileSize, pt, pt), false);
+            if (bottomLocked && leftLocked) DrawTextureRect(TexHullCorner, new Rect2(x - protrude, y + TileSize, protrude, protrude), false);
         }
         bool bottomRightLocked = !Grid.ContainsKey(bottomKey) || (string)((Dictionary)Grid[bottomKey])["state"] == "locked";
-        if (bottomRightLocked && rightLocked) DrawTextureRect(TexHullCorner, new Rect2(x + TileSize, y + TileSize, pt, pt), false);
+        if (bottomRightLocked && rightLocked) DrawTextureRect(TexHullCorner, new Rect2(x + TileSize, y + TileSize, protrude, protrude), false);
     }
 
     private void DrawEngineExhaust(float bobOffset)
@@ -1104,8 +1104,8 @@ public partial class ShipGrid : Node2D
             // Screen position goes to world space through the inverse canvas transform, then into
             // this node's space. The current bob is removed so the hovered tile matches what is
             // drawn.
-            Vector2 rawPos = canvasTransform.AffineInverse() * screenPos;
-            Vector2 localPos = ToLocal(rawPos);
+            Vector2 worldPos = canvasTransform.AffineInverse() * screenPos;
+            Vector2 localPos = ToLocal(worldPos);
             float mouseBobOffset = Mathf.Round(Mathf.Sin(BobTime * Mathf.Tau / BobPeriod) * BobAmplitude);
             localPos.Y -= mouseBobOffset;
             // FloorToInt keeps negative coordinates right: local x -10 lies in tile -1, where
@@ -2091,14 +2091,14 @@ public partial class ShipGrid : Node2D
     public float GetHullEdgeDistance(float angle)
     {
         Dictionary bounds = GetShipBounds();
-        float ellipseA = (float)bounds["radius_x"], ellipseB = (float)bounds["radius_y"];
+        float radiusX = (float)bounds["radius_x"], radiusY = (float)bounds["radius_y"];
         float cosA = Mathf.Abs(Mathf.Cos(angle)), sinA = Mathf.Abs(Mathf.Sin(angle));
-        if (cosA < 0.001f) return ellipseB;
-        if (sinA < 0.001f) return ellipseA;
+        if (cosA < 0.001f) return radiusY;
+        if (sinA < 0.001f) return radiusX;
         // Distance from the center to the edge of the bounds box along the angle. With radius_x
         // 100 and radius_y 50 at 45 degrees, min(141.4, 70.7) gives 70.7. Near-axis angles return
         // the matching radius directly to avoid dividing by almost 0.
-        return Mathf.Min(ellipseA / cosA, ellipseB / sinA);
+        return Mathf.Min(radiusX / cosA, radiusY / sinA);
     }
 
     public Vector2 GridToPixel(Vector2I gridPos)
