@@ -161,7 +161,6 @@ public partial class ShipGrid : Node2D
 
     private void InitDefaultShip()
     {
-        var _gameState = GetNode<GameState>("/root/GameState");
         // The starter hull is a five-tile row from x -2 to 2, plus (0,-1), (0,1), (-1,-1) and
         // (-1,1). Each starts as an empty tile with 20 hp.
         Vector2I[] starterTiles = { new Vector2I(0, -1), new Vector2I(-2, 0), new Vector2I(-1, 0), new Vector2I(0, 0), new Vector2I(1, 0), new Vector2I(2, 0), new Vector2I(0, 1), new Vector2I(-1, -1), new Vector2I(-1, 1) };
@@ -364,7 +363,7 @@ public partial class ShipGrid : Node2D
         // With no active tiles, hp is 0.
         if (totalMaxHp > 0)
         {
-            float ratio = (float)totalHp / (float)totalMaxHp;
+            float ratio = (float)totalHp / totalMaxHp;
             // The result is truncated toward zero, so 149.9 becomes 149.
             gameState.CurrentHp = Mathf.Max((int)(ratio * gameState.MaxHp), 0);
         }
@@ -441,7 +440,7 @@ public partial class ShipGrid : Node2D
     }
 
     // ==========================================
-    // 5. GAMEPLAY / UPDATE
+    // GAMEPLAY / UPDATE
     // ==========================================
 
     public override void _Process(double delta)
@@ -734,7 +733,7 @@ public partial class ShipGrid : Node2D
             }
             if (tile.ContainsKey("hp") && tile.ContainsKey("max_hp") && (int)tile["max_hp"] > 0)
             {
-                float hpRatio = (float)(int)tile["hp"] / (float)(int)tile["max_hp"];
+                float hpRatio = (float)(int)tile["hp"] / (int)tile["max_hp"];
                 if (hpRatio < 0.5f)
                 {
                     // Below half hp a red tint fades in with alpha 0.3 * (1 - 2 * ratio). A ratio
@@ -1697,8 +1696,7 @@ public partial class ShipGrid : Node2D
                 // Parts of an offline multi-module contribute nothing.
                 if (tp.ContainsKey("multi_complete") && !(bool)tp["multi_complete"]) continue;
                 int tier = tp.ContainsKey("tier") ? (int)tp["tier"] : 1;
-                Dictionary data = CreateModuleData((string)tp["module"], tier);
-                moduleList.Add(data);
+                moduleList.Add(CreateModuleData((string)tp["module"], tier));
             }
         }
         _gameState.ActiveTileCount = GetActiveTileCount();

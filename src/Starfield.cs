@@ -52,7 +52,7 @@ public partial class Starfield : Node2D
 			_nebulae.Add(new NebulaData
 			{
 				Pos = new Vector2(GD.Randf() * _nebTileW, GD.Randf() * _nebTileH),
-				Radius = (float)GD.RandRange(200, 600),
+				Radius = GD.RandRange(200, 600),
 				NebulaColor = new Color(
 					(float)GD.RandRange(0.02, 0.06),
 					(float)GD.RandRange(0.03, 0.10),
