@@ -974,10 +974,10 @@ public partial class ShipGrid : Node2D
             float y = tile.Y * CellSize + bobOffset;
             Vector2I rightKey = tile + new Vector2I(1, 0);
             if (Grid.ContainsKey(rightKey) && (string)((Dictionary)Grid[rightKey])["state"] != "locked")
-                DrawTextureRect(TexWallV, new Rect2(x + TileSize, y, 2, TileSize), false);
+                DrawTextureRect(TexWallV, new Rect2(x + TileSize, y, TileGap, TileSize), false);
             Vector2I bottomKey = tile + new Vector2I(0, 1);
             if (Grid.ContainsKey(bottomKey) && (string)((Dictionary)Grid[bottomKey])["state"] != "locked")
-                DrawTextureRect(TexWallH, new Rect2(x, y + TileSize, TileSize, 2), false);
+                DrawTextureRect(TexWallH, new Rect2(x, y + TileSize, TileSize, TileGap), false);
         }
     }
 
@@ -1647,7 +1647,7 @@ public partial class ShipGrid : Node2D
         {
             int currentTier = tileData.ContainsKey("tier") ? (int)tileData["tier"] : 1;
             // Tier is capped at 5.
-            if (currentTier >= 5) return false;
+            if (currentTier >= GameState.MaxTier) return false;
             if (!_gameState.BuyTierUpgrade((string)tileData["module"], currentTier)) return false;
             tileData["tier"] = currentTier + 1;
             Grid[pos] = tileData;
@@ -1669,7 +1669,7 @@ public partial class ShipGrid : Node2D
         }
 
         int tier = tileData.ContainsKey("tier") ? (int)tileData["tier"] : 1;
-        if (tier >= 5) return false;
+        if (tier >= GameState.MaxTier) return false;
         if (!_gameState.BuyTierUpgrade((string)tileData["module"], tier)) return false;
         tileData["tier"] = tier + 1;
         Grid[pos] = tileData;
@@ -1754,13 +1754,13 @@ public partial class ShipGrid : Node2D
                 float megaRe = 5.0f + 2.0f * (tier - 1);
                 // A mega module counts as eight single modules of its base type (4 tiles times 2),
                 // all booked on the anchor. A tier 1 mega reactor yields 5 * 8 = 40 energy.
-                return new Dictionary { { "type", "reactor" }, { "energy_output", megaRe * 4.0f * 2.0f } };
+                return new Dictionary { { "type", "reactor" }, { "energy_output", megaRe * 4.0f * GameState.MegaEfficiencyMult } };
             case "mega_shield":
                 float megaSh = 25.0f * tierMult;
-                return new Dictionary { { "type", "shield" }, { "shield_amount", megaSh * 4.0f * 2.0f } };
+                return new Dictionary { { "type", "shield" }, { "shield_amount", megaSh * 4.0f * GameState.MegaEfficiencyMult } };
             case "mega_engine":
                 float megaEn = _gameState.GetEngineSpeedBonus(tier);
-                return new Dictionary { { "type", "engine" }, { "speed_bonus", megaEn * 4.0f * 2.0f } };
+                return new Dictionary { { "type", "engine" }, { "speed_bonus", megaEn * 4.0f * GameState.MegaEfficiencyMult } };
             case "mega_reactor_part":
             case "mega_shield_part":
             case "mega_engine_part":
