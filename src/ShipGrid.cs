@@ -1690,13 +1690,13 @@ public partial class ShipGrid : Node2D
         Godot.Collections.Array moduleList = new Godot.Collections.Array();
         foreach (var pos in Grid.Keys)
         {
-            Dictionary tp = (Dictionary)Grid[pos];
-            if ((string)tp["state"] == "occupied" && (string)tp["module"] != "")
+            Dictionary tileData = (Dictionary)Grid[pos];
+            if ((string)tileData["state"] == "occupied" && (string)tileData["module"] != "")
             {
                 // Parts of an offline multi-module contribute nothing.
-                if (tp.ContainsKey("multi_complete") && !(bool)tp["multi_complete"]) continue;
-                int tier = tp.ContainsKey("tier") ? (int)tp["tier"] : 1;
-                moduleList.Add(CreateModuleData((string)tp["module"], tier));
+                if (tileData.ContainsKey("multi_complete") && !(bool)tileData["multi_complete"]) continue;
+                int tier = tileData.ContainsKey("tier") ? (int)tileData["tier"] : 1;
+                moduleList.Add(CreateModuleData((string)tileData["module"], tier));
             }
         }
         _gameState.ActiveTileCount = GetActiveTileCount();
