@@ -94,13 +94,13 @@ public partial class CombatManager : Node2D
                     if (!(bool)drone.GetValueOrDefault("alive", false)) continue;
                     // A drone at or above max hp is skipped, so a drone whose max_hp is zero is
                     // never repaired.
-                    if ((float)(float)drone["hp"] >= (float)(float)drone["max_hp"]) continue;
+                    if ((float)drone["hp"] >= (float)drone["max_hp"]) continue;
 
                     float dist = moduleGlobalPos.DistanceTo((Vector2)drone["pos"]);
                     if (dist > repairRange) continue;
 
                     // max_hp is floored at 1 to keep the ratio finite.
-                    float hpRatio = (float)(float)drone["hp"] / Mathf.Max((float)(float)drone["max_hp"], 1f);
+                    float hpRatio = (float)drone["hp"] / Mathf.Max((float)drone["max_hp"], 1f);
                     if (hpRatio < bestDroneRatio)
                     {
                         bestDroneRatio = hpRatio;
@@ -112,7 +112,7 @@ public partial class CombatManager : Node2D
                 {
                     var drone = ActiveDrones[bestDrone];
                     // Healing is capped at max_hp, so one tick never overfills a drone.
-                    drone["hp"] = Mathf.Min((float)(float)drone["hp"] + repairAmount, (float)(float)drone["max_hp"]);
+                    drone["hp"] = Mathf.Min((float)drone["hp"] + repairAmount, (float)drone["max_hp"]);
                     ActiveRepairBeams.Add(new Godot.Collections.Dictionary
                     {
                         { "from", moduleGlobalPos },
@@ -142,8 +142,8 @@ public partial class CombatManager : Node2D
         {
             // Each tracer line counts its own timer down and is dropped once the timer reaches
             // zero or below.
-            ActivePointDefenseLines[i]["timer"] = (float)(float)ActivePointDefenseLines[i]["timer"] - delta;
-            if ((float)(float)ActivePointDefenseLines[i]["timer"] <= 0)
+            ActivePointDefenseLines[i]["timer"] = (float)ActivePointDefenseLines[i]["timer"] - delta;
+            if ((float)ActivePointDefenseLines[i]["timer"] <= 0)
                 ActivePointDefenseLines.RemoveAt(i);
         }
     }
@@ -199,7 +199,7 @@ public partial class CombatManager : Node2D
             // sight, so idle turrets sweep out of sync.
             if (!TurretScanPhases.ContainsKey(gridPos))
             {
-                TurretScanPhases[gridPos] = (float)(GD.Randf() * Mathf.Tau);
+                TurretScanPhases[gridPos] = GD.Randf() * Mathf.Tau;
                 TurretScanSpeeds[gridPos] = (float)GD.RandRange(0.8, 1.6);
             }
 
@@ -508,7 +508,7 @@ public partial class CombatManager : Node2D
                 {
                     // A miss is drawn as a shorter-lived tracer that lands within 15px of the
                     // rocket.
-                    var missOffset = new Vector2((float)GD.RandRange(-15, 15), (float)GD.RandRange(-15, 15));
+                    var missOffset = new Vector2(GD.RandRange(-15, 15), GD.RandRange(-15, 15));
                     ActivePointDefenseLines.Add(new Godot.Collections.Dictionary
                     {
                         { "from", enemyPos },
@@ -581,7 +581,7 @@ public partial class CombatManager : Node2D
             float distSq = fromPos.DistanceSquaredTo((Vector2)data["pos"]);
             if (distSq >= maxRangeSq) continue;
 
-            bool hasShield = (float)(float)data["shield"] > 0;
+            bool hasShield = (float)data["shield"] > 0;
             // Any shielded enemy beats every unshielded one. Within the same class, the nearest
             // wins.
             if (hasShield && !bestHasShield)
@@ -622,7 +622,7 @@ public partial class CombatManager : Node2D
             float distSq = fromPos.DistanceSquaredTo((Vector2)data["pos"]);
             if (distSq >= maxRangeSq) continue;
             int size = (int)data["sc"];
-            if ((float)(float)data["shield"] > 0)
+            if ((float)data["shield"] > 0)
             {
                 // Ranking is by size class first, then by distance. Shielded enemies win over
                 // unshielded ones regardless of size.
@@ -669,10 +669,10 @@ public partial class CombatManager : Node2D
             var data = (Godot.Collections.Dictionary)_frameTargetCache[(long)id];
             float distSq = fromPos.DistanceSquaredTo((Vector2)data["pos"]);
             if (distSq >= maxRangeSq) continue;
-            if ((float)(float)data["shield"] > 0)
+            if ((float)data["shield"] > 0)
             {
                 int size = (int)data["sc"];
-                float hp = (float)(float)data["hp"];
+                float hp = (float)data["hp"];
                 // Ties in size are broken by higher hp, not by distance.
                 if (size > bestShieldedSize || (size == bestShieldedSize && hp > bestShieldedHp))
                 {
@@ -684,7 +684,7 @@ public partial class CombatManager : Node2D
             else
             {
                 int size = (int)data["sc"];
-                float hp = (float)(float)data["hp"];
+                float hp = (float)data["hp"];
                 if (size > bestUnshieldedSize || (size == bestUnshieldedSize && hp > bestUnshieldedHp))
                 {
                     bestUnshieldedSize = size;
@@ -721,10 +721,10 @@ public partial class CombatManager : Node2D
             var data = (Godot.Collections.Dictionary)_frameTargetCache[(long)id];
             float distSq = fromPos.DistanceSquaredTo((Vector2)data["pos"]);
             if (distSq >= maxRangeSq) continue;
-            if ((float)(float)data["shield"] > 0)
+            if ((float)data["shield"] > 0)
             {
                 int size = (int)data["sc"];
-                float hp = (float)(float)data["hp"];
+                float hp = (float)data["hp"];
                 // Ranking is smallest class first, then lowest hp, then nearest. The sentinel of
                 // 999 assumes size classes stay below it.
                 if (size < weakestShieldedSize || (size == weakestShieldedSize &&
@@ -739,7 +739,7 @@ public partial class CombatManager : Node2D
             else
             {
                 int size = (int)data["sc"];
-                float hp = (float)(float)data["hp"];
+                float hp = (float)data["hp"];
                 if (size < weakestUnshieldedSize || (size == weakestUnshieldedSize &&
                     (hp < weakestUnshieldedHp || (hp == weakestUnshieldedHp && distSq < weakestUnshieldedDist))))
                 {
@@ -776,7 +776,7 @@ public partial class CombatManager : Node2D
             float distSq = fromPos.DistanceSquaredTo((Vector2)data["pos"]);
             if (distSq >= maxRangeSq) continue;
 
-            if ((float)(float)data["shield"] > 0)
+            if ((float)data["shield"] > 0)
             {
                 // Shielded enemies are a fallback chosen by distance alone, with size ignored.
                 if (distSq < shieldedBestDist)

@@ -680,7 +680,7 @@ public partial class CombatManager : Node2D
                 int tier = (int)rm["tier"];
                 // With PointDefenseInterval at 0.15, a tier 1 module earns 0.2 points per second
                 // and a tier 3 module earns 0.5, before the research bonus.
-                float ppRate = 0.2f + PointDefenseInterval * (float)(tier - 1);
+                float ppRate = 0.2f + PointDefenseInterval * (tier - 1);
                 gs.ResearchPoints += ppRate * gs.GetResearchBonusMult() * delta;
             }
         }
@@ -738,7 +738,7 @@ public partial class CombatManager : Node2D
         {
             // Regeneration is 1.5 per second per shield module, scaled by the bonus and clamped to
             // MaxShield.
-            float regenRate = 1.5f * (float)gs.ShieldCount * gs.GetShieldRegenMult();
+            float regenRate = 1.5f * gs.ShieldCount * gs.GetShieldRegenMult();
             gs.CurrentShield = Mathf.Min(gs.CurrentShield + regenRate * delta, gs.MaxShield);
         }
         // --- HULL REPAIR ---
@@ -753,7 +753,7 @@ public partial class CombatManager : Node2D
                 // heals 1 HP and keeps the remainder.
                 int healPoints = (int)RepairAccumulator;
                 gs.CurrentHp = System.Math.Min(gs.CurrentHp + healPoints, gs.MaxHp);
-                RepairAccumulator -= (float)healPoints;
+                RepairAccumulator -= healPoints;
             }
         }
         else
