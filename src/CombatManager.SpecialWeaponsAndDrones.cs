@@ -101,16 +101,16 @@ public partial class CombatManager : Node2D
             var worldPos = ShipGrid.GlobalPosition + localPos;
             float range = gs.GetModuleRange("machinegun", tier);
 
-            Node2D shieldedTarget = FindUnshieldedWeakestInRange(worldPos, range);
-            if (shieldedTarget != null && GodotObject.IsInstanceValid(shieldedTarget))
+            Node2D target = FindUnshieldedWeakestInRange(worldPos, range);
+            if (target != null && GodotObject.IsInstanceValid(target))
             {
-                var toTarget = (shieldedTarget.GlobalPosition - worldPos).Normalized();
+                var toTarget = (target.GlobalPosition - worldPos).Normalized();
                 // Perpendicular to the aim line; offsetting the muzzle by ±3 along it makes shots
                 // alternate between two barrels without changing the target point.
                 var perpendicular = new Vector2(-toTarget.Y, toTarget.X);
                 // Damage grows 30% per tier above 1, e.g. tier 3 gives 0.65 × 1.3² ≈ 1.10.
                 float shotDamage = 0.65f * Mathf.Pow(1.3f, tier - 1);
-                SpawnMgProjectile(worldPos + perpendicular * barrelOffset, shieldedTarget.GlobalPosition, shotDamage, range);
+                SpawnMgProjectile(worldPos + perpendicular * barrelOffset, target.GlobalPosition, shotDamage, range);
                 playedSound = true;
                 fired++;
             }
@@ -271,12 +271,12 @@ public partial class CombatManager : Node2D
             lastPos = nextTarget.GlobalPosition;
         }
 
-        float sd = baseDmg;
+        float hopDamage = baseDmg;
         Vector2 arcFrom = worldPos;
         foreach (var e in chainList)
         {
             if (!GodotObject.IsInstanceValid(e)) continue;
-            e.TakeDamage(sd, "electric");
+            e.TakeDamage(hopDamage, "electric");
             // Arc visuals are capped at 10, but damage still applies to every enemy in the chain.
             if (ActiveChainArcs.Count < 10)
             {
@@ -290,7 +290,7 @@ public partial class CombatManager : Node2D
             arcFrom = e.GlobalPosition;
             // Each hop deals 40% of the previous one, e.g. 5 → 2 → 0.8 at tier 1 with a multiplier
             // of 1.
-            sd *= decay;
+            hopDamage *= decay;
         }
 
         sm.PlayChainFire();
@@ -429,8 +429,7 @@ public partial class CombatManager : Node2D
             int tier = (int)mod["tier"];
             // Reductions from all stasis modules add up, e.g. tier 1 plus tier 2 gives 0.2 + 0.3 =
             // 0.5.
-            float red = 0.2f + 0.1f * (tier - 1);
-            totalReduction += red;
+            totalReduction += 0.2f + 0.1f * (tier - 1);
         }
 
         Enemy bestTarget = null;

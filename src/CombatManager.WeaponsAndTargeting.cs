@@ -158,12 +158,12 @@ public partial class CombatManager : Node2D
         int staggerGroup = _turretAimFrame % 3;
         int turretIndex = 0;
 
-        float bt = ShipGrid.BobTime;
-        float bp = ShipGrid.BobPeriod;
-        float ba = ShipGrid.BobAmplitude;
+        float bobTime = ShipGrid.BobTime;
+        float bobPeriod = ShipGrid.BobPeriod;
+        float bobAmplitude = ShipGrid.BobAmplitude;
         float cellSize = 50f;
         float moduleSize = 48f;
-        float bobOffset = Mathf.Sin(bt * Mathf.Tau / bp) * ba;
+        float bobOffset = Mathf.Sin(bobTime * Mathf.Tau / bobPeriod) * bobAmplitude;
 
         var grid = ShipGrid.Grid;
         var turretAims = ShipGrid.TurretAims;
@@ -209,12 +209,12 @@ public partial class CombatManager : Node2D
                 Asteroid closest = null;
                 // Starting one pixel past the range limits the search to asteroids inside that
                 // range.
-                float cd = range + 1f;
+                float closestDist = range + 1f;
                 foreach (var ast in Asteroids)
                 {
                     if (!GodotObject.IsInstanceValid(ast)) continue;
                     float d = globalPos.DistanceTo(ast.GlobalPosition);
-                    if (d < cd) { cd = d; closest = ast; }
+                    if (d < closestDist) { closestDist = d; closest = ast; }
                 }
                 if (closest != null)
                 {

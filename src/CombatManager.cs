@@ -229,8 +229,7 @@ public partial class CombatManager : Node2D
         enemy.ShapeType = 2;
         var bossTex = EnemySpawner.TexHeavyCruiser;
         enemy.SpriteTexture = bossTex;
-        var bossAlphaGrid = EnemySpawner.GetAlphaGrid(bossTex, CollisionCellSize * 2.5f);
-        enemy.AlphaGrid = bossAlphaGrid;
+        enemy.AlphaGrid = EnemySpawner.GetAlphaGrid(bossTex, CollisionCellSize * 2.5f);
         enemy.HullClearance = DroneReturnBehind;
         enemy.OrbitDriftSpeed = 0.06f;
         enemy.PdGuns = 5;
@@ -238,9 +237,9 @@ public partial class CombatManager : Node2D
         enemy.RocketTimer = 2.0f;
         // The carrier interval shrinks by 0.3 s per sector from 6 s down to a floor of 3 s, which
         // is reached at sector 10.
-        float _carrierInterval = Godot.Mathf.Max(3.0f, 6.0f - gs.CurrentSector * 0.3f);
-        enemy.CarrierSpawnInterval = _carrierInterval;
-        enemy.CarrierSpawnTimer = _carrierInterval;
+        float carrierInterval = Godot.Mathf.Max(3.0f, 6.0f - gs.CurrentSector * 0.3f);
+        enemy.CarrierSpawnInterval = carrierInterval;
+        enemy.CarrierSpawnTimer = carrierInterval;
         // The boss shield is 80% of its HP and regenerates 2% of base HP per second, relative to
         // the shield system on the enemy.
         enemy.MaxShield = baseHp * 0.8f;
