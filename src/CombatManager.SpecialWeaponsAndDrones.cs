@@ -12,8 +12,7 @@ public partial class CombatManager : Node2D
         var pdModules = ShipGrid.GetModulesOfType("flak_cannon");
         if (pdModules.Count == 0) return;
 
-        float pdRange = 350f;
-        float rangeSq = pdRange * pdRange;
+        float rangeSq = FlakPdRange * FlakPdRange;
 
         float bobTime = ShipGrid.BobTime;
         float bobPeriod = ShipGrid.BobPeriod;
@@ -39,7 +38,7 @@ public partial class CombatManager : Node2D
 
             if (nearestRocket != null && GodotObject.IsInstanceValid(nearestRocket))
             {
-                if (GD.Randf() < 0.5f)
+                if (GD.Randf() < FlakPdHitChance)
                 {
                     ActivePointDefenseLines.Add(new Godot.Collections.Dictionary
                     {
@@ -278,7 +277,7 @@ public partial class CombatManager : Node2D
             if (!GodotObject.IsInstanceValid(e)) continue;
             e.TakeDamage(hopDamage, "electric");
             // Arc visuals are capped at 10, but damage still applies to every enemy in the chain.
-            if (ActiveChainArcs.Count < 10)
+            if (ActiveChainArcs.Count < MaxChainArcs)
             {
                 ActiveChainArcs.Add(new Godot.Collections.Dictionary
                 {
@@ -386,7 +385,7 @@ public partial class CombatManager : Node2D
             float slowVal = 0.4f + 0.08f * (tier - 1);
 
             // Record field for VFX
-            if (ActiveSlowFields.Count < 4)
+            if (ActiveSlowFields.Count < MaxSlowFields)
             {
                 ActiveSlowFields.Add(new Godot.Collections.Dictionary
                 {
@@ -726,9 +725,9 @@ public partial class CombatManager : Node2D
             if ((string)d["state"] == "intercept") continue;
 
             Vector2 desiredPos = shipCenter + GetEscortOffset((int)d["formation_index"], (int)d["group_index"], groupSize);
-            d["orbit_angle"] = (float)d["orbit_angle"] + 1.5f * delta;
-            float orbitOsc1 = Mathf.Sin((float)d["orbit_angle"] * 1.3f + (int)d["formation_index"] * 2.1f) * 6f;
-            float orbitOsc2 = Mathf.Cos((float)d["orbit_angle"] * 0.9f + (int)d["formation_index"] * 3.7f) * 6f * 0.7f;
+            d["orbit_angle"] = (float)d["orbit_angle"] + DroneIdleJiggleSpeed * delta;
+            float orbitOsc1 = Mathf.Sin((float)d["orbit_angle"] * 1.3f + (int)d["formation_index"] * 2.1f) * DroneIdleJiggleAmount;
+            float orbitOsc2 = Mathf.Cos((float)d["orbit_angle"] * 0.9f + (int)d["formation_index"] * 3.7f) * DroneIdleJiggleAmount * 0.7f;
             desiredPos += new Vector2(orbitOsc1, orbitOsc2);
             d["pos"] = ((Vector2)d["pos"]).Lerp(desiredPos, DroneFormationLerp);
             d["state"] = "idle";
@@ -823,7 +822,7 @@ public partial class CombatManager : Node2D
         float currentFlyAngle = drone.ContainsKey("fly_heading") ? (float)drone["fly_heading"] : (float)drone["heading"];
         // Turning is limited to 5 rad/s, so drones fly in arcs instead of snapping toward the
         // goal.
-        float newFlyAngle = RotateToward(currentFlyAngle, desiredAngle, 5f * delta);
+        float newFlyAngle = RotateToward(currentFlyAngle, desiredAngle, DroneTurnRate * delta);
         drone["fly_heading"] = newFlyAngle;
         drone["pos"] = (Vector2)drone["pos"] + Vector2.FromAngle(newFlyAngle) * speed * delta;
     }

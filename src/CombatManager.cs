@@ -318,7 +318,7 @@ public partial class CombatManager : Node2D
     private void OnShieldBroken()
     {
         ShieldBreakAnim = 1.0f;
-        ShieldShutdownAnim = 0.4f;
+        ShieldShutdownAnim = ShieldShutdownDuration;
         SoundManager sm = GetNode<SoundManager>("/root/SoundManager");
         sm.PlayShieldDown();
         if (ShipGrid != null && GodotObject.IsInstanceValid(ShipGrid))
@@ -338,7 +338,7 @@ public partial class CombatManager : Node2D
     {
         SoundManager sm = GetNode<SoundManager>("/root/SoundManager");
         sm.PlayShieldUp();
-        ShieldBootAnim = 1.5f;
+        ShieldBootAnim = ShieldBootDuration;
     }
 
     #endregion
