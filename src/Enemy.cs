@@ -393,8 +393,8 @@ public partial class Enemy : Node2D
                     // The enemy already has a perpendicular velocity; flip it
                     if (ShipGridRef != null && GodotObject.IsInstanceValid(ShipGridRef))
                     {
-                        Vector2 br = (Vector2)ShipGridRef.GetShipBounds()["center"];
-                        Vector2 toEnemy = GlobalPosition - br;
+                        Vector2 shipCenter = (Vector2)ShipGridRef.GetShipBounds()["center"];
+                        Vector2 toEnemy = GlobalPosition - shipCenter;
                         // Angle returns a value between -Pi and Pi, and this maps it to 0..Tau.
                         // Values above Pi mean the enemy is above the ship center, since Y grows
                         // downward.
@@ -517,7 +517,7 @@ public partial class Enemy : Node2D
             case "station":
             {
                 // Gentle orbital drift
-                StationAngle = (float)Mathf.PosMod(StationAngle + OrbitDriftSpeed * delta * SlowFactor, Mathf.Tau);
+                StationAngle = Mathf.PosMod(StationAngle + OrbitDriftSpeed * delta * SlowFactor, Mathf.Tau);
                 // StationAngle stays in 0..Tau. At 0.15 rad/s, one full orbit takes about 42 s.
                 Vector2 op = ComputeStationFromBounds();
 
@@ -591,7 +591,7 @@ public partial class Enemy : Node2D
         // Rotating by Pi - FacingAngle puts the offset in the sprite's frame. That frame matches
         // the transform _Draw uses at FacingAngle - Pi, so marks stay on the hull as the ship
         // turns.
-        Vector2 localLocal = localOffset.Rotated(-FacingAngle + Mathf.Pi);
+        Vector2 spriteLocalPos = localOffset.Rotated(-FacingAngle + Mathf.Pi);
 
         // At most 8 marks are kept, and the oldest is dropped first.
         if (_burnMarks.Count >= 8)
@@ -601,7 +601,7 @@ public partial class Enemy : Node2D
         float sizeVar = Size * (float)GD.RandRange(0.15, 0.3);
         _burnMarks.Add(new BurnMarkData
         {
-            LocalPos = localLocal,
+            LocalPos = spriteLocalPos,
             Intensity = 1.0f,
             Timer = 0f,
             Size = sizeVar,
@@ -627,9 +627,9 @@ public partial class Enemy : Node2D
         {
             // An unknown damageType uses the "laser" entry, so DamageTypes must always contain
             // "laser".
-            var dt = GameState.DamageTypes.ContainsKey(damageType) ? (Godot.Collections.Dictionary)GameState.DamageTypes[damageType] : (Godot.Collections.Dictionary)GameState.DamageTypes["laser"];
-            float shieldMult = (float)dt["shield_mult"];
-            float hullMult = (float)dt["hull_mult"];
+            var dtype = GameState.DamageTypes.ContainsKey(damageType) ? (Godot.Collections.Dictionary)GameState.DamageTypes[damageType] : (Godot.Collections.Dictionary)GameState.DamageTypes["laser"];
+            float shieldMult = (float)dtype["shield_mult"];
+            float hullMult = (float)dtype["hull_mult"];
 
             // A damage type with shieldMult 0 or less leaves the shield untouched. Only the
             // pierced share of the hit reaches the hull.
@@ -676,8 +676,8 @@ public partial class Enemy : Node2D
         }
         else
         {
-            var dt = GameState.DamageTypes.ContainsKey(damageType) ? (Godot.Collections.Dictionary)GameState.DamageTypes[damageType] : (Godot.Collections.Dictionary)GameState.DamageTypes["laser"];
-            CurrentHp -= amount * (float)dt["hull_mult"];
+            var dtype = GameState.DamageTypes.ContainsKey(damageType) ? (Godot.Collections.Dictionary)GameState.DamageTypes[damageType] : (Godot.Collections.Dictionary)GameState.DamageTypes["laser"];
+            CurrentHp -= amount * (float)dtype["hull_mult"];
         }
 
         if (CurrentHp <= 0)
@@ -779,13 +779,8 @@ public partial class Enemy : Node2D
         DrawSetTransform(Vector2.Zero, FacingAngle - Mathf.Pi, null);
         foreach (var bm in _burnMarks)
         {
-            float intensity = bm.Intensity;
-            float sizeVar = bm.Size;
-            float flicker = bm.Flicker;
-            Vector2 lpos = bm.LocalPos;
-
-            float glowPulse = 0.6f + 0.4f * Mathf.Sin(flicker * 3f);
-            DrawCircle(lpos, sizeVar * glowPulse, new Color(1.0f, 0.55f, 0.1f, intensity * 0.7f));
+            float glowPulse = 0.6f + 0.4f * Mathf.Sin(bm.Flicker * 3f);
+            DrawCircle(bm.LocalPos, bm.Size * glowPulse, new Color(1.0f, 0.55f, 0.1f, bm.Intensity * 0.7f));
         }
         DrawSetTransform(Vector2.Zero, 0f, null);
     }
@@ -887,14 +882,14 @@ private void DrawProcedural()
             Vector2[] pts = new Vector2[6];
             for (int i = 0; i < 6; i++)
             {
-                float a = (float)i / 6f * Mathf.Pi * 2f;
+                float a = i / 6f * Mathf.Pi * 2f;
                 pts[i] = new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * Size * 0.5f;
             }
             DrawColoredPolygon(pts, drawColor);
             Vector2[] inner = new Vector2[6];
             for (int i = 0; i < 6; i++)
             {
-                float a = (float)i / 6f * Mathf.Pi * 2f;
+                float a = i / 6f * Mathf.Pi * 2f;
                 inner[i] = new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * Size * 0.3f;
             }
             DrawColoredPolygon(inner, drawColor.Darkened(0.3f));
