@@ -375,12 +375,12 @@ public partial class Explosion : Node2D
     {
         foreach (var fp in _fireParticles)
         {
-            if ((float)fp["life"] <= 0) continue;
-            float lp = (float)fp["life"] / (float)fp["maxLife"];
-            var sz = (float)fp["size"] * lp;
-            float flicker = 0.5f + 0.5f * Mathf.Sin((float)fp["flicker"]);
+            if (fp["life"] <= 0) continue;
+            float lp = fp["life"] / fp["maxLife"];
+            var sz = fp["size"] * lp;
+            float flicker = 0.5f + 0.5f * Mathf.Sin(fp["flicker"]);
             DrawCircle(
-                new Vector2((float)fp["posX"], (float)fp["posY"]),
+                new Vector2(fp["posX"], fp["posY"]),
                 sz,
                 new Color(1f,
                     Mathf.Lerp(0.3f, 0.8f, flicker),
