@@ -17,7 +17,7 @@ public partial class CombatManager : Node2D
 			{
 				// Three rings are offset by a third of a cycle each and expand outward while
 				// fading. Rings whose alpha falls to 0.01 or below are skipped.
-				float phase = (time * 0.8f + (float)i * 0.33f) % 1f;
+				float phase = (time * 0.8f + i * 0.33f) % 1f;
 				float r = slowRange * phase;
 				float ra = (1f - phase) * 0.12f;
 				if (!(ra > 0.01f))
@@ -46,7 +46,7 @@ public partial class CombatManager : Node2D
 		{
 			// Five motes are spaced 0.2 apart and travel from the beam source to the target every
 			// 2 seconds, fading as they approach.
-			float t = (BeamPulseTime * 0.5f + (float)i * 0.2f) % 1f;
+			float t = (BeamPulseTime * 0.5f + i * 0.2f) % 1f;
 			Vector2 p = lp.Lerp(lt, t);
 			DrawCircle(p, 2f * zm, new Color(1f, 1f, 1f, (1f - t) * 0.3f));
 		}
@@ -80,7 +80,7 @@ public partial class CombatManager : Node2D
 				Rect2 r = new Rect2(-size * 0.5f, -size * 0.5f, size, size);
 				// The sprite is turned by an extra π to match the heading. The draw transform must
 				// be reset afterwards or every later draw would inherit it.
-				DrawSetTransform(lpos, heading + (float)Mathf.Pi, Vector2.One);
+				DrawSetTransform(lpos, heading + Mathf.Pi, Vector2.One);
 				DrawTextureRect(TexFighterDrone, r, false);
 				DrawSetTransform(Vector2.Zero);
 			}
@@ -149,7 +149,7 @@ public partial class CombatManager : Node2D
 			Enemy et = (Enemy)tObj;
 			Vector2 pos = et.GlobalPosition - GlobalPosition;
 			float pulse = Mathf.Sin(BeamPulseTime * 5f) * 0.2f + 0.8f;
-			DrawCircle(pos, (float)et.Size + 4f, new Color(1f, 0.54f, 0.4f, 0.1f * pulse));
+			DrawCircle(pos, et.Size + 4f, new Color(1f, 0.54f, 0.4f, 0.1f * pulse));
 		}
 	}
 
@@ -181,16 +181,16 @@ public partial class CombatManager : Node2D
 			// So progress goes from 1 to 0 and the bubble shrinks from full radii to 30%, fading
 			// and shifting from cyan toward orange. A timer set above 0.4 gives an alpha above 0.8
 			// and radii above full size.
-			float progress = ShieldShutdownAnim / 0.4f;
+			float progress = ShieldShutdownAnim / ShieldShutdownDuration;
 			float dr = 0.3f + progress * 0.7f;
 			float flicker = Mathf.Sin(ShieldShutdownAnim * 30f) * 0.5f + 0.5f;
 			float alpha = progress * flicker * 0.8f;
 			float x = x0 * dr;
 			float y = y0 * dr;
-			float bx = Mathf.Lerp(0f, 1f, 1f - progress);
-			float by = Mathf.Lerp(0.9f, 0.6f, 1f - progress);
-			float bz = Mathf.Lerp(1f, 0.2f, 1f - progress);
-			DrawShieldEllipse(center, x, y, new Color(bx, by, bz, alpha), 3f);
+			float red = Mathf.Lerp(0f, 1f, 1f - progress);
+			float green = Mathf.Lerp(0.9f, 0.6f, 1f - progress);
+			float blue = Mathf.Lerp(1f, 0.2f, 1f - progress);
+			DrawShieldEllipse(center, x, y, new Color(red, green, blue, alpha), 3f);
 			DrawShieldEllipse(center, x + 2f, y + 1f, new Color(1f, 1f, 1f, alpha * 0.4f), 1.5f);
 			return;
 		}
@@ -241,7 +241,7 @@ public partial class CombatManager : Node2D
 			// Boot progress bp runs from 0 to 1 as ShieldBootAnim falls from 1.5 to 0. The radius
 			// grows linearly from 0.3 to 1.0 over the first 70%, then overshoots by up to 8% in a
 			// sine bump and settles back to 1.
-			float bp = 1f - ShieldBootAnim / 1.5f;
+			float bp = 1f - ShieldBootAnim / ShieldBootDuration;
 			if (bp < 0.7f)
 			{
 				bootR = 0.3f + bp * 1f;
@@ -249,7 +249,7 @@ public partial class CombatManager : Node2D
 			else
 			{
 				float snap = (bp - 0.7f) / 0.3f;
-				bootR = 1f + Mathf.Sin(snap * (float)Mathf.Pi) * 0.08f;
+				bootR = 1f + Mathf.Sin(snap * Mathf.Pi) * 0.08f;
 			}
 			// The ripple slows from 25 to 7 rad/s as the boot finishes. Dissolve also fades, so
 			// bootA rises from about 0.64 to a steady 1. The first 15% adds up to +0.5 alpha as an
@@ -277,10 +277,10 @@ public partial class CombatManager : Node2D
 		// bubble.
 		if (ShieldBootAnim <= 0f)
 		{
-			float hexAnim = time * 1.2f % ((float)Mathf.Pi * 2f);
+			float hexAnim = time * 1.2f % (Mathf.Pi * 2f);
 			for (int h = 0; h < 4; h++)
 			{
-				float ang = hexAnim + (float)h * 0.08f;
+				float ang = hexAnim + h * 0.08f;
 				Vector2 sp = center + new Vector2(Mathf.Cos(ang) * x2, Mathf.Sin(ang) * y2);
 				float ep = ang + 0.06f;
 				Vector2 ep2 = center + new Vector2(Mathf.Cos(ep) * x2, Mathf.Sin(ep) * y2);
@@ -290,7 +290,7 @@ public partial class CombatManager : Node2D
 		}
 		if (ShieldBootAnim > 0f)
 		{
-			float bp2 = 1f - ShieldBootAnim / 1.5f;
+			float bp2 = 1f - ShieldBootAnim / ShieldBootDuration;
 			float rA = (1f - bp2) * 0.5f * bootA;
 			float rW = 1.5f + (1f - bp2) * 2f;
 			DrawShieldEllipse(center, x2 + 4f, y2 + 3f, new Color(0.5f, 1f, 1f, rA), rW);
@@ -316,7 +316,7 @@ public partial class CombatManager : Node2D
 		float rot = ShipGrid.BobTime * 0.3f;
 		for (int i = 0; i < seg; i++)
 		{
-			float a1 = (float)i / (float)seg * ((float)Mathf.Pi * 2f) + rot;
+			float a1 = (float)i / seg * (Mathf.Pi * 2f) + rot;
 			float gap = 0.07f;
 			Vector2 p1 = center + new Vector2(Mathf.Cos(a1 - gap) * (rx - 2f), Mathf.Sin(a1 - gap) * (ry - 1f));
 			Vector2 pm = center + new Vector2(Mathf.Cos(a1) * (rx + 1f), Mathf.Sin(a1) * (ry + 0.5f));
@@ -371,7 +371,7 @@ public partial class CombatManager : Node2D
 		Vector2[] pts = new Vector2[seg];
 		for (int i = 0; i < seg; i++)
 		{
-			float a = (float)i / (float)seg * ((float)Mathf.Pi * 2f);
+			float a = (float)i / seg * (Mathf.Pi * 2f);
 			pts[i] = center + new Vector2(Mathf.Cos(a) * rx, Mathf.Sin(a) * ry);
 		}
 		DrawColoredPolygon(pts, col);
