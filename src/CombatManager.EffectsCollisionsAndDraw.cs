@@ -91,7 +91,7 @@ public partial class CombatManager : Node2D
 	private void SpawnDeathExplosion(Vector2 pos, float radius, Texture2D enemyTex, float enemySize, Godot.Collections.Array enemyAlphaGrid = null)
 	{
 		// Cap global concurrent death explosions
-		if (_activeDeathExplosionCount >= 10)
+		if (_activeDeathExplosionCount >= MaxDeathExplosions)
 			return;
 
 		var explosion = ExplosionScene.Instantiate<Explosion>();
@@ -140,9 +140,8 @@ public partial class CombatManager : Node2D
 		int chainCount = GD.RandRange(2, 5);
 		for (int i = 0; i < chainCount; i++)
 		{
-			// Bursts are spaced one DroneFireInterval apart starting one interval in, so with an
-			// interval of 0.1 the delays are 0.1, 0.2, 0.3…
-			float delay = DroneFireInterval + i * DroneFireInterval;
+			// Bursts are spaced 0.1 s apart starting 0.1 s in, so the delays are 0.1, 0.2, 0.3…
+			float delay = 0.1f + i * 0.1f;
 			var offset = new Vector2((float)GD.RandRange(-radius * 0.5f, radius * 0.5f), (float)GD.RandRange(-radius * 0.5f, radius * 0.5f));
 			float subRadius = radius * (float)GD.RandRange(0.3, 0.6);
 			// Copies captured by the timer lambda so each burst keeps its own offset and radius.
@@ -292,8 +291,8 @@ public partial class CombatManager : Node2D
 		var grid = ShipGrid.Grid;
 		// A tile pitch of 50 with a 48 px drawn tile; centres sit at pitch × index + 24, shifted
 		// by the current vertical bob so coverage is checked where the ship appears right now.
-		float ts = 50f;
-		float tileSize = ts - 2f;
+		float ts = ShipGrid.CellSize;
+		float tileSize = ts - ShipGrid.TileGap;
 		float bobTime = ShipGrid.BobTime;
 		float bobPeriod = ShipGrid.BobPeriod;
 		float bobAmp = ShipGrid.BobAmplitude;
@@ -455,7 +454,7 @@ public partial class CombatManager : Node2D
 					bool dartHit = false;
 					// Machinegun darts can shoot down enemy rockets inside 8 px, which spends the
 					// dart.
-					const float hitRadiusSq = 8f * 8f; // 64 squared distance
+					const float hitRadiusSq = RocketHitRadius * RocketHitRadius; // 64 squared distance
 					foreach (var enemyRocket in EnemyRockets)
 					{
 						if (!GodotObject.IsInstanceValid(enemyRocket))
@@ -595,8 +594,8 @@ public partial class CombatManager : Node2D
 		if (GameOverOverlay != null && GameOverOverlay.Visible) return;
 		if (FocusTarget == null || !GodotObject.IsInstanceValid(FocusTarget) || FocusOverlay == null)
 			return;
-		var target = FocusOverlay;
-		var localPos = FocusTarget.GlobalPosition - target.GlobalPosition;
+		var overlay = FocusOverlay;
+		var localPos = FocusTarget.GlobalPosition - overlay.GlobalPosition;
 		float effectiveSize = FocusTarget.Size;
 		// A 24 px margin so the brackets sit clear of the sprite.
 		effectiveSize += 24f;
@@ -619,13 +618,13 @@ public partial class CombatManager : Node2D
 			var basePos = localPos + (corner * effectiveSize).Rotated(rot);
 			var dx = new Vector2(corner.X, 0).Rotated(rot) * cornerLen;
 			var dy = new Vector2(0, corner.Y).Rotated(rot) * cornerLen;
-			target.DrawLine(basePos, basePos + dx, col, cornerWidth);
-			target.DrawLine(basePos, basePos + dy, col, cornerWidth);
+			overlay.DrawLine(basePos, basePos + dx, col, cornerWidth);
+			overlay.DrawLine(basePos, basePos + dy, col, cornerWidth);
 		}
 
 		// Filled ring around target
 		float ringAlpha = pulse * 0.15f;
-		target.DrawCircle(localPos, effectiveSize * 0.9f, new Color(1, 0.05f, 0.05f, ringAlpha));
+		overlay.DrawCircle(localPos, effectiveSize * 0.9f, new Color(1, 0.05f, 0.05f, ringAlpha));
 
 		// Small rotating sub-arcs
 		float subRadius = effectiveSize * 0.5f;
@@ -633,16 +632,16 @@ public partial class CombatManager : Node2D
 		for (int i = 0; i < 4; i++)
 		{
 			float a1 = rot * 2f + i * Mathf.Pi * 0.5f;
-			var p1 = localPos + Vector2.FromAngle(a1) * (effectiveSize * ShieldPadRatio);
+			var p1 = localPos + Vector2.FromAngle(a1) * (effectiveSize * 0.3f);
 			var p2 = localPos + Vector2.FromAngle(a1) * subRadius;
-			target.DrawLine(p1, p2, subCol, 1.5f);
+			overlay.DrawLine(p1, p2, subCol, 1.5f);
 		}
 
 		// Label text above target
 		var font = ThemeDB.FallbackFont;
 		float labelWidth = font.GetStringSize(label, HorizontalAlignment.Left, -1, 12).X;
 		var labelColor = new Color(1, 0.2f, 0.2f, pulse);
-		target.DrawString(font, localPos + new Vector2(-labelWidth * 0.5f, -effectiveSize - 8), label, HorizontalAlignment.Left, -1, 12, labelColor);
+		overlay.DrawString(font, localPos + new Vector2(-labelWidth * 0.5f, -effectiveSize - 8), label, HorizontalAlignment.Left, -1, 12, labelColor);
 	}
 
 	private void DrawTractorBeams()
@@ -690,8 +689,8 @@ public partial class CombatManager : Node2D
 			var toGlobal = (Vector2)arc["to"];
 			var from = fromGlobal - GlobalPosition;
 			var to = toGlobal - GlobalPosition;
-			// Arcs fade over one DroneFireInterval of remaining life.
-			float lifeFrac = Mathf.Clamp((float)arc["life"] / DroneFireInterval, 0f, 1f);
+			// Arcs fade over 0.1 s of remaining life.
+			float lifeFrac = Mathf.Clamp((float)arc["life"] / 0.1f, 0f, 1f);
 			// Two random zig-zag midpoints for erratic look
 			var mid1 = from.Lerp(to, 0.33f) + new Vector2(GD.RandRange(-8, 8), GD.RandRange(-8, 8));
 			var mid2 = from.Lerp(to, 0.66f) + new Vector2(GD.RandRange(-8, 8), GD.RandRange(-8, 8));
@@ -715,7 +714,7 @@ public partial class CombatManager : Node2D
 			// Assumes clouds last 5 s; a timer above 5 is not clamped.
 			float lifeFrac = (float)cloud["timer"] / 5f;
 			float range = (float)cloud["range"];
-			DrawCircle(center, range, new Color(0.46f, 1f, 0.01f, MgFireInterval * lifeFrac));
+			DrawCircle(center, range, new Color(0.46f, 1f, 0.01f, 0.08f * lifeFrac));
 			DrawCircle(center, range * 0.4f, new Color(0.46f, 1f, 0.01f, 0.18f * lifeFrac));
 		}
 	}
