@@ -200,8 +200,8 @@ public partial class CombatManager : Node2D
         SoundManager sound = GetNode<SoundManager>("/root/SoundManager");
 
         // The target is cast to Projectile before its validity is checked.
-        var target = (Projectile)(Node2D)(GodotObject)drone["intercept_target"];
-        if (!GodotObject.IsInstanceValid((Godot.GodotObject)target))
+        var target = (Projectile)(GodotObject)drone["intercept_target"];
+        if (!GodotObject.IsInstanceValid(target))
         {
             drone["state"] = "idle";
             drone["intercept_target"] = (GodotObject)null;
@@ -246,7 +246,7 @@ public partial class CombatManager : Node2D
             drone["heading"] = Mathf.LerpAngle(
                 (float)drone["heading"],
                 moveDir.Angle(),
-                PointDefenseInterval
+                0.15f
             );
         }
         else if ((string)drone["state"] == "idle")
@@ -264,7 +264,7 @@ public partial class CombatManager : Node2D
         var dronePos = (Vector2)drone["pos"];
         var target = (Node2D)(GodotObject)drone["target"];
 
-        if (!GodotObject.IsInstanceValid((Godot.GodotObject)target)) return;
+        if (!GodotObject.IsInstanceValid(target)) return;
         if (Projectiles.Count >= _maxProjectiles) return;
 
         var proj = ProjectileScene.Instantiate<Projectile>();
@@ -277,7 +277,7 @@ public partial class CombatManager : Node2D
         proj.IsEnemyProjectile = false;
         proj.IsMachinegun = true;
         proj.Speed = 650f * gs.GetProjectileSpeedMult();
-        proj.SpreadAngle = DroneFormationLerp;
+        proj.SpreadAngle = 0.04f;
         // Projectiles are children of this node, so the global position is made local by
         // subtracting this node's GlobalPosition.
         proj.Position = dronePos - GlobalPosition;
@@ -290,8 +290,8 @@ public partial class CombatManager : Node2D
     }
 
     /// <summary>
-    /// Points each fighter at the nearest live drone closer than DroneInterceptSpeed (used here as
-    /// a distance). A fighter with no drone that close keeps its current TargetPos.
+    /// Points each fighter at the nearest live drone closer than 400 px. A fighter with no drone
+    /// that close keeps its current TargetPos.
     /// </summary>
     private void RetargetEnemyFighters()
     {
@@ -302,7 +302,7 @@ public partial class CombatManager : Node2D
             if (!GodotObject.IsInstanceValid(enemy) || enemy == null) continue;
             if (enemy.Behavior != (int)Enemy.BehaviorEnum.Fighter) continue;
 
-            float bestDist = DroneInterceptSpeed;
+            float bestDist = 400f;
             Vector2 bestPos = enemy.TargetPos;
 
             foreach (var drone in ActiveDrones)
@@ -338,7 +338,7 @@ public partial class CombatManager : Node2D
             var gridPos = (Vector2)pod["pos"];
             int tier = (int)pod["tier"];
             float range = gs.GetModuleRange("boarding_pod", tier);
-            var shipCenter = ShipGrid.GlobalPosition + gridPos;
+            var podPos = ShipGrid.GlobalPosition + gridPos;
 
             // Base 8 dps, times 1.3 per tier above 1: tier 3 gives 8 * 1.69 = 13.52 before the
             // multipliers.
@@ -350,7 +350,7 @@ public partial class CombatManager : Node2D
             foreach (var enemy in AllTargets())
             {
                 if (!GodotObject.IsInstanceValid(enemy)) continue;
-                if (enemy.GlobalPosition.DistanceSquaredTo(shipCenter) > rangeSq) continue;
+                if (enemy.GlobalPosition.DistanceSquaredTo(podPos) > rangeSq) continue;
 
                 bool already = false;
                 foreach (var bp in BoardingPods)
@@ -380,9 +380,9 @@ public partial class CombatManager : Node2D
         for (int i = BoardingPods.Count - 1; i >= 0; i--)
         {
             var bp = BoardingPods[i];
-            var target = (Enemy)(Node2D)(GodotObject)bp["target"];
+            var target = (Enemy)(GodotObject)bp["target"];
 
-            if (!GodotObject.IsInstanceValid((Godot.GodotObject)target))
+            if (!GodotObject.IsInstanceValid(target))
             {
                 BoardingPods.RemoveAt(i);
                 continue;
@@ -393,7 +393,7 @@ public partial class CombatManager : Node2D
 
             bp["timer"] = (float)bp["timer"] - delta;
             // TakeDamage may free the target, so validity is checked again after damage.
-            if ((float)bp["timer"] <= 0f || !GodotObject.IsInstanceValid((Godot.GodotObject)target))
+            if ((float)bp["timer"] <= 0f || !GodotObject.IsInstanceValid(target))
                 BoardingPods.RemoveAt(i);
         }
     }
@@ -413,7 +413,7 @@ public partial class CombatManager : Node2D
         proj.IsEnemyProjectile = false;
         proj.SpriteTexture = TexIon;
         proj.SpreadAngle = 0.05f;
-        proj.Speed = EnemyPdRange * gs.GetProjectileSpeedMult();
+        proj.Speed = 300f * gs.GetProjectileSpeedMult();
         proj.Position = pos - GlobalPosition;
         proj.SetupDirection(targetPos, pos);
         CallDeferred(Node.MethodName.AddChild, proj);
@@ -436,8 +436,8 @@ public partial class CombatManager : Node2D
         proj.DamageType = "energy";
         proj.IsEnemyProjectile = false;
         proj.IsEnergyBolt = true;
-        proj.SpreadAngle = DroneFormationLerp;
-        proj.Speed = FlakPdRange * gs.GetProjectileSpeedMult();
+        proj.SpreadAngle = 0.04f;
+        proj.Speed = 350f * gs.GetProjectileSpeedMult();
         proj.Position = pos - GlobalPosition;
         proj.SetupDirection(targetPos, pos);
         CallDeferred(Node.MethodName.AddChild, proj);
@@ -457,11 +457,11 @@ public partial class CombatManager : Node2D
         var asteroid = AsteroidScene.Instantiate<Asteroid>();
         // Scrap grows with the square root of distance: at distance 400 the factor is 1 + 20 *
         // 0.05 = 2.
-        float asteroidSpeedFactor = 1f + Mathf.Sqrt(gs.Distance) * 0.05f;
+        float distanceFactor = 1f + Mathf.Sqrt(gs.Distance) * 0.05f;
         // Ratio of current to max speed, mapped to 1 to 1.5; Max(…,1) avoids dividing by zero.
-        float recencyMult = gs.CurrentSpeed / Mathf.Max(gs.MaxSpeed, 1f);
-        recencyMult = 1f + recencyMult * 0.5f;
-        asteroid.ScrapValue = (int)(GD.RandRange(5, 16) * asteroidSpeedFactor * recencyMult);
+        float speedMult = gs.CurrentSpeed / Mathf.Max(gs.MaxSpeed, 1f);
+        speedMult = 1f + speedMult * 0.5f;
+        asteroid.ScrapValue = (int)(GD.RandRange(5, 16) * distanceFactor * speedMult);
         // Size bonus from distance is capped at +10.
         asteroid.AsteroidSize = (float)GD.RandRange(10f, 18f) + Mathf.Min(gs.Distance * 0.005f, 10f);
 
@@ -471,10 +471,9 @@ public partial class CombatManager : Node2D
         asteroid.ZAsRelative = false;
         asteroid.ZIndex = 2;
 
-        float radius = DroneLoopRadius;
-        // Spawns at x = 1450, with y kept one loop radius away from the top and bottom of a 1080
-        // px height.
-        asteroid.Position = new Vector2(1450f, (float)GD.RandRange(radius, 1080f - radius));
+        float margin = 120f;
+        // Spawns at x = 1450, with y kept 120 px away from the top and bottom of a 1080 px height.
+        asteroid.Position = new Vector2(1450f, (float)GD.RandRange(margin, 1080f - margin));
         CallDeferred(Node.MethodName.AddChild, asteroid);
         Asteroids.Add(asteroid);
 
@@ -512,7 +511,7 @@ public partial class CombatManager : Node2D
         bool found = false;
         foreach (Variant key in TractorTargets.Keys)
         {
-            if ((Asteroid)(Node2D)(GodotObject)TractorTargets[key] == asteroid)
+            if ((Asteroid)(GodotObject)TractorTargets[key] == asteroid)
             { keyToRemove = key; found = true; break; }
         }
         if (found) TractorTargets.Remove(keyToRemove);
@@ -547,8 +546,8 @@ public partial class CombatManager : Node2D
             // chosen.
             if (TractorTargets.ContainsKey(gridCell))
             {
-                var existing = (Asteroid)(Node2D)(GodotObject)TractorTargets[gridCell];
-                if (GodotObject.IsInstanceValid((Godot.GodotObject)existing)
+                var existing = (Asteroid)(GodotObject)TractorTargets[gridCell];
+                if (GodotObject.IsInstanceValid(existing)
                     && !usedTargets.Contains(existing)
                     && modulePos.DistanceTo(existing.GlobalPosition) <= range)
                 {
@@ -661,14 +660,13 @@ public partial class CombatManager : Node2D
         proj.SpriteTexture = TexRocket;
         proj.HomingTarget = target;
         proj.SpreadAngle = 0.05f;
-        float rocketSpeed = DroneAttackSpeed * gs.GetProjectileSpeedMult();
+        float rocketSpeed = 200f * gs.GetProjectileSpeedMult();
         proj.Position = pos - GlobalPosition;
         proj.SetupDirection(target.GlobalPosition, pos);
         proj.Speed = rocketSpeed;
         // Velocity is rescaled after SetupDirection so the rocket starts at rocketSpeed, whatever
         // speed SetupDirection used.
-        var vel = proj.Velocity;
-        proj.Velocity = vel.Normalized() * rocketSpeed;
+        proj.Velocity = proj.Velocity.Normalized() * rocketSpeed;
         CallDeferred(Node.MethodName.AddChild, proj);
         Projectiles.Add(proj);
         proj.TreeExiting += () => OnProjectileExiting(proj);
