@@ -33,7 +33,7 @@ public partial class GameState : Node
 			if (_currentShield <= 0)
 			{
 				ShieldDown = true;
-				ShieldDownTimer = 5.0f;
+				ShieldDownTimer = ShieldRechargeCooldown;
 				EmitSignal(SignalName.ShieldBroken);
 			}
 
@@ -134,8 +134,8 @@ public partial class GameState : Node
 		// Reset upgrade levels
 		foreach (var key in Upgrades.Keys)
 		{
-			string uKey = (string)key;
-			((Godot.Collections.Dictionary)Upgrades[(Godot.Variant)uKey])["level"] = 0;
+			string upgradeName = (string)key;
+			((Godot.Collections.Dictionary)Upgrades[upgradeName])["level"] = 0;
 		}
 
 		// Apply carried-over prestige unlocks
@@ -192,12 +192,12 @@ public partial class GameState : Node
 
 		// Fill prestige_upgrades from dictionary
 		Godot.Collections.Dictionary prestigeUpgradesSub = (Godot.Collections.Dictionary)saveData["prestige_upgrades"];
-		foreach (var puKey in PrestigeUpgrades.Keys)
+		foreach (var key in PrestigeUpgrades.Keys)
 		{
-			string puK = (string)puKey;
+			string upgradeName = (string)key;
 			// Only the level of each prestige upgrade is stored. Loading writes it back into the
 			// existing entries.
-			prestigeUpgradesSub[(Godot.Variant)puK] = ((Godot.Collections.Dictionary)PrestigeUpgrades[(Godot.Variant)puK])["level"];
+			prestigeUpgradesSub[upgradeName] = ((Godot.Collections.Dictionary)PrestigeUpgrades[upgradeName])["level"];
 		}
 
 		// Stringify without indentation, keys sorted
@@ -346,12 +346,12 @@ public partial class GameState : Node
 		Godot.Collections.Dictionary savedPrestigeUpgrades = data.ContainsKey("prestige_upgrades") ? (Godot.Collections.Dictionary)data["prestige_upgrades"] : new Godot.Collections.Dictionary();
 		foreach (var key in savedPrestigeUpgrades.Keys)
 		{
-			string k = (string)key;
+			string upgradeName = (string)key;
 			// Saved upgrades that are not in the current table are ignored, so no new entries are
 			// created.
-			if (PrestigeUpgrades.ContainsKey(k))
+			if (PrestigeUpgrades.ContainsKey(upgradeName))
 			{
-				((Godot.Collections.Dictionary)PrestigeUpgrades[k])["level"] = (int)savedPrestigeUpgrades[k];
+				((Godot.Collections.Dictionary)PrestigeUpgrades[upgradeName])["level"] = (int)savedPrestigeUpgrades[upgradeName];
 			}
 		}
 
@@ -372,9 +372,9 @@ public partial class GameState : Node
 			PrestigeUnlockedModules.Add(itemStr);
 		}
 
-		Godot.Collections.Array savedPrestigeUpgrades2 = data.ContainsKey("prestige_unlocked_upgrades") ? (Godot.Collections.Array)data["prestige_unlocked_upgrades"] : new Godot.Collections.Array();
+		Godot.Collections.Array savedUnlockedUpgrades = data.ContainsKey("prestige_unlocked_upgrades") ? (Godot.Collections.Array)data["prestige_unlocked_upgrades"] : new Godot.Collections.Array();
 		PrestigeUnlockedUpgrades.Clear();
-		foreach (var item in savedPrestigeUpgrades2)
+		foreach (var item in savedUnlockedUpgrades)
 		{
 			PrestigeUnlockedUpgrades.Add((string)item);
 		}
