@@ -197,9 +197,8 @@ public partial class GameState : Node
 
 	public int PrestigeTier(string id)
 	{
-		var t = PrestigeUpgrades;
 		// An id with no entry reads as tier 0, so an upgrade never bought needs no key.
-		return t.ContainsKey(id) ? (int)t[id] : 0;
+		return PrestigeUpgrades.ContainsKey(id) ? (int)PrestigeUpgrades[id] : 0;
 	}
 
 	public float GetStartingDistance()
@@ -210,7 +209,7 @@ public partial class GameState : Node
 		{
 			return 0f;
 		}
-		return (float)DistanceCheckpoints[level];
+		return DistanceCheckpoints[level];
 	}
 
 	public int GetDistanceSkipBonusScrap()
