@@ -242,8 +242,7 @@ public partial class EnemySpawner : Node2D
             }
         }
 
-        var scene = EnemySceneRef;
-        Enemy enemy = scene.Instantiate<Enemy>();
+        Enemy enemy = EnemySceneRef.Instantiate<Enemy>();
 
         // Spawn near right edge at random Y within the visible play area,
         // accounting for the camera zoom level
@@ -269,7 +268,7 @@ public partial class EnemySpawner : Node2D
                 int miniCount = Mathf.Clamp((int)(diff / 1.5f), 2, 8);
                 for (int i = 0; i < miniCount; i++)
                 {
-                    Enemy extra = scene.Instantiate<Enemy>();
+                    Enemy extra = EnemySceneRef.Instantiate<Enemy>();
                     ConfigureMiniSwarmer(extra, hpScale, dmgScale);
                     extra.Position = new Vector2(adjustedSpawnX + GD.RandRange(0, 80), spawnY + GD.RandRange(-40, 40));
                     CallDeferred(Node.MethodName.AddChild, extra);
