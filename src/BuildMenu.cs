@@ -521,8 +521,8 @@ public partial class BuildMenu : Control
         {
             // Only children tagged by CreateModuleButton carry module_type. Untagged children fall
             // back to "" and are freed without touching _moduleButtons.
-            string mt = (string)child.GetMeta("module_type", "");
-            if (mt != "") _moduleButtons.Remove(mt);
+            string modType = (string)child.GetMeta("module_type", "");
+            if (modType != "") _moduleButtons.Remove(modType);
             // QueueFree defers deletion to the end of the frame, so for one frame the grid holds
             // the old buttons alongside the new ones. The map entry is removed first so that only
             // the new button stays registered.
@@ -602,21 +602,18 @@ public partial class BuildMenu : Control
             content.AddChild(iconRect);
         }
 
-        Label nameLabel = new Label();
-        nameLabel.HorizontalAlignment = HorizontalAlignment.Center;
-        nameLabel.AddThemeFontSizeOverride("font_size", 8);
-        nameLabel.MouseFilter = MouseFilterEnum.Ignore;
+        Label costLabel = new Label();
+        costLabel.HorizontalAlignment = HorizontalAlignment.Center;
+        costLabel.AddThemeFontSizeOverride("font_size", 8);
+        costLabel.MouseFilter = MouseFilterEnum.Ignore;
         // Tagged as the cost label. UpdateButtonCost receives it directly below.
-        nameLabel.SetMeta("is_cost_label", true);
-        content.AddChild(nameLabel);
+        costLabel.SetMeta("is_cost_label", true);
+        content.AddChild(costLabel);
 
-        UpdateButtonCost(btn, modType, nameLabel);
+        UpdateButtonCost(btn, modType, costLabel);
 
-        // These locals are what the lambdas below capture.
-        string capturedModType = modType;
-        Button capturedBtn = btn;
-        btn.Toggled += (bool pressed) => OnModuleButtonToggled(pressed, capturedModType, capturedBtn);
-        btn.MouseEntered += () => OnModuleHover(capturedModType);
+        btn.Toggled += (bool pressed) => OnModuleButtonToggled(pressed, modType, btn);
+        btn.MouseEntered += () => OnModuleHover(modType);
         btn.MouseExited += OnModuleUnhover;
 
         return btn;
@@ -666,11 +663,11 @@ public partial class BuildMenu : Control
         // entirely.
         if (dmgType != "")
         {
-            Dictionary dt = (Dictionary)GameState.DamageTypes.GetValueOrDefault(dmgType, new Dictionary());
+            Dictionary typeData = (Dictionary)GameState.DamageTypes.GetValueOrDefault(dmgType, new Dictionary());
             // A damage type missing from GameState.DamageTypes, or a missing multiplier, shows as
             // 1.0x. For example shield_mult 1.5 with no hull_mult reads "SH:1.5x  HL:1.0x".
-            float shieldMult = (float)dt.GetValueOrDefault("shield_mult", 1.0f);
-            float hullMult = (float)dt.GetValueOrDefault("hull_mult", 1.0f);
+            float shieldMult = (float)typeData.GetValueOrDefault("shield_mult", 1.0f);
+            float hullMult = (float)typeData.GetValueOrDefault("hull_mult", 1.0f);
             _tooltipDmgLabel.Text = $"{dmgType.ToUpper()}  SH:{shieldMult:F1}x  HL:{hullMult:F1}x";
             _tooltipDmgLabel.Visible = true;
         } else {
@@ -824,8 +821,7 @@ public partial class BuildMenu : Control
         // _autoBuyFlags outlives the rows, so a rebuilt row shows the checkbox state it had
         // before.
         autoCheck.ButtonPressed = (bool)_autoBuyFlags.GetValueOrDefault(key, false);
-        string capturedKey = key;  // Capture before lambda
-        autoCheck.Toggled += (bool pressed) => { OnAutoBuyToggled(pressed, capturedKey); };
+        autoCheck.Toggled += (bool pressed) => { OnAutoBuyToggled(pressed, key); };
         row.AddChild(autoCheck);
 
         // Name label
@@ -853,9 +849,8 @@ public partial class BuildMenu : Control
         row.AddChild(costLabel);
 
         // Hover/click handlers on row
-        string capKey = key;
-        row.GuiInput += (InputEvent evt) => { OnUpgradeRowInput(evt, capKey); };
-        row.MouseEntered += () => { OnUpgradeHover(capKey); };
+        row.GuiInput += (InputEvent evt) => { OnUpgradeRowInput(evt, key); };
+        row.MouseEntered += () => { OnUpgradeHover(key); };
         row.MouseExited += () => { OnUpgradeUnhover(); };
 
         _upgradeContainer.AddChild(row);
