@@ -77,9 +77,9 @@ public partial class StatsPanel : PanelContainer
     private Button _sectorABtn;
     private Button _sectorBBtn;
     private ThrustWidget _thrustWidget;   // barre de poussée
-    private Button _autoTargetBtn;        // H1
-    private Button _autoUpgradeBtn;       // H2
-    private Button _autoRepairBtn;        // H3
+    private Button _autoTargetBtn;
+    private Button _autoUpgradeBtn;
+    private Button _autoRepairBtn;
     private VBoxContainer _prestigeSection;
     private VBoxContainer _prestigeBonusesBox;
     private Label _prestigePpLabel;
@@ -717,8 +717,7 @@ public partial class StatsPanel : PanelContainer
         _prestigeBtn.Visible = reachedGoal;
         if (reachedGoal)
         {
-            int pp = gameState.PrestigePoints;
-            _prestigeBtn.Text = $"PRESTIGE  {pp} PP  ENTER";
+            _prestigeBtn.Text = $"PRESTIGE  {gameState.PrestigePoints} PP  ENTER";
             _prestigeBtn.AddThemeFontSizeOverride("font_size", 9);
             _prestigeBtn.AddThemeColorOverride("font_color", ColorPrestige);
         }
