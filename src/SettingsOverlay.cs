@@ -189,8 +189,8 @@ public partial class SettingsOverlay : Control
         row.AddChild(pctLabel);
 
         // Spacer between rows (inside vbox).
-        var sep = new Control { CustomMinimumSize = new Vector2(0f, 12f) };
-        parent.AddChild(sep);
+        var spacer = new Control { CustomMinimumSize = new Vector2(0f, 12f) };
+        parent.AddChild(spacer);
     }
 
     private StyleBoxLine MakeSeparatorStyle()
