@@ -419,8 +419,8 @@ public partial class GameOverOverlay : Control
     private partial class FlowGrid : Container
     {
         public int MaxPerRow = 24;
-        public int TileSize = 52;
-        public int CellSize = 56;
+        public int TileSize = GridTileSize;
+        public int CellSize = GridCell;
 
         /// <summary>
         /// Containers get NotificationSortChildren when their children need re-laying, so added or
@@ -650,7 +650,7 @@ public partial class GameOverOverlay : Control
             _explosionParticles.Add(new ExplosionParticle
             {
                 Pos = Vector2.Zero,
-                Vel = new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * (float)GD.RandRange(20, 120),
+                Vel = new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * GD.RandRange(20, 120),
                 Size = GD.RandRange(6, 18),
                 Life = life, MaxLife = life,
                 Color = new Color(1f, 1f, (float)GD.RandRange(0.5,0.9), 1f),
@@ -965,7 +965,7 @@ public partial class GameOverOverlay : Control
         var container = new MarginContainer();
         // The 30 px left margin matches GridPadX, so headers line up with the tile grids below
         // them.
-        container.AddThemeConstantOverride("margin_left", 30);
+        container.AddThemeConstantOverride("margin_left", (int)GridPadX);
         container.AddChild(row);
         _shopContent.AddChild(container);
     }
@@ -1062,7 +1062,7 @@ public partial class GameOverOverlay : Control
         foreach (var tile in _tileNodes)
         {
             if (GodotObject.IsInstanceValid(tile))
-                ((ShopTile)tile).QueueRedraw();
+                tile.QueueRedraw();
         }
     }
 
@@ -1281,9 +1281,9 @@ public partial class GameOverOverlay : Control
     {
         _gamePaused = paused;
         // Note: We do NOT set Visible here — the overlay's Visible is managed elsewhere.
-        var svc = FindSceneRoot()?.FindChild("SubViewport", true, false);
-        if (svc != null)
-            svc.ProcessMode = paused ? ProcessModeEnum.Disabled : ProcessModeEnum.Inherit;
+        var subViewport = FindSceneRoot()?.FindChild("SubViewport", true, false);
+        if (subViewport != null)
+            subViewport.ProcessMode = paused ? ProcessModeEnum.Disabled : ProcessModeEnum.Inherit;
     }
 
     // ── Pixel art icons (draw on specified canvas) ────
