@@ -126,7 +126,7 @@ public partial class Profiler : CanvasLayer
 			{ "display_size", $"{DisplayServer.ScreenGetSize().X}x{DisplayServer.ScreenGetSize().Y}" },
 			{ "display_dpi", DisplayServer.ScreenGetDpi() },
 			{ "processor_count", OS.GetProcessorCount() },
-			{ "static_mem_mb", (double)Performance.GetMonitor(Performance.Monitor.MemoryStatic) / 1048576.0 },
+			{ "static_mem_mb", Performance.GetMonitor(Performance.Monitor.MemoryStatic) / 1048576.0 },
 			{ "game_version", _gameVersion },
 		};
 		var headers = new[] { "Content-Type: application/json" };
@@ -276,11 +276,10 @@ public partial class Profiler : CanvasLayer
 		_timers[key] = new Dictionary { { "start", (long)Time.GetTicksUsec() } };
 		if (!_results.ContainsKey(key))
 		{
-			string l = label != "" ? label : key;
 			_results[key] = new Dictionary
 			{
 				{ "current_us", 0 }, { "avg_us", 0.0f }, { "peak_us", 0 },
-				{ "label", l }, { "category", category },
+				{ "label", label != "" ? label : key }, { "category", category },
 			};
 		}
 	}
@@ -314,7 +313,7 @@ public partial class Profiler : CanvasLayer
 		// This is an exponential moving average where each new sample carries 5% weight. Starting
 		// from 0, a steady 2000 us section reads 100 us after one frame and about 1280 us after 20
 		// frames, so new sections look low for a while.
-		result["avg_us"] = (float)result["avg_us"] * AvgSmoothing + (long)current * (1.0f - AvgSmoothing);
+		result["avg_us"] = (float)result["avg_us"] * AvgSmoothing + current * (1.0f - AvgSmoothing);
 		if (current > (int)result["peak_us"])
 			result["peak_us"] = (int)current;
 	}
@@ -376,7 +375,7 @@ public partial class Profiler : CanvasLayer
 			{ "objects_drawn", (int)Performance.GetMonitor(Performance.Monitor.RenderTotalObjectsInFrame) },
 			{ "nodes", (int)Performance.GetMonitor(Performance.Monitor.ObjectNodeCount) },
 			{ "orphan_nodes", (int)Performance.GetMonitor(Performance.Monitor.ObjectOrphanNodeCount) },
-			{ "static_mem_mb", (double)Performance.GetMonitor(Performance.Monitor.MemoryStatic) / 1048576.0 },
+			{ "static_mem_mb", Performance.GetMonitor(Performance.Monitor.MemoryStatic) / 1048576.0 },
 			{ "platform", OS.GetName() },
 			{ "gpu", RenderingServer.GetVideoAdapterName() },
 		};
@@ -535,7 +534,7 @@ public partial class Profiler : CanvasLayer
 			_panel.DrawString(font, new Vector2(x, y), "--- Entity Counts ---", HorizontalAlignment.Left, -1, fs, ColHeader);
 			y += lh;
 			var sortedKeys = new List<string>();
-			foreach (string key in EntityCounts.Keys) sortedKeys.Add((string)key);
+			foreach (string key in EntityCounts.Keys) sortedKeys.Add(key);
 			sortedKeys.Sort();
 			foreach (string key in sortedKeys)
 			{
@@ -636,19 +635,19 @@ public partial class Profiler : CanvasLayer
 		}
 
 // === FOOTER ===
-		float tpTotal = 0, tdTotal = 0;
+		float processTotalUs = 0, drawTotalUs = 0;
 		foreach (string key in _results.Keys)
 		{
 			var data = (Dictionary)_results[key];
-			if ((string)data["category"] == CatProcess) tpTotal += (float)data["avg_us"];
-			else if ((string)data["category"] == CatDraw) tdTotal += (float)data["avg_us"];
+			if ((string)data["category"] == CatProcess) processTotalUs += (float)data["avg_us"];
+			else if ((string)data["category"] == CatDraw) drawTotalUs += (float)data["avg_us"];
 		}
 		y += lh;
-		_panel.DrawString(font, new Vector2(x, y), $"Total _process: {tpTotal / 1000f:F2} ms | Total _draw: {tdTotal / 1000f:F2} ms", HorizontalAlignment.Left, -1, fs, ColHeader);
+		_panel.DrawString(font, new Vector2(x, y), $"Total _process: {processTotalUs / 1000f:F2} ms | Total _draw: {drawTotalUs / 1000f:F2} ms", HorizontalAlignment.Left, -1, fs, ColHeader);
 		y += lh;
 
 		// Budget health (use total measured time: _process + _draw categories)
-		float totalMeasuredUs = tpTotal + tdTotal;
+		float totalMeasuredUs = processTotalUs + drawTotalUs;
 		// 16667 us is one 60 fps frame. For example, 10000 us of measured Process and Draw time
 		// shows as 60%. Sections in the Other category are not counted.
 		float budgetPct = (totalMeasuredUs / 16667f) * 100f;
