@@ -171,11 +171,11 @@ public partial class PerfOverlay : Control
         {
             var key = pair[0];
             var label = pair[1];
-            var l = new Label { Text = "  " + label + ": 0" };
-            l.AddThemeFontSizeOverride("font_size", 11);
-            l.AddThemeColorOverride("font_color", ColorText);
-            root.AddChild(l);
-            _entityCountLabels[key] = l;
+            var countLabel = new Label { Text = "  " + label + ": 0" };
+            countLabel.AddThemeFontSizeOverride("font_size", 11);
+            countLabel.AddThemeColorOverride("font_color", ColorText);
+            root.AddChild(countLabel);
+            _entityCountLabels[key] = countLabel;
         }
 
         _shipTilesLabel = new Label { Text = "  Ship tiles: 0" };
@@ -261,15 +261,15 @@ public partial class PerfOverlay : Control
         };
         barContainer.AddChild(barFill);
 
-        var val = new Label { Text = "0.00" };
-        val.AddThemeFontSizeOverride("font_size", 11);
-        val.AddThemeColorOverride("font_color", Colors.Green);
-        row.AddChild(val);
+        var valueLabel = new Label { Text = "0.00" };
+        valueLabel.AddThemeFontSizeOverride("font_size", 11);
+        valueLabel.AddThemeColorOverride("font_color", Colors.Green);
+        row.AddChild(valueLabel);
 
         var dict = new Dictionary();
         dict["name_label"] = lbl;
         dict["bar_fill"] = barFill;
-        dict["value_label"] = val;
+        dict["value_label"] = valueLabel;
         return dict;
     }
 
@@ -330,11 +330,11 @@ public partial class PerfOverlay : Control
         // FPS smoothing
         float fps = (float)Engine.GetFramesPerSecond();
         // Frame time in ms from delta, e.g. 0.0167 s gives 16.7 ms.
-        float dt = (float)delta * 1000f;
+        float frameMs = (float)delta * 1000f;
         // Exponential moving average: each frame moves 5% toward the new sample, so a jump from 60
         // to 30 FPS reads about 45 after roughly 13 frames.
         _smoothFps = Mathf.Lerp(_smoothFps, fps, SmoothFactor);
-        _smoothFrameTime = Mathf.Lerp(_smoothFrameTime, dt, SmoothFactor);
+        _smoothFrameTime = Mathf.Lerp(_smoothFrameTime, frameMs, SmoothFactor);
 
         // The sparkline gets raw, unsmoothed FPS; the history is capped at FpsHistorySize entries,
         // oldest dropped first.
@@ -396,13 +396,13 @@ public partial class PerfOverlay : Control
 
                 // A full bar means 2 ms, so 0.5 ms fills a quarter and anything at or above 2 ms
                 // is clamped to full.
-                float barWidth = Mathf.Clamp(ms / 2.0f, 0f, 1f);
+                float barFraction = Mathf.Clamp(ms / 2.0f, 0f, 1f);
                 Color timeColor = ms < 0.5f ? Colors.Green
                                 : ms < 1.0f ? Colors.Yellow
                                 : Colors.Red;
 
                 var barFill = row["bar_fill"].As<ColorRect>();
-                barFill.Size = new Vector2(BarWidth * barWidth, BarHeight);
+                barFill.Size = new Vector2(BarWidth * barFraction, BarHeight);
                 barFill.Color = new Color(timeColor.R, timeColor.G, timeColor.B, 0.3f);
 
                 var valLabel = row["value_label"].As<Label>();

@@ -42,7 +42,7 @@ public partial class PerfOverlaySparkline : Control
         int n = _history.Count;
         // Spreads the samples across the full width; with 120 samples on 256 px each step is
         // 256/119, about 2.15 px.
-        float stepX = w / (float)(n - 1);
+        float stepX = w / (n - 1);
 
         var pts = new Vector2[n];
         for (int i = 0; i < n; i++)
