@@ -357,7 +357,7 @@ public partial class MusicManager : Node
     /// LinearToDb(0) gives negative infinity, so silence is pinned to the same -80 dB floor the
     /// fade starts from.
     /// </summary>
-    private static float LinToDb(float l) => l <= 0f ? -80f : Mathf.LinearToDb(l);
+    private static float LinToDb(float linear) => linear <= 0f ? -80f : Mathf.LinearToDb(linear);
 
     public void Pause()
     {

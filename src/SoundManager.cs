@@ -197,8 +197,8 @@ public partial class SoundManager : Node
 	/// LinearToDb(0) is negative infinity, so zero and below map to -80 dB, which is treated as
 	/// silence. For example, 0.5 gives about -6.02 dB.
 	/// </summary>
-	private static float LinToDb(float l) =>
-		l <= 0f ? -80f : Mathf.LinearToDb(l);
+	private static float LinToDb(float linear) =>
+		linear <= 0f ? -80f : Mathf.LinearToDb(linear);
 
 	// ---- Stop all currently playing one-shot SFX -------------------------
 	public void StopAll()
@@ -290,10 +290,10 @@ public partial class SoundManager : Node
 		{
 			var now = Time.GetTicksMsec() * 0.001f;
 			// A type with no entry yet counts as expired, so its first play always goes through.
-			float cd = _cooldownState.ContainsKey(type) ? (float)_cooldownState[type] : 0f;
+			float cooldownEnd = _cooldownState.ContainsKey(type) ? (float)_cooldownState[type] : 0f;
 			// For example, shield_hit played at 2.00 s is blocked until 2.05 s. Blocked calls do
 			// not extend the window.
-			if (now < cd) return;
+			if (now < cooldownEnd) return;
 			// The window is stamped before a slot is found, so a sound dropped for lack of a slot
 			// still starts the cooldown.
 			_cooldownState[type] = now + (float)Cooldowns[type];
@@ -314,9 +314,9 @@ public partial class SoundManager : Node
 		p.Play(); // no delay — instant start
 	}
 
-	private void PlayRand(AudioStream[] s, string t, int pri,
-						   float v = 0.0f, float mn = 0.9f, float mx = 1.1f)
-		=> PlaySfx(s[GD.Randi() % s.Length], t, pri, v, mn, mx);
+	private void PlayRand(AudioStream[] streams, string type, int pri,
+						   float vol = 0.0f, float mn = 0.9f, float mx = 1.1f)
+		=> PlaySfx(streams[GD.Randi() % streams.Length], type, pri, vol, mn, mx);
 
 	// ---- Player ship fire ----------------------------------------------
 	public void PlayPlayerFire()
@@ -331,10 +331,10 @@ public partial class SoundManager : Node
 			pMax: 1.05f);
 
 	// Called for other enemy weapon types
-	public void PlayEnemyFireByType(string wt)
+	public void PlayEnemyFireByType(string weaponType)
 	{
 		// Unrecognised weapon types fall back to the generic enemy fire sound.
-		switch (wt)
+		switch (weaponType)
 		{
 			case "kinetic": PlayMachinegunFire(); break;
 			case "rocket": PlayRocketFire(); break;
