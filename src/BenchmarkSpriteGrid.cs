@@ -1,7 +1,7 @@
 using Godot;
 
-/// Plan 44 Phase 4 — Sprite2D 20×20 grid FPS benchmark.
-/// Adds 400 Sprite2D nodes (simulating Option B's ship-building grid),
+/// Sprite2D 20×20 grid FPS benchmark.
+/// Adds 400 Sprite2D nodes (simulating a ship-building grid),
 /// measures FPS over 180 frames, and reports VIABLE (<10% drop) or SKIP.
 ///
 /// Headless mode renders no actual frames, but the sprite nodes still exist in

@@ -1,6 +1,6 @@
 using Godot;
 
-/// Plan 44 Phase 5 — F15 overlay screenshot capture.
+/// Overlay screenshot capture.
 /// Boots main scene, toggles PerfOverlay visibility via the exposed reference,
 /// captures 3 viewport screenshots:
 ///   1. Default state (overlay hidden)

@@ -1,6 +1,6 @@
 using Godot;
 
-/// Headless screenshot capture tool for the visual baseline (Phase 5 Task 1).
+/// Headless screenshot capture tool for the visual baseline.
 /// Boots main scene, waits for stable state, captures viewport images, quits.
 ///
 /// Run:
