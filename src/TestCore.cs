@@ -181,7 +181,7 @@ public partial class TestCore : SceneTree
         TestHullRepairAccumulator();
         TestPpMultiMilestone();
 
-        // B1 — Prestige Reset Correctness
+        // Prestige Reset Correctness
         TestPrestigeAppliedOnReset();
         TestPrestigeScrapReward();
         TestPrestigeOnlyNewDistance();
@@ -189,23 +189,23 @@ public partial class TestCore : SceneTree
         TestPrestigeCostEscalationAffectsAll();
         TestPrestigeMaxDistancePersistsThroughReset();
 
-        // B2 — Prestige Cost Escalation
+        // Prestige Cost Escalation
         TestPrestigeFullResetClearsEscalation();
 
-        // B3 — Prestige PP Awarding
+        // Prestige PP Awarding
         TestPrestigeCheckAndAwardPpRespectsClaimed();
         TestPrestigeCheckAndAwardPpUpdatesMaxDistance();
         TestPrestigeResetUpdatesClaimedDistance();
         TestPrestigeFullCycleNoFarming();
 
-        // D1 — Weapon Grid Module Types
+        // Weapon Grid Module Types
         TestGridDefaultShip();
         TestGridDefaultModules();
 
-        // D3 — Connectivity Requirements
+        // Connectivity Requirements
         TestGridLockedNeighbors();
 
-        // D4 — Weapon Placement Rules
+        // Weapon Placement Rules
         TestGridExteriorDetection();
         TestGridInteriorDetection();
         TestWeaponExteriorOnly();
@@ -215,37 +215,37 @@ public partial class TestCore : SceneTree
         TestCantPlaceOnLocked();
         TestCantPlaceOnOccupied();
 
-        // D5 — Grid Expansion
+        // Grid Expansion
         TestGridExpansion();
         TestGridExpansionNeighbors();
 
-        // D6 — Ship Center Computation
+        // Ship Center Computation
         TestShipCenter();
         TestShipBounds();
         TestModulePositions();
 
-        // D7 — Distance At Zero
+        // Distance At Zero
         TestDistanceAtZero();
 
-        // E1 — Machinegun Module
+        // Machinegun Module
         TestMachinegunStats();
         TestMachinegunEnergy();
         TestMachinegunCostScaling();
         TestMachinegunExteriorOnly();
 
-        // E2 — Tractor Beam Module
+        // Tractor Beam Module
         TestTractorStats();
         TestTractorEnergy();
         TestTractorExteriorOnly();
         TestMixedFleetWithMgTractor();
 
-        // E3 — Research Station Module
+        // Research Station Module
         TestResearchStats();
         TestResearchEnergy();
         TestResearchPlacementAnywhere();
         TestResearchRpRateScaling();
 
-        // E4 — Tier Scaling & Engine Module
+        // Tier Scaling & Engine Module
         TestTierWeaponDpsScaling();
         TestTierShieldScaling();
         TestTierReactorScaling();
