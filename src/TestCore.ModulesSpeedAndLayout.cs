@@ -410,9 +410,9 @@ public partial class TestCore : SceneTree
         GD.Print("\n[Speed: scroll_speed returns current_speed]");
         GameState s = CreateGameState();
         s.CurrentSpeed = 42.5f;
-        AssertApprox((double)s.ScrollSpeed, 42.5, 0.01, "ScrollSpeed returns CurrentSpeed");
+        AssertApprox(s.ScrollSpeed, 42.5, 0.01, "ScrollSpeed returns CurrentSpeed");
         s.CurrentSpeed = 0.0f;
-        AssertApprox((double)s.ScrollSpeed, 0.0, 0.01, "ScrollSpeed returns 0 when stopped");
+        AssertApprox(s.ScrollSpeed, 0.0, 0.01, "ScrollSpeed returns 0 when stopped");
         s.Free();
     }
 
@@ -439,10 +439,10 @@ public partial class TestCore : SceneTree
     {
         GD.Print("\n[Layout: game area rect at 1920x1080]");
         var rect = LayoutHelper.GetGameAreaRect(new Vector2(1920, 1080));
-        AssertApprox((double)rect.Position.X, 240.0, 0.01, "Game area X = 240");
-        AssertApprox((double)rect.Position.Y, 0.0, 0.01, "Game area Y = 0");
-        AssertApprox((double)rect.Size.X, 1440.0, 0.01, "Game area W = 1440");
-        AssertApprox((double)rect.Size.Y, 1080.0, 0.01, "Game area H = 1080");
+        AssertApprox(rect.Position.X, 240.0, 0.01, "Game area X = 240");
+        AssertApprox(rect.Position.Y, 0.0, 0.01, "Game area Y = 0");
+        AssertApprox(rect.Size.X, 1440.0, 0.01, "Game area W = 1440");
+        AssertApprox(rect.Size.Y, 1080.0, 0.01, "Game area H = 1080");
     }
 
     private void TestLayoutHelperGameAreaRect4K()
@@ -451,9 +451,9 @@ public partial class TestCore : SceneTree
         // The left offset stays at 240 at 4K rather than scaling with the viewport. The width is
         // 3840 - 480 = 3360.
         var rect = LayoutHelper.GetGameAreaRect(new Vector2(3840, 2160));
-        AssertApprox((double)rect.Position.X, 240.0, 0.01, "4K: game area X = 240");
-        AssertApprox((double)rect.Size.X, 3360.0, 0.01, "4K: game area W = 3360");
-        AssertApprox((double)rect.Size.Y, 2160.0, 0.01, "4K: game area H = 2160");
+        AssertApprox(rect.Position.X, 240.0, 0.01, "4K: game area X = 240");
+        AssertApprox(rect.Size.X, 3360.0, 0.01, "4K: game area W = 3360");
+        AssertApprox(rect.Size.Y, 2160.0, 0.01, "4K: game area H = 2160");
     }
 
     private void TestLayoutHelperRectsCoverFullWidth()
@@ -465,9 +465,9 @@ public partial class TestCore : SceneTree
         var stats = LayoutHelper.GetStatsPanelRect(vp);
         // Each side panel is a fixed 240 wide at every resolution checked: 1920 = 240 + 1440 +
         // 240. So the game area always gets the rest.
-        AssertApprox((double)(build.Size.X + game.Size.X + stats.Size.X), 1920.0, 0.01, "Total width = viewport");
-        AssertApprox((double)game.Position.X, (double)build.Size.X, 0.01, "Game starts where build ends");
-        AssertApprox((double)stats.Position.X, (double)(build.Size.X + game.Size.X), 0.01, "Stats starts where game ends");
+        AssertApprox(build.Size.X + game.Size.X + stats.Size.X, 1920.0, 0.01, "Total width = viewport");
+        AssertApprox(game.Position.X, build.Size.X, 0.01, "Game starts where build ends");
+        AssertApprox(stats.Position.X, build.Size.X + game.Size.X, 0.01, "Stats starts where game ends");
     }
 
     private void TestLayoutHelperDifferentResolutions()
@@ -475,12 +475,12 @@ public partial class TestCore : SceneTree
         GD.Print("\n[Layout: multiple resolutions]");
         var rect720 = LayoutHelper.GetGameAreaRect(new Vector2(1280, 720));
         // 1280 - 2 × 240 = 800.
-        AssertApprox((double)rect720.Size.X, 800.0, 0.01, "720p: game width = 800");
-        AssertApprox((double)rect720.Size.Y, 720.0, 0.01, "720p: game height = 720");
+        AssertApprox(rect720.Size.X, 800.0, 0.01, "720p: game width = 800");
+        AssertApprox(rect720.Size.Y, 720.0, 0.01, "720p: game height = 720");
 
         var rect1440 = LayoutHelper.GetGameAreaRect(new Vector2(2560, 1440));
         // 2560 - 2 × 240 = 2080.
-        AssertApprox((double)rect1440.Size.X, 2080.0, 0.01, "1440p: game width = 2080");
+        AssertApprox(rect1440.Size.X, 2080.0, 0.01, "1440p: game width = 2080");
     }
 
     // ------------------------------------------------------------------
