@@ -185,7 +185,7 @@ public partial class TestCore : SceneTree
         TestPrestigeAppliedOnReset();
         TestPrestigeScrapReward();
         TestPrestigeOnlyNewDistance();
-        TestPrestigeRetraverseGivesZero();
+        TestPrestigeUnderMilestoneGivesZero();
         TestPrestigeCostEscalationAffectsAll();
         TestPrestigeMaxDistancePersistsThroughReset();
 
@@ -193,10 +193,10 @@ public partial class TestCore : SceneTree
         TestPrestigeFullResetClearsEscalation();
 
         // Prestige PP Awarding
-        TestPrestigeCheckAndAwardPpRespectsClaimed();
+        TestPrestigeCheckAndAwardPpPerRunDistance();
         TestPrestigeCheckAndAwardPpUpdatesMaxDistance();
         TestPrestigeResetUpdatesClaimedDistance();
-        TestPrestigeFullCycleNoFarming();
+        TestPrestigeFullCycleEachRunEarnsPp();
 
         // Weapon Grid Module Types
         TestGridDefaultShip();
@@ -209,7 +209,7 @@ public partial class TestCore : SceneTree
         TestGridExteriorDetection();
         TestGridInteriorDetection();
         TestWeaponExteriorOnly();
-        TestRocketExteriorOnly();
+        TestRocketAnywhere();
         TestShieldAnywhere();
         TestReactorAnywhere();
         TestCantPlaceOnLocked();
@@ -597,11 +597,11 @@ public partial class TestCore : SceneTree
     {
         GD.Print("\n[Reset: preserves prestige]");
         var gs = CreateGameState();
-        // 50 is borrowed from the grid cell size just as an arbitrary nonzero PP value.
-        gs.PrestigePoints = GridCellSize;
+        // 50 is just an arbitrary nonzero PP value.
+        gs.PrestigePoints = 50;
         gs.TotalPrestiges = 3;
         gs.Reset();
-        AssertEqInt(gs.PrestigePoints, GridCellSize, "PP preserved across reset");
+        AssertEqInt(gs.PrestigePoints, 50, "PP preserved across reset");
         AssertEqInt(gs.TotalPrestiges, 3, "TotalPrestiges preserved across reset");
         gs.Free();
     }
@@ -610,7 +610,7 @@ public partial class TestCore : SceneTree
     {
         GD.Print("\n[FullReset: wipes everything]");
         var gs = CreateGameState();
-        gs.PrestigePoints = GridCellSize;
+        gs.PrestigePoints = 50;
         gs.TotalPrestiges = 3;
         gs.ResearchPoints = 100;
         gs.FullReset();
