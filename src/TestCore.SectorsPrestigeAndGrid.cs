@@ -144,8 +144,8 @@ public partial class TestCore : SceneTree
 		// absent.
 		if (moduleType == "engine")
 		{
-			var beh = pos + Godot.Vector2I.Left;
-			if (grid.ContainsKey(beh) && (string)((Godot.Collections.Dictionary)grid[beh])["state"] != "locked") return false;
+			var behind = pos + Godot.Vector2I.Left;
+			if (grid.ContainsKey(behind) && (string)((Godot.Collections.Dictionary)grid[behind])["state"] != "locked") return false;
 		}
 		return true;
 	}
@@ -307,10 +307,9 @@ public partial class TestCore : SceneTree
 	{
 		GD.Print("\n[Prestige: scrap reward scaling]");
 		var gs = CreateGameState();
-		var mult1 = gs.GetPrestigeScrapMult();
 		// The reward formula is sqrt(20) × 4.5 ≈ 20.12, truncated to 20. With the 1.20 multiplier
 		// it becomes ≈ 24.15, truncated to 24.
-		var normalScrap = (int)(System.Math.Sqrt(20.0) * 4.5 * mult1);
+		var normalScrap = (int)(System.Math.Sqrt(20.0) * 4.5 * gs.GetPrestigeScrapMult());
 		AssertEqInt(normalScrap, 20, "Base reward = 20 (sqrt scaling)");
 		gs.PrestigePoints = 100;
 		gs.BuyPrestigeUpgrade("enemy_scrap_bonus");
@@ -334,7 +333,7 @@ public partial class TestCore : SceneTree
 		gs.Free();
 	}
 
-	private void TestPrestigeRetraverseGivesZero()
+	private void TestPrestigeUnderMilestoneGivesZero()
 	{
 		GD.Print("\n[PrestigeRefactor: under milestone = 0 PP]");
 		var gs = CreateGameState();
@@ -397,7 +396,7 @@ public partial class TestCore : SceneTree
 	/// The awarded total follows the run distance rather than adding up each call, so 200 → 350 →
 	/// 500 yields 2, 3, then 5 PP.
 	/// </summary>
-	private void TestPrestigeCheckAndAwardPpRespectsClaimed()
+	private void TestPrestigeCheckAndAwardPpPerRunDistance()
 	{
 		GD.Print("\n[PrestigeRefactor: CheckAndAwardPp awards per-run distance]");
 		var gs = CreateGameState();
@@ -454,7 +453,7 @@ public partial class TestCore : SceneTree
 	/// Claimed distance does not reduce later awards. A second 300 ly run after reset earns another
 	/// 3 PP.
 	/// </summary>
-	private void TestPrestigeFullCycleNoFarming()
+	private void TestPrestigeFullCycleEachRunEarnsPp()
 	{
 		GD.Print("\n[PrestigeRefactor: full cycle — each run earns PP independently]");
 		var gs = CreateGameState();
@@ -492,12 +491,12 @@ public partial class TestCore : SceneTree
 		var mg = (Godot.Collections.Dictionary)grid[new Vector2I(2, 0)];
 		Assert((string)mg["state"] == "occupied", "MG tile occupied");
 		Assert((string)mg["module"] == "machinegun", "MG at (2,0)");
-		var r = (Godot.Collections.Dictionary)grid[new Vector2I(0, 0)];
-		Assert((string)r["state"] == "occupied", "Reactor tile occupied");
-		Assert((string)r["module"] == "reactor", "Reactor at (0,0)");
-		var e = (Godot.Collections.Dictionary)grid[new Vector2I(-2, 0)];
-		Assert((string)e["state"] == "occupied", "Engine tile occupied");
-		Assert((string)e["module"] == "engine", "Engine at (-2,0)");
+		var reactor = (Godot.Collections.Dictionary)grid[new Vector2I(0, 0)];
+		Assert((string)reactor["state"] == "occupied", "Reactor tile occupied");
+		Assert((string)reactor["module"] == "reactor", "Reactor at (0,0)");
+		var engine = (Godot.Collections.Dictionary)grid[new Vector2I(-2, 0)];
+		Assert((string)engine["state"] == "occupied", "Engine tile occupied");
+		Assert((string)engine["module"] == "engine", "Engine at (-2,0)");
 	}
 
 	/// <summary>
@@ -564,7 +563,7 @@ public partial class TestCore : SceneTree
 	/// A 3×3 block leaves its centre with four active neighbours, so the centre is interior;
 	/// rockets are not limited to the exterior.
 	/// </summary>
-	private void TestRocketExteriorOnly()
+	private void TestRocketAnywhere()
 	{
 		GD.Print("\n[Placement: rocket anywhere]");
 		var grid = new Godot.Collections.Dictionary();
