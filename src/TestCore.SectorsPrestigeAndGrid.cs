@@ -719,9 +719,9 @@ public partial class TestCore : SceneTree
 				float px = pos.X * GridCellSize;
 				float py = pos.Y * GridCellSize;
 				minX = System.Math.Min(minX, px);
-				maxX = System.Math.Max(maxX, px + 48f);
+				maxX = System.Math.Max(maxX, px + ShipGrid.TileSize);
 				minY = System.Math.Min(minY, py);
-				maxY = System.Math.Max(maxY, py + 48f);
+				maxY = System.Math.Max(maxY, py + ShipGrid.TileSize);
 				cnt++;
 			}
 		}
