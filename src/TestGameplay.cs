@@ -243,9 +243,8 @@ public partial class TestGameplay : SceneTree
             return;
         }
 
-        string fileName = ScreenshotFile;
         // ScreenshotDir ends with a slash, so plain concatenation gives a valid path.
-        string fullPath = ScreenshotDir + fileName;
+        string fullPath = ScreenshotDir + ScreenshotFile;
         Error err = img.SavePng(fullPath);
         if (err != Error.Ok)
         {
