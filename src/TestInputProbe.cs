@@ -157,8 +157,8 @@ public partial class TestInputProbe : SceneTree
         // 400x300 SubViewport gives a scale of 0.5, so a local point of (400,300) becomes
         // (200,150). A zero-size GameView gives an infinite or NaN scale, not an exception,
         // because this is float division.
-        float scaleX = (float)subViewport.Size.X / gameView.Size.X;
-        float scaleY = (float)subViewport.Size.Y / gameView.Size.Y;
+        float scaleX = subViewport.Size.X / gameView.Size.X;
+        float scaleY = subViewport.Size.Y / gameView.Size.Y;
         Vector2 scaledVpPos = new Vector2(vpLocalPos.X * scaleX, vpLocalPos.Y * scaleY);
 
         GD.Print($"  Screen pos: {screenCenter}");
@@ -224,32 +224,32 @@ public partial class TestInputProbe : SceneTree
 
             // Moves the mouse onto the button first so the button sees the pointer enter before
             // the press.
-            var subClick = new InputEventMouseMotion
+            var btnMotion = new InputEventMouseMotion
             {
                 Position = btnScreenPos,
                 GlobalPosition = btnScreenPos,
             };
-            Input.ParseInputEvent(subClick);
+            Input.ParseInputEvent(btnMotion);
             await NextFrame();
 
-            var subButtonDown = new InputEventMouseButton
+            var btnPress = new InputEventMouseButton
             {
                 ButtonIndex = MouseButton.Left,
                 Pressed = true,
                 Position = btnScreenPos,
                 GlobalPosition = btnScreenPos,
             };
-            Input.ParseInputEvent(subButtonDown);
+            Input.ParseInputEvent(btnPress);
             await NextFrame();
 
-            var subButtonUp = new InputEventMouseButton
+            var btnRelease = new InputEventMouseButton
             {
                 ButtonIndex = MouseButton.Left,
                 Pressed = false,
                 Position = btnScreenPos,
                 GlobalPosition = btnScreenPos,
             };
-            Input.ParseInputEvent(subButtonUp);
+            Input.ParseInputEvent(btnRelease);
             await NextFrame();
             await NextFrame();
 
