@@ -62,8 +62,8 @@ public partial class TestIntegration : SceneTree
         gs.TutorialsSeen.Clear();
         MarkTutorialsForFlow(gs);
 
-        var main = ResourceLoader.Load<PackedScene>("res://scenes/main.tscn");
-        if (main == null)
+        var mainScene = ResourceLoader.Load<PackedScene>("res://scenes/main.tscn");
+        if (mainScene == null)
         {
             GD.PushError("[integration] Failed to load main.tscn");
             Quit(1);
@@ -71,7 +71,7 @@ public partial class TestIntegration : SceneTree
         }
         // The save is deleted and the tutorial state set up before the scene is instantiated and
         // added to the tree.
-        var game = main.Instantiate();
+        var game = mainScene.Instantiate();
         GetRoot().AddChild(game);
         CurrentScene = game;
 
@@ -151,7 +151,7 @@ public partial class TestIntegration : SceneTree
     {
         // Maps a flow name to its tutorial id. An unknown flow maps to an empty id, and then no
         // tutorial is pre-marked.
-        string flowId = _flowName switch
+        string tutorialId = _flowName switch
         {
             "tutorial_tractor" => "tractor_beam",
             "tutorial_shield" => "shield_gen",
@@ -166,8 +166,8 @@ public partial class TestIntegration : SceneTree
             "tutorial_thrust_slider" => "thrust_slider",
             _ => ""
         };
-        if (flowId != "")
-            MarkAllSeenExcept(gs, flowId);
+        if (tutorialId != "")
+            MarkAllSeenExcept(gs, tutorialId);
     }
 
     private void SetupScrap(GameState gs)
@@ -327,10 +327,10 @@ public partial class TestIntegration : SceneTree
         Capture($"{_flowName}_frame_1.png");
 
         // Click the module's build button
-        var tractorBtn = FindModuleButton(buildMenu, moduleType);
-        Assert(tractorBtn != null, $"{moduleType} button found");
-        if (tractorBtn != null)
-            TestInput.ClickAt(TestInput.GetScreenCenter(tractorBtn));
+        var moduleBtn = FindModuleButton(buildMenu, moduleType);
+        Assert(moduleBtn != null, $"{moduleType} button found");
+        if (moduleBtn != null)
+            TestInput.ClickAt(TestInput.GetScreenCenter(moduleBtn));
         for (int i = 0; i < 15; i++) await ToSignal(this, SignalName.ProcessFrame);
         // A missing grid reads as an empty selection, so this assertion fails instead of throwing.
         Assert((shipGrid?.SelectedModule ?? "") == moduleType,
@@ -546,7 +546,7 @@ public partial class TestIntegration : SceneTree
         // tile as it moves. Tiles are 50 px apart and +24 aims near the centre: tile (2,1) with
         // bob 3 gives local (124, 77).
         float bobOffset = Mathf.Round(Mathf.Sin(shipGrid.BobTime * Mathf.Tau / shipGrid.BobPeriod) * shipGrid.BobAmplitude);
-        Vector2 localPos = new Vector2(tile.X * 50 + 24, tile.Y * 50 + 24 + bobOffset);
+        Vector2 localPos = new Vector2(tile.X * ShipGrid.CellSize + 24, tile.Y * ShipGrid.CellSize + 24 + bobOffset);
         Vector2 globalShipPos = shipGrid.GlobalPosition + localPos;
         var viewport = main.GetNode<SubViewport>("HBoxContainer/GameView/SubViewport");
         var container = main.GetNode<SubViewportContainer>("HBoxContainer/GameView");
