@@ -151,12 +151,12 @@ public partial class TestScene : SceneTree
         // After one frame _Ready has run and _Process should have advanced the position.
         await NextFrame();
         float damageAfterSpawn = proj.Damage;
-        Vector2 posBeforeProcess = proj.Position;
+        Vector2 posAfterProcess = proj.Position;
 
         Assert(Mathf.IsEqualApprox(damageAfterSpawn, 17f),
             $"projectile Damage persisted through _Ready (got {damageAfterSpawn})");
-        Assert(posBeforeProcess.X > 0f,
-            $"projectile moved right after one _Process tick (x={posBeforeProcess.X})");
+        Assert(posAfterProcess.X > 0f,
+            $"projectile moved right after one _Process tick (x={posAfterProcess.X})");
 
         proj.QueueFree();
         await NextFrame();
@@ -249,14 +249,14 @@ public partial class TestScene : SceneTree
         var key = new Vector2I(0, 0);
         if (!_shipGrid.Grid.ContainsKey(key)) { Assert(false, "reactor tile missing"); return; }
 
-        var tile0 = (Godot.Collections.Dictionary)_shipGrid.Grid[key];
+        var tileBefore = (Godot.Collections.Dictionary)_shipGrid.Grid[key];
         // hp is read as an int, so the 5f damage must land as a whole 5 for the equality check.
-        int hpBefore = (int)tile0["hp"];
+        int hpBefore = (int)tileBefore["hp"];
 
         _shipGrid.DamageTile(key, 5f, "laser");
 
-        var tile1 = (Godot.Collections.Dictionary)_shipGrid.Grid[key];
-        int hpAfter = (int)tile1["hp"];
+        var tileAfter = (Godot.Collections.Dictionary)_shipGrid.Grid[key];
+        int hpAfter = (int)tileAfter["hp"];
 
         Assert(hpAfter == hpBefore - 5, $"reactor tile hp dropped by 5 (before={hpBefore}, after={hpAfter})");
     }
