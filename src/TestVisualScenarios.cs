@@ -84,7 +84,7 @@ public partial class TestVisualScenarios : SceneTree
         await ToSignal(CreateTimer(2.0), Timer.SignalName.Timeout);
 
         // Unpause handles Paused=true on startup.
-        for (int _i = 0; _i < 10; _i++)
+        for (int i = 0; i < 10; i++)
             await ToSignal(this, SceneTree.SignalName.ProcessFrame);
         // Unpausing only after ten frames plus the timer gives startup code that pauses the tree
         // time to do so first; unpausing earlier could be overwritten.
