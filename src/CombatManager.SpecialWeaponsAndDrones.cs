@@ -58,7 +58,7 @@ public partial class CombatManager : Node2D
                     {
                         { "from", pdPos },
                         { "to", nearestRocket.GlobalPosition + missOffset },
-                        { "timer", MgFireInterval }
+                        { "timer", 0.08f }
                     });
                 }
             }
@@ -506,7 +506,7 @@ public partial class CombatManager : Node2D
         }
 
         float totalDps = 0f;
-        float maxDetectionRange = DroneInterceptSpeed;
+        float maxDetectionRange = 400f;
         var tierMaxes = new List<int>();
         var tierList = new List<int>();
 

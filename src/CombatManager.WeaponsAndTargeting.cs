@@ -320,10 +320,10 @@ public partial class CombatManager : Node2D
 
     private Node2D GetCachedTarget(string wtype, Vector2 globalPos, float rangePx)
     {
-        // The cache key buckets positions by dividing by DroneAttackSpeed, so turrets of the same
-        // type in one bucket share a target. A bucket size of 100 would put turrets at x=120 and
+        // The cache key buckets positions by dividing by 200, so turrets of the same type in one
+        // bucket share a target. A bucket size of 100 would put turrets at x=120 and
         // x=180 in the same bucket.
-        string cacheKey = $"{wtype}:{(int)(globalPos.X / DroneAttackSpeed)}:{(int)(globalPos.Y / DroneAttackSpeed)}";
+        string cacheKey = $"{wtype}:{(int)(globalPos.X / 200f)}:{(int)(globalPos.Y / 200f)}";
 
         if (_frameWeaponTargets.ContainsKey(cacheKey))
         {

@@ -153,7 +153,7 @@ public partial class CombatManager : Node2D
 
         FocusOverlay = new Node2D();
         FocusOverlay.ZAsRelative = false;
-        FocusOverlay.ZIndex = MaxFloatingText;
+        FocusOverlay.ZIndex = 20;
         FocusOverlay.Draw += DrawFocusTargetIndicator;
         // Adding the child is deferred because Setup may run while the tree is busy. The overlay
         // uses absolute Z so it draws above the combat layer.
@@ -223,14 +223,14 @@ public partial class CombatManager : Node2D
         enemy.Damage = 0.0f;
         enemy.FireRate = 99.0f;
         enemy.Speed = 15.0f;
-        enemy.Size = CollisionCellSize;
+        enemy.Size = 128.0f;
         enemy.IsBoss = true;
         enemy.EnemyColor = new Color("#ff1744");
         enemy.ShapeType = 2;
         var bossTex = EnemySpawner.TexHeavyCruiser;
         enemy.SpriteTexture = bossTex;
-        enemy.AlphaGrid = EnemySpawner.GetAlphaGrid(bossTex, CollisionCellSize * 2.5f);
-        enemy.HullClearance = DroneReturnBehind;
+        enemy.AlphaGrid = EnemySpawner.GetAlphaGrid(bossTex, 128.0f * 2.5f);
+        enemy.HullClearance = 100.0f;
         enemy.OrbitDriftSpeed = 0.06f;
         enemy.PdGuns = 5;
         enemy.RocketInterval = 3.0f;
@@ -677,9 +677,9 @@ public partial class CombatManager : Node2D
             foreach (var rm in researchModules)
             {
                 int tier = (int)rm["tier"];
-                // With PointDefenseInterval at 0.15, a tier 1 module earns 0.2 points per second
-                // and a tier 3 module earns 0.5, before the research bonus.
-                float ppRate = 0.2f + PointDefenseInterval * (tier - 1);
+                // A tier 1 module earns 0.2 points per second and each tier adds 0.15, so tier 3
+                // earns 0.5, before the research bonus.
+                float ppRate = 0.2f + 0.15f * (tier - 1);
                 gs.ResearchPoints += ppRate * gs.GetResearchBonusMult() * delta;
             }
         }
@@ -713,10 +713,10 @@ public partial class CombatManager : Node2D
         float baseDifficulty = (1.0f + Mathf.Min(gs.Distance * 0.0001f, 1.0f))
             * (1.0f + speedFrac * 2.0f) * gs.GetSectorDifficultyMult();
         // Early in a run, difficulty is capped by a ramp from 1.0 to 2.5 over the first
-        // DroneAttackSpeed (200) units of distance. At distance 100 the cap is 1.75, even if speed
-        // and sector would give more.
-        if (gs.Distance < DroneAttackSpeed)
-            baseDifficulty = Godot.Mathf.Min(baseDifficulty, Godot.Mathf.Lerp(1.0f, 1.0f + 1.5f, gs.Distance / DroneAttackSpeed));
+        // 200 units of distance. At distance 100 the cap is 1.75, even if speed and sector would
+        // give more.
+        if (gs.Distance < 200.0f)
+            baseDifficulty = Godot.Mathf.Min(baseDifficulty, Godot.Mathf.Lerp(1.0f, 1.0f + 1.5f, gs.Distance / 200.0f));
         gs.Difficulty = baseDifficulty;
         gs.CheckAndAwardPp();
         gs.ProcessAutoSave(delta);
